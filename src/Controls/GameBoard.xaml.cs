@@ -1,0 +1,14 @@
+using System.Windows.Controls;
+using WerWirdMillionaer.Domain;
+using WerWirdMillionaer.Infrastructure;
+using WerWirdMillionaer.Presentation;
+
+namespace WerWirdMillionaer.Controls;
+
+internal enum BoardOverlayKind
+{
+    None,
+    GenericMessage,
+    PhoneText,
+    PhoneCountdown
+}

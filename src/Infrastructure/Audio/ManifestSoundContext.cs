@@ -1,0 +1,16 @@
+namespace WerWirdMillionaer.Infrastructure.Audio;
+
+/// <summary>
+/// Kontext für die Auflösung konkreter Sounds (mit Fallback).
+/// </summary>
+public sealed class ManifestSoundContext
+{
+    public ManifestSoundEvent Event { get; init; }
+
+    public int Level { get; init; }
+
+    /// <summary>Slot-Variante (optional).</summary>
+    public string VariantKey { get; init; } = string.Empty;
+
+    public string LifelineCode { get; init; } = string.Empty;
+}

@@ -1,0 +1,9 @@
+namespace WerWirdMillionaer.Infrastructure.Audio;
+
+public enum ManifestSoundEvent
+{
+    FinalAnswer,
+    CorrectAnswer,
+    WrongAnswer,
+    LifelineUsed
+}

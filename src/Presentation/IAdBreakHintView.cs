@@ -1,0 +1,11 @@
+namespace WerWirdMillionaer.Presentation
+{
+    /// <summary>
+    /// Abstraktion fuer die nicht konkret bekannte Werbepausen-Anzeige einer Bildschirmrolle.
+    /// </summary>
+    public interface IAdBreakHintView
+    {
+        void ShowAdBreakHint(string text);
+        void HideAdBreakHint();
+    }
+}

@@ -1,0 +1,10 @@
+namespace WerWirdMillionaer.Presentation;
+
+public enum UiState
+{
+    MainMenu,
+    QuestionReady,
+    AnswerResolved,
+    NextLevel,
+    GameOver
+}
