@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using WerWirdMillionaer.Domain;
+using WerWirdMillionaer.Domain.Lifelines;
 using WerWirdMillionaer.Domain.Models;
 using WerWirdMillionaer.Infrastructure;
 

@@ -16,7 +16,6 @@ using System.Windows;
 using System.Windows.Threading;
 using WerWirdMillionaer.Domain;
 using WerWirdMillionaer.Domain.Models;
-using WerWirdMillionaer.Domain.Ports;
 using WerWirdMillionaer.Infrastructure;
 using WerWirdMillionaer.Presentation.AdBreak;
 using WerWirdMillionaer.UI;

@@ -19,7 +19,7 @@ using WerWirdMillionaer.Utils;
 
 namespace WerWirdMillionaer.UI
 {
-    internal static class ShellDesignPresetService
+    internal static partial class ShellDesignPresetService
     {
         /// <summary>
         /// A request that takes longer than 15 seconds is cancelled; the resulting exception is

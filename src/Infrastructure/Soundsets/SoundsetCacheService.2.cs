@@ -88,7 +88,7 @@ namespace WerWirdMillionaer.Infrastructure.Soundsets
         ///   the player can become ready quickly; <paramref name="keysOnly"/> limits
         ///   downloads to the given keys.
         /// </summary>
-        public async Task<(string cachePath, Dictionary<string, string> keyToAudioRef)> EnsureCachedAsync(
+        public async Task<(string soundsetRef, Dictionary<string, string> keyToAudioRef)> EnsureCachedAsync(
             SoundsetManifest manifest,
             Func<string, string> toAbsoluteUrl,
             bool requiredOnly = false,

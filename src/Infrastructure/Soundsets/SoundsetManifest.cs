@@ -170,9 +170,9 @@ namespace WerWirdMillionaer.Infrastructure.Soundsets
             var result = await _cache.EnsureCachedAsync(
                 manifest,
                 _router.ToAbsoluteUrl,
-                requireSeamless: false,
-                priorityOnly: false,
-                priorityKeys: startupPriorityKeys).ConfigureAwait(false);
+                requiredOnly: false,
+                startupOnly: false,
+                keysOnly: startupPriorityKeys).ConfigureAwait(false);
 
             CurrentSoundsetRef = result.soundsetRef;
             _keyToAudioRef = result.keyToAudioRef;
@@ -201,9 +201,9 @@ namespace WerWirdMillionaer.Infrastructure.Soundsets
                 var result = await _cache.EnsureCachedAsync(
                     manifest,
                     _router.ToAbsoluteUrl,
-                    requireSeamless: false,
-                    priorityOnly: true,
-                    priorityKeys: null).ConfigureAwait(false);
+                    requiredOnly: false,
+                    startupOnly: true,
+                    keysOnly: null).ConfigureAwait(false);
 
                 CurrentSoundsetRef = result.soundsetRef;
                 _keyToAudioRef = result.keyToAudioRef;
@@ -245,9 +245,9 @@ namespace WerWirdMillionaer.Infrastructure.Soundsets
                 var result = await _cache.EnsureCachedAsync(
                     manifest,
                     _router.ToAbsoluteUrl,
-                    requireSeamless: false,
-                    priorityOnly: false,
-                    priorityKeys: null).ConfigureAwait(false);
+                    requiredOnly: false,
+                    startupOnly: false,
+                    keysOnly: null).ConfigureAwait(false);
 
                 CurrentSoundsetRef = result.soundsetRef;
                 _keyToAudioRef = result.keyToAudioRef;

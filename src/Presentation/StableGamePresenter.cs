@@ -1,0 +1,82 @@
+using System;
+using System.Threading.Tasks;
+using WerWirdMillionaer.Domain.Game;
+using WerWirdMillionaer.Infrastructure;
+using WerWirdMillionaer.Utils;
+
+namespace WerWirdMillionaer.Presentation;
+
+/// <summary>
+/// Zentraler Presenter des Spiels: verbindet die GameEngine mit der IGameView
+/// (Frage, Geldleiter, Joker) und hält den Host-Overlay-Zustand.
+/// </summary>
+public sealed class StableGamePresenter
+{
+    private readonly IGameView _view;
+    private readonly GameEngine _engine;
+    private ContestantInfo? _shownContestant;
+
+    public StableGamePresenter(IGameView view, GameEngine engine)
+    {
+        _view = view ?? throw new ArgumentNullException(nameof(view));
+        _engine = engine ?? throw new ArgumentNullException(nameof(engine));
+    }
+
+    /// <summary>Bereits gestartete Engine-Initialisierung (Preload), wird in InitializeAsync abgewartet.</summary>
+    public Task? PendingEngineInitTask { get; set; }
+    public int? PreferredVariantId { get; set; }
+    public HostOverlayState HostOverlay { get; } = new HostOverlayState();
+    public TutorialHintController? TutorialHints { get; set; }
+    public bool InputsEnabled { get; private set; }
+    public bool IsServerSession => _engine.IsServerSession;
+    public int CurrentSessionId => _engine.CurrentSessionId;
+
+    public async Task InitializeAsync()
+    {
+        InputsEnabled = false;
+        // Preload abwarten; ohne Preload die Engine selbst initialisieren.
+        if (PendingEngineInitTask != null)
+            await PendingEngineInitTask.ConfigureAwait(true);
+        else
+            await _engine.InitializeAsync(PreferredVariantId).ConfigureAwait(true);
+
+        _view.ConfigureMoneyLadder(_engine.MoneyLadder);
+        _view.ConfigureLifelines(_engine.VariantLifelines);
+        _view.HighlightMoneyLadderLevel(_engine.CurrentLevelIndex);
+        if (_engine.CurrentQuestion != null)
+            _view.BindQuestion(_engine.CurrentQuestion, _engine.CurrentLevelIndex);
+        else
+            _view.ShowQuestionBoardEmpty();
+        InputsEnabled = true;
+    }
+
+    public void LockVariantAtLightsDown() => _engine.LockVariantAtLightsDown();
+
+    public string? GetActiveVariantKey() => _engine.ActiveVariant?.Variant?.Key;
+
+    public Task ShowContestantDuringIntroAsync() =>
+        _shownContestant == null ? Task.CompletedTask : ShowContestantDuringIntroAsync(_shownContestant, false, null, false);
+
+    /// <summary>
+    /// Zeigt den Kandidaten (Name, Ort) als Overlay-Erklärung am Host während des Intros.
+    /// </summary>
+    public Task ShowContestantDuringIntroAsync(ContestantInfo info, bool speak, string? note, bool persistent)
+    {
+        if (info == null)
+            return Task.CompletedTask;
+        _shownContestant = info;
+        var text = string.IsNullOrWhiteSpace(info.City) ? info.Name : info.Name + " (" + info.City + ")";
+        if (!string.IsNullOrWhiteSpace(note))
+            text += "\n" + note;
+        HostOverlay.SetExplanation(text);
+        return Task.CompletedTask;
+    }
+
+    public void HideContestantOverlayIfShown()
+    {
+        if (_shownContestant == null)
+            return;
+        _shownContestant = null;
+        HostOverlay.ClearExplanation();
+    }
+}
