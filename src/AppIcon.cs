@@ -6,7 +6,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
-namespace WerWirdMillionaer
+namespace WerWirdMillionaer.Utils
 {
     /// <summary>
     /// Statisches Icon fuer alle Spiel-Fenster (Moderator, Bildschirm, Live-TV).

@@ -1,6 +1,8 @@
 using System;
+using WerWirdMillionaer.Domain.Lifelines;
 using WerWirdMillionaer.Infrastructure;
 using WerWirdMillionaer.UI;
+using WerWirdMillionaer.Utils;
 
 namespace WerWirdMillionaer
 {

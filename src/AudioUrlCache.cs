@@ -9,7 +9,7 @@ using WerWirdMillionaer.Infrastructure.Audio;
 using WerWirdMillionaer.Infrastructure.Soundsets;
 using WerWirdMillionaer.Utils;
 
-namespace WerWirdMillionaer
+namespace WerWirdMillionaer.Utils
 {
     /// <summary>
     /// Server-Audio wird als Byte-Satz im Speicher gehalten.

@@ -1,7 +1,7 @@
 using WerWirdMillionaer.Presentation;
 using WerWirdMillionaer.UI;
 
-namespace WerWirdMillionaer
+namespace WerWirdMillionaer.Utils
 {
     /// <summary>
     /// Leitet den Antwort-Countdown an die passende Ansicht weiter:
