@@ -12,3 +12,12 @@ internal enum BoardOverlayKind
     PhoneText,
     PhoneCountdown
 }
+
+/// <summary>Spielbrett eines Fensters (Frage, Antworten, Geldleiter, Joker, Einblendungen).</summary>
+public partial class GameBoard : UserControl
+{
+    public GameBoard()
+    {
+        InitializeComponent();
+    }
+}

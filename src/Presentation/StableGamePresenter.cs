@@ -20,7 +20,14 @@ public sealed class StableGamePresenter
     {
         _view = view ?? throw new ArgumentNullException(nameof(view));
         _engine = engine ?? throw new ArgumentNullException(nameof(engine));
+        Orchestrator = new ServerGameOrchestrator(view, engine);
     }
+
+    /// <summary>Folgt dem Spielzustand des Servers und schickt die Host-Eingaben dorthin.</summary>
+    public ServerGameOrchestrator Orchestrator { get; }
+
+    /// <summary>Abstand der Zustandsabfragen an den Server.</summary>
+    public TimeSpan PollInterval { get; set; } = TimeSpan.FromMilliseconds(500);
 
     /// <summary>Bereits gestartete Engine-Initialisierung (Preload), wird in InitializeAsync abgewartet.</summary>
     public Task? PendingEngineInitTask { get; set; }
@@ -47,7 +54,40 @@ public sealed class StableGamePresenter
             _view.BindQuestion(_engine.CurrentQuestion, _engine.CurrentLevelIndex);
         else
             _view.ShowQuestionBoardEmpty();
+        await Orchestrator.SyncAsync(true).ConfigureAwait(true);
+        _ = PollAsync(CancellationToken.None);
         InputsEnabled = true;
+    }
+
+    /// <summary>Schickt eine Host-Eingabe an die Server-Session; der neue Zustand wird sofort angewendet.</summary>
+    public Task<bool> SendIntentAsync(string intent, IReadOnlyDictionary<string, object?>? payload = null) =>
+        Orchestrator.SendIntentAsync(intent, payload);
+
+    /// <summary>Joker-Code an Position <paramref name="index"/> der Variante, sonst null.</summary>
+    public string? GetLifelineCode(int index)
+    {
+        var lifelines = _engine.VariantLifelines;
+        return lifelines != null && index >= 0 && index < lifelines.Length ? lifelines[index].LifelineCode : null;
+    }
+
+    private async Task PollAsync(CancellationToken ct)
+    {
+        while (!ct.IsCancellationRequested)
+        {
+            try
+            {
+                await Task.Delay(PollInterval, ct).ConfigureAwait(false);
+                await Orchestrator.SyncAsync(ct).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException)
+            {
+                return;
+            }
+            catch (Exception ex)
+            {
+                Log.Error("Spielzustand konnte nicht abgeglichen werden.", ex);
+            }
+        }
     }
 
     public void LockVariantAtLightsDown() => _engine.LockVariantAtLightsDown();
