@@ -1,5 +1,4 @@
 using System;
-using WerWirdMillionaer.Domain.Lifelines;
 using WerWirdMillionaer.Infrastructure;
 using WerWirdMillionaer.UI;
 using WerWirdMillionaer.Utils;

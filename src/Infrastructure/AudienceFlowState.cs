@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using WerWirdMillionaer.Domain.Lifelines;
 
 namespace WerWirdMillionaer.Infrastructure;
 

@@ -3,7 +3,6 @@ using System.Linq;
 using System.Text.Json;
 using System.Threading.Tasks;
 using System.Windows.Threading;
-using WerWirdMillionaer.Domain.Lifelines;
 using WerWirdMillionaer.Infrastructure.Audio;
 using WerWirdMillionaer.Utils;
 using WerWirdMillionaer.UI;

@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using WerWirdMillionaer.Domain;
 using WerWirdMillionaer.Domain.Game;
-using WerWirdMillionaer.Domain.Lifelines;
 using WerWirdMillionaer.Infrastructure.Audio;
 using WerWirdMillionaer.Presentation;
 using WerWirdMillionaer.Utils;

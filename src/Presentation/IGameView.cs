@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using WerWirdMillionaer.Domain;
-using WerWirdMillionaer.Domain.Lifelines;
 using WerWirdMillionaer.Domain.Models;
 using WerWirdMillionaer.Infrastructure;
 

@@ -8,6 +8,7 @@ using System.Windows.Shapes;
 using WerWirdMillionaer.Licensing;
 using WerWirdMillionaer.UI.Shell;
 using WerWirdMillionaer.Utils;
+using Path = System.Windows.Shapes.Path;
 
 namespace WerWirdMillionaer.UI
 {

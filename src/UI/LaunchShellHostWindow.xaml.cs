@@ -40,14 +40,14 @@ public partial class LaunchShellHostWindow : Window
 
     public LaunchShellHostWindow(
         LicenseService licenseService,
-        LicenseState? existingState,
+        LicenseState? initialLicenseState,
         LaunchShellStartPhase startPhase,
-        string? prefilledEmail = null,
-        string? knownDisplayName = null)
+        string? loginEmail = null,
+        string? loginDisplayName = null)
     {
         _licenseService = licenseService ?? throw new ArgumentNullException(nameof(licenseService));
         _startPhase = startPhase;
-        ActiveLicenseState = existingState;
+        ActiveLicenseState = initialLicenseState;
 
         InitializeComponent();
         AppIcon.ApplyTo(this);
@@ -56,11 +56,11 @@ public partial class LaunchShellHostWindow : Window
         var tag = AppVersionInfo.GetDisplayTag();
         Title = LoginGreetingText.FormatWindowTitle(tag);
         VersionText.Text = tag;
-        _cachedDisplayName = knownDisplayName ?? existingState?.DisplayName;
+        _cachedDisplayName = loginDisplayName ?? initialLicenseState?.DisplayName;
         LoginAccessHintText.Text = LoginAccessHintCombined;
 
-        if (!string.IsNullOrWhiteSpace(prefilledEmail))
-            EmailBox.Text = prefilledEmail.Trim();
+        if (!string.IsNullOrWhiteSpace(loginEmail))
+            EmailBox.Text = loginEmail.Trim();
 
         _emailHintTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(450) };
         _emailHintTimer.Tick += OnEmailHintTimerTick;
@@ -249,7 +249,7 @@ public partial class LaunchShellHostWindow : Window
 
         ShellEntranceAnimator.FadeSlideIn(HubPanel, offsetY: 8, durationMs: 340);
         MenuMusicToggle.BindMusicSession(_shellHubMusicSession);
-        await MenuMusicToggle.RefreshAsync(requireFreshServerCheck: true).ConfigureAwait(true);
+        await MenuMusicToggle.RefreshAsync().ConfigureAwait(true);
     }
 
     private void OnUpdateProgressStarted(object? sender, EventArgs e)

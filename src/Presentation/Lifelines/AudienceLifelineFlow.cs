@@ -2,7 +2,6 @@ using System;
 using System.Threading;
 using System.Threading.Tasks;
 using WerWirdMillionaer.Domain.Game;
-using WerWirdMillionaer.Domain.Lifelines;
 using WerWirdMillionaer.Infrastructure;
 using WerWirdMillionaer.Utils;
 

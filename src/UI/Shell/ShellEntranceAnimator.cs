@@ -7,7 +7,7 @@ namespace WerWirdMillionaer.UI.Shell;
 /// <summary>Subtle entrance animation for shell cards (fade + slide).</summary>
 public static class ShellEntranceAnimator
 {
-    public static void FadeSlideIn(UIElement target, double fromY = 10, int durationMs = 380, int delayMs = 0, Action? onCompleted = null)
+    public static void FadeSlideIn(UIElement target, double offsetY = 10, int durationMs = 380, int delayMs = 0, Action? onCompleted = null)
     {
         if (target is null)
         {
@@ -15,7 +15,7 @@ public static class ShellEntranceAnimator
         }
 
         target.Opacity = 0;
-        var translate = new TranslateTransform(0, fromY);
+        var translate = new TranslateTransform(0, offsetY);
         target.RenderTransform = translate;
 
         var storyboard = new Storyboard();
@@ -33,7 +33,7 @@ public static class ShellEntranceAnimator
         Storyboard.SetTargetProperty(fade, new PropertyPath(UIElement.OpacityProperty));
         storyboard.Children.Add(fade);
 
-        var slide = new DoubleAnimation(fromY, 0, TimeSpan.FromMilliseconds(durationMs))
+        var slide = new DoubleAnimation(offsetY, 0, TimeSpan.FromMilliseconds(durationMs))
         {
             BeginTime = TimeSpan.FromMilliseconds(delayMs),
             EasingFunction = new QuadraticEase { EasingMode = EasingMode.EaseOut }
