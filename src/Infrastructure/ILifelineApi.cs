@@ -43,4 +43,22 @@ public interface ILifelineApi
     /// Der confirmed_hint_updated_at-Fingerprint stellt sicher, dass nur die zuletzt gezeigte Empfehlung beantwortet wird.
     /// </summary>
     Task<ModeratorReplyResult> SendModeratorReplyAsync(int sessionId, string text, string hintUpdatedAt = null);
+
+    /// <summary>Startet den Publikumsjoker-Ablauf für die Frage.</summary>
+    Task<AudienceFlowState> AudienceFlowStartAsync(int sessionId, int questionId);
+
+    /// <summary>Schaltet den Publikumsjoker-Ablauf eine Phase weiter.</summary>
+    Task<AudienceFlowState> AudienceFlowAdvanceAsync(int sessionId, int questionId);
+
+    /// <summary>Liest den aktuellen Stand des Publikumsjoker-Ablaufs.</summary>
+    Task<AudienceFlowState> AudienceFlowGetAsync(int sessionId, int questionId);
+
+    /// <summary>Startet den Telefonjoker-Ablauf für die Frage.</summary>
+    Task<PhoneFlowState> PhoneFlowStartAsync(int sessionId, int questionId, int totalLevels);
+
+    /// <summary>Schaltet den Telefonjoker-Ablauf eine Phase weiter.</summary>
+    Task<PhoneFlowState> PhoneFlowAdvanceAsync(int sessionId, int questionId, int totalLevels);
+
+    /// <summary>Liest den aktuellen Stand des Telefonjoker-Ablaufs.</summary>
+    Task<PhoneFlowState> PhoneFlowGetAsync(int sessionId, int questionId);
 }

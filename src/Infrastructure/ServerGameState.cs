@@ -7,6 +7,7 @@ namespace WerWirdMillionaer.Infrastructure;
 public sealed class ServerGameState : RemoteDisplayState
 {
     [JsonPropertyName("pregame_stage")] public int PregameStage { get; set; } = 0;
+    [JsonPropertyName("host_name")] public string? HostName { get; set; }
     [JsonPropertyName("design_tokens")] public System.Collections.Generic.Dictionary<string, string>? DesignTokens { get; set; }
     [JsonPropertyName("ui_config")] public ServerUiConfig? UiConfig { get; set; }
     [JsonPropertyName("switch_soft_mode")] public bool SwitchSoftMode { get; set; }

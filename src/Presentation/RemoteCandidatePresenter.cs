@@ -604,7 +604,7 @@ namespace WerWirdMillionaer.Presentation
             _fastestFingerFlow.Reset();
             _regularQuestionMirrored = false;
             _applier.Reset();
-            _adBreak.Reset(showContestant: false);
+            _adBreak.Reset();
             _closingFlow.Reset();
             _stopReveal.Reset();
             _view.HideLoading();

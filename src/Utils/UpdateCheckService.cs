@@ -20,7 +20,7 @@ public static class UpdateCheckService
     public static async Task<UpdateCheckCompletedEventArgs> CheckAsync(CancellationToken ct = default)
     {
         var installed = AppVersionInfo.GetInstalledVersion(out var installedTag);
-        var bootstrap = ClientBootstrap.Current;
+        var bootstrap = ClientBootstrapContext.Current;
         if (bootstrap != null && !bootstrap.UpdatesCheckRequired)
             return new UpdateCheckCompletedEventArgs { InstalledTag = installedTag, Success = true };
 

@@ -20,18 +20,18 @@ namespace WerWirdMillionaer.Domain.Models
 
         public MoneyLadderLevel(
             int index,
-            int displayLevel,
+            int normalizedLevel,
             int amount,
             bool isSafety,
-            string currencySymbol,
+            string currency,
             string? displayText = null,
             string? payoutLabel = null)
         {
             Index = index;
-            DisplayLevel = displayLevel;
+            DisplayLevel = normalizedLevel;
             Amount = amount;
             IsSafety = isSafety;
-            CurrencySymbol = string.IsNullOrWhiteSpace(currencySymbol) ? "€" : currencySymbol;
+            CurrencySymbol = string.IsNullOrWhiteSpace(currency) ? "€" : currency;
             DisplayText = string.IsNullOrWhiteSpace(displayText) ? null : displayText.Trim();
             PayoutLabel = string.IsNullOrWhiteSpace(payoutLabel) ? null : payoutLabel.Trim();
         }

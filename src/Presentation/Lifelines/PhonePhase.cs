@@ -10,5 +10,7 @@ public enum PhonePhase
     /// <summary>Einleitung des Gesprächs.</summary>
     Intro,
     /// <summary>Antwort des Angerufenen.</summary>
-    Answer
+    Answer,
+    /// <summary>Anruf beendet, Joker verbraucht.</summary>
+    Used
 }

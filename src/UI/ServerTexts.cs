@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 
-namespace WerWirdMillionaer.Utils;
+namespace WerWirdMillionaer.UI;
 
 /// <summary>
 /// Display texts looked up by key. No server text table is loaded in this build, so a key
