@@ -36,6 +36,7 @@ public static class KeyBindingConfig
     public static void SetRemoteCandidateMode(bool remoteCandidate) => _remoteCandidateMode = remoteCandidate;
     public static void SetRemoteFfPollAllowed(bool allowed) => _remoteFfPollAllowed = allowed;
     public static void SetFastestFingerApi(FastestFingerApi api) => _fastestFingerApi = api;
+    public static FastestFingerApi? FastestFingerApi => _fastestFingerApi;
     public static void SetTutorialHintController(TutorialHintController controller) => _tutorialHints = controller;
 
     public static void SetHostBoard(GameBoard board) => _hostBoard = board;

@@ -245,7 +245,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 					lpP,
 					loopStart,
 					loopEnd,
-					gain: 1f,
+					loopGain: 1f,
 					crossfadeMs: cf,
 					fadeInMs: 0,
 					equalPower: true,
@@ -271,7 +271,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 				EnsureExistsOrThrow(key, p);
 				return false;
 			}
-			_engine.StartLoopingSfxAtLoopStart(p, startWalk, endWalk, gameMenuPlaybackEpoch: gameMenuPlaybackEpoch);
+			_engine.StartLoopingSfxAtLoopStart(p, startWalk, endWalk, 1f, null, 0, true, gameMenuPlaybackEpoch: gameMenuPlaybackEpoch);
 			return IsLoopingSfxActive();
 		}
 
@@ -476,7 +476,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 			{
 				return Task.CompletedTask;
 			}
-			_engine.PlaySfxFrom(p, skipOffset: TimeSpan.FromMilliseconds(skipToMs));
+			_engine.PlaySfxFrom(p, stopAfter: null, startOffset: TimeSpan.FromMilliseconds(skipToMs));
 			EnsurePlaybackActive();
 			return Task.CompletedTask;
 		}
@@ -593,9 +593,9 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 				var endT = TimeSpan.FromMilliseconds(loopEnd);
 				AdjustLoopRegionForSilence(p, ref startT, ref endT);
 				if (startAtLoopPoint)
-					_engine.StartMusicLoopAtLoopPoint(p, startT, endT, segment: segment, segmentCrossfadeMs: segCrossfade);
+					_engine.StartMusicLoopAtLoopPoint(p, startT, endT, ignoreMusicDuck: segment, fadeInMsOverride: segCrossfade);
 				else
-					_engine.StartMusicLoop(p, startT, endT, segment: segment, segmentCrossfadeMs: segCrossfade);
+					_engine.StartMusicLoop(p, startT, endT, ignoreMusicDuck: segment, fadeInMsOverride: segCrossfade);
 				return;
 			}
 			// Final fallback: use tail-trimmed audible region.
@@ -641,7 +641,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 				{
 					return;
 				}
-				_engine.StartLoopingSfx(lpP, loopStart, loopEnd, gain: 1f, crossfadeMs: cf, fadeInMs: 0, equalPower: true);
+				_engine.StartLoopingSfx(lpP, loopStart, loopEnd, loopGain: 1f, crossfadeMs: cf, fadeInMs: 0, equalPower: true);
 				return;
 			}
 
@@ -687,7 +687,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 				if (!TryResolvePath(key, out var lpP) || !AudioPlaybackPaths.IsAvailable(lpP))
 					{ EnsureExistsOrThrow(key, lpP); return; }
 				bool hasManualPoint = cf.HasValue;
-				_engine.StartOverlayLoopingSfx(lpP, loopStart, loopEnd, gain: 1f, crossfadeMs: cf, fadeInMs: Math.Max(0, fadeInMs), equalPower: true, hasManualLoopPoint: hasManualPoint);
+				_engine.StartOverlayLoopingSfx(lpP, loopStart, loopEnd, loopGain: 1f, crossfadeMs: cf, fadeInMs: Math.Max(0, fadeInMs), equalPower: true, trustManifestLoopPoints: hasManualPoint);
 				return;
 			}
 
@@ -702,7 +702,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 			if (endWalk <= startWalk + TimeSpan.FromSeconds(1)) { startWalk = TimeSpan.Zero; endWalk = duration; }
 			if (!TryResolvePath(key, out var p) || !AudioPlaybackPaths.IsAvailable(p))
 				{ EnsureExistsOrThrow(key, p); return; }
-			_engine.StartOverlayLoopingSfx(p, startWalk, endWalk, gain: 1f, crossfadeMs: null, fadeInMs: Math.Max(0, fadeInMs), equalPower: true);
+			_engine.StartOverlayLoopingSfx(p, startWalk, endWalk, loopGain: 1f, crossfadeMs: null, fadeInMs: Math.Max(0, fadeInMs), equalPower: true);
 		}
 
 		private static bool IsSegmentTransitionKey(string key)
@@ -734,7 +734,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 			if (duration <= TimeSpan.Zero) { duration = TimeSpan.FromSeconds(30); }
 			// Full clip loop.
 			_engine.Preload(absolutePath);
-			_engine.StartOverlayLoopingSfx(absolutePath, TimeSpan.Zero, duration, gain: gain,
+			_engine.StartOverlayLoopingSfx(absolutePath, TimeSpan.Zero, duration, loopGain: gain,
 				crossfadeMs: null, fadeInMs: fadeInMs, equalPower: true);
 		}
 
@@ -775,7 +775,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 			if (!TryResolvePath(key, out var p) || !AudioPlaybackPaths.IsAvailable(p))
 				{ EnsureExistsOrThrow(key, p); return; }
 			PreloadSfx(key);
-			_engine.StartOverlayLoopingSfx(p, loopStart, loopEnd, gain: loopGain,
+			_engine.StartOverlayLoopingSfx(p, loopStart, loopEnd, loopGain: loopGain,
 				crossfadeMs: null, fadeInMs: 0, equalPower: true);
 		}
 
@@ -783,7 +783,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 		/// Startet die Schleife vor dem Auftritt des Moderators; die Grenzen werden an den hörbaren Bereich angepasst.
 		/// </summary>
 		public void StartHostPreEntranceLoop(string key, TimeSpan loopStart, TimeSpan loopEnd,
-			float loopGain, int? crossfadeMs, int fadeInMs, bool equalPower,
+			float loopGain, int? crossfadeMs, int fadeInMs, bool equalPower = true,
 			bool preserveIntroOneShot = false)
 		{
 			if (!IsEnabled)
@@ -831,7 +831,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 				if (!TryResolvePath(key, out var lpP) || !AudioPlaybackPaths.IsAvailable(lpP))
 					{ EnsureExistsOrThrow(key, lpP); return Task.CompletedTask; }
 				return _engine.CrossfadeMusicToLoopingSfxAsync(lpP, loopStart, loopEnd, crossfade, targetVolume: 1f,
-					equalPower: true, loopInternalCrossfadeMs: cf);
+					equalPower: true, internalLoopCrossfadeMs: cf);
 			}
 
 			var duration = GetDuration(key);
@@ -856,7 +856,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 			if (ew <= sw + TimeSpan.FromSeconds(1)) { sw = TimeSpan.Zero; }
 			if (!TryResolvePath(key, out var p) || !AudioPlaybackPaths.IsAvailable(p))
 				{ EnsureExistsOrThrow(key, p); return Task.CompletedTask; }
-			return _engine.CrossfadeMusicToLoopingSfxAsync(p, sw, ew, crossfade, targetVolume: 1f, equalPower: true, loopInternalCrossfadeMs: innerCf);
+			return _engine.CrossfadeMusicToLoopingSfxAsync(p, sw, ew, crossfade, targetVolume: 1f, equalPower: true, internalLoopCrossfadeMs: innerCf);
 		}
 
 		/// <summary>
@@ -1002,7 +1002,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 				if (overlay)
 				{
 					_engine.Preload(path);
-					_engine.StartOverlayLoopingSfx(path, TimeSpan.Zero, endWalk, gain: 1f, crossfadeMs: null, fadeInMs: 0, equalPower: true);
+					_engine.StartOverlayLoopingSfx(path, TimeSpan.Zero, endWalk, loopGain: 1f, crossfadeMs: null, fadeInMs: 0, equalPower: true);
 				}
 				else
 				{
@@ -1057,7 +1057,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 				duration = TimeSpan.FromSeconds(30);
 			}
 			_engine.Preload(absolutePath);
-			_engine.StartLoopingSfx(absolutePath, TimeSpan.Zero, duration, gain: gain,
+			_engine.StartLoopingSfx(absolutePath, TimeSpan.Zero, duration, loopGain: gain,
 				crossfadeMs: null, fadeInMs: fadeInMs, equalPower: true);
 		}
 

@@ -145,7 +145,7 @@ public sealed class AudioEngine : IDisposable
     }
 
     /// <summary>SE-type one-shot (UI / jokers / reveal / final cheer). Routes through the SFX path.</summary>
-    public void PlaySfx(string path, TimeSpan? stopAfter)
+    public void PlaySfx(string path, TimeSpan? stopAfter = null)
     {
         RunOnUiThread(() => PlayOneShot(path, stopAfter));
     }
@@ -253,7 +253,7 @@ public sealed class AudioEngine : IDisposable
     /// Plays a sample-accurate loop on the dedicated SFX (Loop) voice (e.g. 'Loop-Fragen'), crossfading at
     /// loop points the same way as music. <paramref name="loopGain"/> is the target volume of the loop voice.
     /// </summary>
-    public void StartLoopingSfx(string path, TimeSpan loopStart, TimeSpan loopEnd, float loopGain)
+    public void StartLoopingSfx(string path, TimeSpan loopStart, TimeSpan loopEnd, float loopGain = 1f)
     {
         StartLoopingSfx(path, loopStart, loopEnd, loopGain, null, 0, true);
     }

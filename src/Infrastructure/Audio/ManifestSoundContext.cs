@@ -13,4 +13,8 @@ public sealed class ManifestSoundContext
     public string VariantKey { get; init; } = string.Empty;
 
     public string LifelineCode { get; init; } = string.Empty;
+
+    /// <summary>Token für Manifest-Keys: getrimmt, klein geschrieben (z. B. "PHONE" → "phone").</summary>
+    public static string NormalizeToken(string? token) =>
+        string.IsNullOrWhiteSpace(token) ? string.Empty : token.Trim().ToLowerInvariant();
 }
