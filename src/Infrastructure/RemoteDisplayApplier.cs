@@ -225,7 +225,7 @@ internal sealed class RemoteDisplayApplier
     {
         try
         {
-            await AudioBusAccessor.Get().PlayRemoteUrlAsync(url, loop: false, playOnRouter: false, interrupt: true)
+            await AudioBusAccessor.Get().PlayRemoteUrlAsync(url, loop: false, stopMusic: false, overlay: true)
                 .ConfigureAwait(false);
         }
         catch

@@ -296,7 +296,7 @@ namespace WerWirdMillionaer.Infrastructure
                             if (cmd.SegmentHandoff)
                             {
                                 bus.PreloadSfx(key);
-                                await bus.StartMusicLoopAsync(key, segmentHandoff: true).ConfigureAwait(false);
+                                await bus.StartMusicLoopAsync(key, segmentTransitionHandoff: true).ConfigureAwait(false);
                             }
                             else
                                 bus.StartMusicLoop(key);
@@ -550,7 +550,7 @@ namespace WerWirdMillionaer.Infrastructure
         {
             var oneShotFade = AudioTransitionConfig.OneShotFadeOutOnSegmentTransition;
             var fadeMs = (int)oneShotFade.TotalMilliseconds;
-            try { bus.StopAllOneShotSfxSoftAsync(oneShotFade, releaseGate: false); } catch { }
+            try { bus.StopAllOneShotSfxSoftAsync(oneShotFade, flushOutputIfNoMusic: false); } catch { }
             try { bus.StopAmbientOneShot(fadeMs); } catch { }
         }
 
@@ -798,8 +798,7 @@ namespace WerWirdMillionaer.Infrastructure
                     1f,
                     loopCrossfadeMs,
                     Math.Max(0, (int)IntroToPreCrossfade.TotalMilliseconds),
-                    playSfxOneShotFirst: true,
-                    stopMusicOnOneShotFirst: true);
+                    equalPower: true);
                 return;
             }
 
@@ -807,10 +806,10 @@ namespace WerWirdMillionaer.Infrastructure
             {
                 try { bus.StopMusic(); } catch { }
                 try { await bus.StopLoopingSfxSoftAsync(IntroToPreCrossfade).ConfigureAwait(false); } catch { }
-                try { await bus.StopAllOneShotSfxSoftAsync(IntroToPreCrossfade, releaseGate: false).ConfigureAwait(false); } catch { }
+                try { await bus.StopAllOneShotSfxSoftAsync(IntroToPreCrossfade, flushOutputIfNoMusic: false).ConfigureAwait(false); } catch { }
             }
 
-            await bus.StartStoppableOneShotSfxSoftAsync(HostPreEntranceKey, IntroToPreCrossfade, volume: 1f, releaseGate: true).ConfigureAwait(false);
+            await bus.StartStoppableOneShotSfxSoftAsync(HostPreEntranceKey, IntroToPreCrossfade, targetVolume: 1f).ConfigureAwait(false);
         }
 
         private static Task PlayHostIntroOneShotAsync(AudioBus bus, CancellationToken ct)
@@ -820,8 +819,7 @@ namespace WerWirdMillionaer.Infrastructure
                 return bus.StartStoppableOneShotSfxSoftAsync(
                     IntroMusicKey,
                     IntroTinyFadeIn,
-                    volume: 1f,
-                    releaseGate: true);
+                    targetVolume: 1f);
             }
             catch
             {
@@ -846,8 +844,7 @@ namespace WerWirdMillionaer.Infrastructure
                 await bus.StartStoppableOneShotSfxSoftAsync(
                     LightsDownKey,
                     LightsDownFadeIn,
-                    volume: 1f,
-                    releaseGate: true).ConfigureAwait(false);
+                    targetVolume: 1f).ConfigureAwait(false);
             }
             catch
             {
@@ -873,7 +870,7 @@ namespace WerWirdMillionaer.Infrastructure
             if (layers == null || layers.Count == 0)
                 return Task.CompletedTask;
 
-            try { return bus.PlayAmbientApplauseLayersAsync(layers); }
+            try { return bus.PlayAmbientApplauseLayersAsync(layers, TimeSpan.Zero); }
             catch { return Task.CompletedTask; }
         }
 
