@@ -1,0 +1,127 @@
+using System.Text.RegularExpressions;
+using WerWirdMillionaer.Domain.Game;
+using WerWirdMillionaer.Infrastructure;
+using WerWirdMillionaer.Presentation;
+using WerWirdMillionaer.Tests.Support;
+using Xunit;
+
+namespace WerWirdMillionaer.Tests;
+
+/// <summary>The game on the money ladder, as App joins it: GameEngine + StableGamePresenter following the server.</summary>
+public class GameJobTests : ServerTestBase
+{
+    private readonly (IGameView View, RecordingView Log) _view = RecordingView.Create();
+    private StableGamePresenter _presenter = null!;
+
+    private async Task StartGameAsync()
+    {
+        GrantLicenceTokenForTest();
+        _presenter = new StableGamePresenter(_view.View, new GameEngine(new ApiGameVariantRepository())) { PollInterval = TimeSpan.FromHours(1) };
+        await _presenter.InitializeAsync();
+        Assert.True(await _presenter.SendIntentAsync("next"));
+        for (var step = 0; step < 5; step++)
+            Assert.True(await _presenter.SendIntentAsync("next"));
+    }
+
+    /// <summary>Works out the sum the question asks for and finds the answer holding it.</summary>
+    private string CorrectLetter(bool wrong = false)
+    {
+        var q = _presenter.Orchestrator.LastState!.Question;
+        var m = Regex.Match(q.Text, @"(\d+) \+ (\d+)");
+        var sum = (int.Parse(m.Groups[1].Value) + int.Parse(m.Groups[2].Value)).ToString();
+        var answers = new[] { q.A, q.B, q.C, q.D };
+        var index = Array.IndexOf(answers, sum);
+        return "ABCD"[wrong ? (index + 1) % 4 : index].ToString();
+    }
+
+    private Task<bool> Lock(string letter) =>
+        _presenter.SendIntentAsync("lock_answer", new Dictionary<string, object?> { ["answer"] = letter });
+
+    [Fact]
+    public async Task Game_RefusedWithoutLicenceToken()
+    {
+        var engine = new GameEngine(new ApiGameVariantRepository());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => engine.InitializeAsync());
+        Assert.False(engine.IsServerSession);
+    }
+
+    [Fact]
+    public async Task CorrectAnswer_ClimbsTheLadder()
+    {
+        await StartGameAsync();
+        Assert.True(_view.Log.Saw("ConfigureMoneyLadder"));
+        Assert.True(_view.Log.Saw("BindQuestion"));
+
+        Assert.True(await Lock(CorrectLetter()));
+        Assert.True(await _presenter.SendIntentAsync("next"));
+        var state = _presenter.Orchestrator.LastState!;
+        Assert.Equal(state.LockedAnswer, state.CorrectAnswer);
+        Assert.True(_view.Log.Saw("RevealCorrectAnswer"));
+        Assert.False(_view.Log.Saw("RevealWrongAnswer"));
+        Assert.Equal(50, state.PayoutAmount);
+
+        Assert.True(await _presenter.SendIntentAsync("next"));
+        Assert.Equal(1, _presenter.Orchestrator.LastState!.LevelIndex);
+    }
+
+    [Fact]
+    public async Task WrongAnswer_EndsTheGameWithoutPayout()
+    {
+        await StartGameAsync();
+        Assert.True(await Lock(CorrectLetter(wrong: true)));
+        Assert.True(await _presenter.SendIntentAsync("next"));
+
+        var state = _presenter.Orchestrator.LastState!;
+        Assert.Equal("gameover", state.Screen);
+        Assert.Equal(0, state.PayoutAmount);
+        Assert.True(_view.Log.Saw("RevealWrongAnswer"));
+        Assert.True(_view.Log.Saw("ShowGameOver"));
+        Assert.False(await _presenter.SendIntentAsync("next"));
+    }
+
+    [Fact]
+    public async Task WalkAway_KeepsTheLastWonAmount()
+    {
+        await StartGameAsync();
+        Assert.True(await Lock(CorrectLetter()));
+        Assert.True(await _presenter.SendIntentAsync("next"));
+        for (var step = 0; step < 6; step++)
+            Assert.True(await _presenter.SendIntentAsync("next"));
+
+        Assert.True(await _presenter.SendIntentAsync("stop"));
+        var state = _presenter.Orchestrator.LastState!;
+        Assert.Equal("gameover", state.Screen);
+        Assert.Equal(50, state.PayoutAmount);
+    }
+
+    [Fact]
+    public async Task Inputs_AreRefusedOutOfTurn()
+    {
+        GrantLicenceTokenForTest();
+        _presenter = new StableGamePresenter(_view.View, new GameEngine(new ApiGameVariantRepository())) { PollInterval = TimeSpan.FromHours(1) };
+        await _presenter.InitializeAsync();
+        Assert.True(await _presenter.SendIntentAsync("next"));
+
+        Assert.False(await Lock("A"));
+        Assert.NotNull(_presenter.Orchestrator.LastIntentError);
+        Assert.True(_view.Log.Saw("ShowError"));
+    }
+
+    [Fact]
+    public async Task FiftyFifty_RemovesTwoWrongAnswers_AndIsRefusedTheSecondTime()
+    {
+        await StartGameAsync();
+        var code = _presenter.GetLifelineCode(0);
+        Assert.Equal("FIFTYFIFTY", code);
+        var lifeline = new Dictionary<string, object?> { ["lifeline"] = code };
+
+        Assert.True(await _presenter.SendIntentAsync("lifeline", lifeline));
+        var eliminated = _presenter.Orchestrator.LastState!.EliminatedAnswers;
+        Assert.Equal(2, eliminated.Length);
+        Assert.DoesNotContain("ABCD".IndexOf(CorrectLetter(), StringComparison.Ordinal), eliminated);
+        Assert.True(_view.Log.Saw("SetLifelineUsed(FIFTYFIFTY"));
+
+        Assert.False(await _presenter.SendIntentAsync("lifeline", lifeline));
+        Assert.Equal("Joker bereits verwendet.", _presenter.Orchestrator.LastIntentError);
+    }
+}

@@ -1,0 +1,68 @@
+using WerWirdMillionaer.Infrastructure;
+using WerWirdMillionaer.Licensing;
+using WerWirdMillionaer.Tests.Support;
+using WerWirdMillionaer.Utils;
+using Xunit;
+
+namespace WerWirdMillionaer.Tests;
+
+/// <summary>Launch shell jobs: login, password change, update check, remote display.</summary>
+public class ShellJobTests : ServerTestBase
+{
+    [Fact]
+    public async Task Login_IsRefusedByTheLicenceServer_AndGrantsNoToken()
+    {
+        var result = await new LicenseService().LoginAsync("spieler@example.org", "geheim");
+
+        Assert.False(result.IsAllowed);
+        Assert.Contains("abgelehnt", result.Message);
+        Assert.False(LicenseAccessContext.HasValidToken);
+        Assert.Contains("client_login.php", Server.Requests);
+    }
+
+    [Fact]
+    public async Task PasswordChange_IsRefused_AndEmptyFieldsNeverReachTheServer()
+    {
+        var service = new LicenseService();
+        var refused = await service.ChangePasswordAsync("spieler@example.org", "alt", "neu");
+        Assert.False(refused.Ok);
+        Assert.Contains("abgelehnt", refused.Message);
+
+        var empty = await service.ChangePasswordAsync("spieler@example.org", "", "neu");
+        Assert.False(empty.Ok);
+        Assert.Single(Server.Requests, "client_change_password.php");
+    }
+
+    [Fact]
+    public async Task UpdateCheck_PassesOnlyWithoutNewerRelease()
+    {
+        GrantLicenceTokenForTest();
+        Server.LatestClientTag = "v0.0.1";
+        Assert.True((await UpdateCheckService.CheckAsync()).Success);
+
+        Server.LatestClientTag = "v999.0";
+        var outdated = await UpdateCheckService.CheckAsync();
+        Assert.False(outdated.Success);
+        Assert.Contains("v999.0", outdated.StatusMessage);
+
+        LicenseAccessContext.Clear();
+        Assert.False((await UpdateCheckService.CheckAsync()).Success);
+    }
+
+    [Fact]
+    public async Task RemoteDisplay_PullsWhatTheHostPushed()
+    {
+        var client = new RemoteDisplayStateClient();
+        client.Push(new RemoteDisplayState { SessionId = 7, Seq = 3, Screen = "game", Question = new RemoteDisplayQuestion { Text = "Wie viel ist 2 + 3?" } });
+
+        ServerGameState? pulled = null;
+        for (var i = 0; i < 50 && pulled == null; i++)
+        {
+            await Task.Delay(50);
+            pulled = await client.PullAsync(7);
+        }
+
+        Assert.NotNull(pulled);
+        Assert.Equal("Wie viel ist 2 + 3?", pulled!.Question.Text);
+    }
+}
