@@ -124,4 +124,20 @@ public class GameJobTests : ServerTestBase
         Assert.False(await _presenter.SendIntentAsync("lifeline", lifeline));
         Assert.Equal("Joker bereits verwendet.", _presenter.Orchestrator.LastIntentError);
     }
+
+    [Fact]
+    public async Task AudienceAndPhone_ShowTheServersComputedHelp()
+    {
+        await StartGameAsync();
+        var correct = CorrectLetter();
+
+        Assert.True(await _presenter.SendIntentAsync("lifeline", new Dictionary<string, object?> { ["lifeline"] = "AUDIENCE" }));
+        var finalize = (AudienceResult)_view.Log.Received.Single(c => c.Name == "FinalizeAudienceResult").Args[0]!;
+        Assert.Equal(100, finalize.Percents.Sum());
+        Assert.Equal("ABCD".IndexOf(correct, StringComparison.Ordinal), Array.IndexOf(finalize.Percents, finalize.Percents.Max()));
+
+        Assert.True(await _presenter.SendIntentAsync("lifeline", new Dictionary<string, object?> { ["lifeline"] = "PHONE" }));
+        Assert.True(_view.Log.Saw("SpeakPhone"));
+        Assert.Contains("sicher: " + correct, _presenter.Orchestrator.LastState!.LifelinePayload!.Value.GetProperty("message").GetString());
+    }
 }

@@ -65,4 +65,14 @@ public class ShellJobTests : ServerTestBase
         Assert.NotNull(pulled);
         Assert.Equal("Wie viel ist 2 + 3?", pulled!.Question.Text);
     }
+
+    [Fact]
+    public async Task PlayContext_StaysClosedWhileTheLicenceServerRefuses()
+    {
+        var result = await PlayContextService.EnsureReadyAsync(new LicenseState { Serial = "WWM-TEST-0001", Email = "spieler@example.org" });
+
+        Assert.False(result.Success);
+        Assert.False(PlayContextService.HasPlayableBootstrap());
+        Assert.False(LicenseAccessContext.HasValidToken);
+    }
 }

@@ -290,7 +290,12 @@ public sealed class StubGameServer : IDisposable
                     break;
                 case "PHONE":
                     _lifelineActive = code;
-                    _lifelinePayload = new JsonObject { ["suggested_letter"] = "ABCD"[_correct].ToString() };
+                    var letter = "ABCD"[_correct].ToString();
+                    _lifelinePayload = new JsonObject
+                    {
+                        ["phase"] = "answer", ["answer_stage_mode"] = "text", ["suggested_letter"] = letter,
+                        ["message"] = "Ich bin mir ziemlich sicher: " + letter + " – " + _answers[_correct] + "."
+                    };
                     break;
             }
             return null;
@@ -343,6 +348,7 @@ public sealed class StubGameServer : IDisposable
             ["eliminated_answers"] = new JsonArray(_eliminated.Select(i => (JsonNode)i).ToArray()),
             ["lifelines_used"] = new JsonArray(_lifelinesUsed.Select(c => (JsonNode)c).ToArray()),
             ["lifeline_active"] = _lifelineActive,
+            ["lifeline_subphase"] = _lifelineActive == "AUDIENCE" ? "result" : (string?)_lifelinePayload?["phase"],
             ["lifeline_payload"] = _lifelinePayload?.DeepClone(),
             ["payout_level"] = _payoutLevel,
             ["payout_amount"] = _payoutAmount,

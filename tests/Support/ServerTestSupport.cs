@@ -36,6 +36,7 @@ public abstract class ServerTestBase : IDisposable
 public class RecordingView : DispatchProxy
 {
     public List<string> Calls { get; } = new();
+    public List<(string Name, object?[] Args)> Received { get; } = new();
 
     public static (IGameView View, RecordingView Log) Create()
     {
@@ -48,7 +49,10 @@ public class RecordingView : DispatchProxy
     protected override object? Invoke(MethodInfo? method, object?[]? args)
     {
         lock (Calls)
+        {
+            Received.Add((method!.Name, args ?? Array.Empty<object?>()));
             Calls.Add(method!.Name + "(" + string.Join(",", (args ?? Array.Empty<object?>()).Select(a => a is Array arr ? string.Join("|", arr.Cast<object>()) : a)) + ")");
+        }
         if (method.ReturnType == typeof(Task))
             return Task.CompletedTask;
         return method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
