@@ -1,4 +1,5 @@
 using WerWirdMillionaer.Infrastructure;
+using WerWirdMillionaer.Infrastructure.Soundsets;
 using WerWirdMillionaer.Licensing;
 using WerWirdMillionaer.Tests.Support;
 using WerWirdMillionaer.Utils;
@@ -74,5 +75,25 @@ public class ShellJobTests : ServerTestBase
         Assert.False(result.Success);
         Assert.False(PlayContextService.HasPlayableBootstrap());
         Assert.False(LicenseAccessContext.HasValidToken);
+    }
+
+    [Fact]
+    public async Task SoundsetCatalogue_ListsTheServersSoundsets_WithTheirFileHashes()
+    {
+        var root = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(root, "klassik"));
+        File.WriteAllBytes(Path.Combine(root, "klassik", "intro.mp3"), new byte[] { 1, 2, 3 });
+        Server.SoundsetRoot = root;
+        GrantLicenceTokenForTest();
+        var client = new SoundsetCatalogClient();
+
+        Assert.Equal("klassik", await client.GetActiveSoundsetIdAsync());
+        var catalogue = await client.GetCatalogAsync();
+        var manifest = await client.GetManifestAsync(Assert.Single(catalogue.Soundsets).ManifestUrl);
+
+        var file = Assert.Single(manifest!.Files);
+        Assert.Equal("intro", file.Key);
+        Assert.Equal("039058c6f2c0cb492c533b0a4d14ef77cc0f78abccced5287d84a1a2011cfb81", file.Sha256);
+        Directory.Delete(root, true);
     }
 }

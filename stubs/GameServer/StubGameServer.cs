@@ -44,6 +44,9 @@ public sealed class StubGameServer : IDisposable
     /// <summary>Newest client release that client_update.php reports.</summary>
     public string LatestClientTag { get; set; } = "v1.0";
 
+    /// <summary>Folder whose sub-folders are served as soundsets (one file per sound key).</summary>
+    public string? SoundsetRoot { get; set; }
+
     /// <summary>Paths of every request received, in order.</summary>
     public List<string> Requests { get; } = new();
 
@@ -118,11 +121,34 @@ public sealed class StubGameServer : IDisposable
                 if (request.HttpMethod == "POST")
                     _remoteDisplay = json;
                 return new JsonObject { ["ok"] = true, ["state"] = _remoteDisplay?.DeepClone() };
+            case "soundsets.php":
+                return new JsonObject { ["ok"] = true, ["soundsets"] = new JsonArray(SoundsetIds().Select(id =>
+                    (JsonNode)new JsonObject { ["id"] = id, ["manifestUrl"] = "/wwm/api/soundset_manifest.php?id=" + Uri.EscapeDataString(id) }).ToArray()) };
+            case "soundset_active.php":
+                return new JsonObject { ["ok"] = true, ["activeSoundset"] = SoundsetIds().FirstOrDefault() };
+            case "soundset_manifest.php": return SoundsetManifest(query["id"] ?? string.Empty);
             case "client_update.php":
                 return new JsonObject { ["ok"] = true, ["latest_tag"] = LatestClientTag };
             default:
                 return Refuse("Unbekannter Endpunkt " + path);
         }
+    }
+
+    private IEnumerable<string> SoundsetIds() => SoundsetRoot == null
+        ? Enumerable.Empty<string>()
+        : Directory.GetDirectories(SoundsetRoot).Select(Path.GetFileName).OfType<string>().Order();
+
+    private JsonNode SoundsetManifest(string id)
+    {
+        if (!SoundsetIds().Contains(id))
+            return Refuse("Unbekanntes Soundset.");
+        var files = Directory.GetFiles(Path.Combine(SoundsetRoot!, id)).Order().Select(f => (JsonNode)new JsonObject
+        {
+            ["key"] = Path.GetFileNameWithoutExtension(f),
+            ["url"] = "/wwm/api/soundset_file.php?path=" + Uri.EscapeDataString(id + "/" + Path.GetFileName(f)),
+            ["sha256"] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(f))).ToLowerInvariant()
+        });
+        return new JsonObject { ["id"] = id, ["version"] = 1, ["files"] = new JsonArray(files.ToArray()) };
     }
 
     private static JsonObject Refuse(string message) => new() { ["ok"] = false, ["message"] = message, ["error"] = message };
