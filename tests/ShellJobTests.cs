@@ -1,4 +1,6 @@
+using System.Text;
 using WerWirdMillionaer.Infrastructure;
+using WerWirdMillionaer.Infrastructure.Audio;
 using WerWirdMillionaer.Infrastructure.Soundsets;
 using WerWirdMillionaer.Licensing;
 using WerWirdMillionaer.Tests.Support;
@@ -78,22 +80,29 @@ public class ShellJobTests : ServerTestBase
     }
 
     [Fact]
-    public async Task SoundsetCatalogue_ListsTheServersSoundsets_WithTheirFileHashes()
+    public async Task Soundset_CachesTheStartupMusicFirst_ThenTheRest_AndSkipsAPayloadThatIsNoAudio()
     {
         var root = Directory.CreateTempSubdirectory().FullName;
-        Directory.CreateDirectory(Path.Combine(root, "klassik"));
-        File.WriteAllBytes(Path.Combine(root, "klassik", "intro.mp3"), new byte[] { 1, 2, 3 });
+        var dir = Directory.CreateDirectory(Path.Combine(root, "Germany", "Classic")).FullName;
+        var ogg = Encoding.ASCII.GetBytes("OggS-startup-music-bytes");
+        File.WriteAllBytes(Path.Combine(dir, "music.startup.ogg"), ogg);
+        File.WriteAllBytes(Path.Combine(dir, "sfx.misc.click.ogg"), Encoding.ASCII.GetBytes("OggS-click-sound-bytes"));
+        File.WriteAllText(Path.Combine(dir, "sfx.studio.applause.ogg"), "{\"error\":\"not found\"}");
         Server.SoundsetRoot = root;
         GrantLicenceTokenForTest();
-        var client = new SoundsetCatalogClient();
+        ServerAudioBuffer.Clear();
+        var soundsets = new SoundsetManager();
 
-        Assert.Equal("klassik", await client.GetActiveSoundsetIdAsync());
-        var catalogue = await client.GetCatalogAsync();
-        var manifest = await client.GetManifestAsync(Assert.Single(catalogue.Soundsets).ManifestUrl);
+        await soundsets.InitializeAsync();
+        Assert.Equal("Germany/Classic", soundsets.SelectedSoundsetId);
+        Assert.True(ServerAudioBuffer.TryGet(soundsets.Resolve("music.startup"), out var bytes, out var extension));
+        Assert.Equal(ogg, bytes);
+        Assert.Equal(".ogg", extension);
 
-        var file = Assert.Single(manifest!.Files);
-        Assert.Equal("intro", file.Key);
-        Assert.Equal("039058c6f2c0cb492c533b0a4d14ef77cc0f78abccced5287d84a1a2011cfb81", file.Sha256);
+        await soundsets.WaitForFullCacheAsync();
+        Assert.True(soundsets.IsKeyCached("sfx.misc.click"));
+        Assert.Contains("not cached yet", Assert.Throws<KeyNotFoundException>(() => soundsets.Resolve("sfx.studio.applause")).Message);
+        Assert.Contains("not found in manifest", Assert.Throws<KeyNotFoundException>(() => soundsets.Resolve("music.outro")).Message);
         Directory.Delete(root, true);
     }
 }

@@ -44,7 +44,7 @@ public sealed class StubGameServer : IDisposable
     /// <summary>Newest client release that client_update.php reports.</summary>
     public string LatestClientTag { get; set; } = "v1.0";
 
-    /// <summary>Folder whose sub-folders are served as soundsets (one file per sound key).</summary>
+    /// <summary>Folder whose sub-folders holding files are served as soundsets, id = relative path (one file per sound key).</summary>
     public string? SoundsetRoot { get; set; }
 
     /// <summary>Paths of every request received, in order.</summary>
@@ -63,6 +63,13 @@ public sealed class StubGameServer : IDisposable
             {
                 context.Response.StatusCode = 401;
                 reply = Refuse("Kein gültiger Lizenz-Token.");
+            }
+            else if (SoundsetFileBytes(context.Request) is { } file)
+            {
+                context.Response.ContentType = "application/octet-stream";
+                await context.Response.OutputStream.WriteAsync(file);
+                context.Response.Close();
+                continue;
             }
             else try
             {
@@ -136,7 +143,8 @@ public sealed class StubGameServer : IDisposable
 
     private IEnumerable<string> SoundsetIds() => SoundsetRoot == null
         ? Enumerable.Empty<string>()
-        : Directory.GetDirectories(SoundsetRoot).Select(Path.GetFileName).OfType<string>().Order();
+        : Directory.GetDirectories(SoundsetRoot, "*", SearchOption.AllDirectories).Where(d => Directory.GetFiles(d).Length > 0)
+            .Select(d => Path.GetRelativePath(SoundsetRoot, d).Replace('\\', '/')).Order();
 
     private JsonNode SoundsetManifest(string id)
     {
@@ -145,10 +153,20 @@ public sealed class StubGameServer : IDisposable
         var files = Directory.GetFiles(Path.Combine(SoundsetRoot!, id)).Order().Select(f => (JsonNode)new JsonObject
         {
             ["key"] = Path.GetFileNameWithoutExtension(f),
-            ["url"] = "/wwm/api/soundset_file.php?path=" + Uri.EscapeDataString(id + "/" + Path.GetFileName(f)),
+            ["url"] = Path.GetFileName(f),
             ["sha256"] = Convert.ToHexString(System.Security.Cryptography.SHA256.HashData(File.ReadAllBytes(f))).ToLowerInvariant()
         });
         return new JsonObject { ["id"] = id, ["version"] = 1, ["files"] = new JsonArray(files.ToArray()) };
+    }
+
+    /// <summary>soundset_file.php?path=&lt;soundset&gt;/&lt;file&gt;: the file's bytes, or null when it is not served.</summary>
+    private byte[]? SoundsetFileBytes(HttpListenerRequest request)
+    {
+        if (SoundsetRoot == null || !request.Url!.AbsolutePath.EndsWith("/soundset_file.php", StringComparison.Ordinal))
+            return null;
+        var file = Path.GetFullPath(Path.Combine(SoundsetRoot, request.QueryString["path"] ?? string.Empty));
+        return file.StartsWith(Path.GetFullPath(SoundsetRoot), StringComparison.Ordinal) && File.Exists(file)
+            ? File.ReadAllBytes(file) : null;
     }
 
     private static JsonObject Refuse(string message) => new() { ["ok"] = false, ["message"] = message, ["error"] = message };
