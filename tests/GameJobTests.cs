@@ -140,4 +140,24 @@ public class GameJobTests : ServerTestBase
         Assert.True(_view.Log.Saw("SpeakPhone"));
         Assert.Contains("sicher: " + correct, _presenter.Orchestrator.LastState!.LifelinePayload!.Value.GetProperty("message").GetString());
     }
+
+    [Fact]
+    public async Task FastestFinger_TheRightOrderWins_AndTheRoundTakesOneAnswer()
+    {
+        GrantLicenceTokenForTest();
+        _presenter = new StableGamePresenter(_view.View, new GameEngine(new ApiGameVariantRepository())) { PollInterval = TimeSpan.FromHours(1) };
+        await _presenter.InitializeAsync();
+        await _presenter.Orchestrator.SyncAsync(true);
+        var q = _presenter.Orchestrator.LastState!.FfQuestion!;
+        var values = new[] { q.A, q.B, q.C, q.D }.Select(int.Parse).ToArray();
+        var order = string.Concat(Enumerable.Range(0, 4).OrderBy(i => values[i]).Select(i => "ABCD"[i]));
+        var api = new FastestFingerApi();
+
+        Assert.True(await api.SubmitOrderAsync(_presenter.CurrentSessionId, order));
+        Assert.False(await api.SubmitOrderAsync(_presenter.CurrentSessionId, order));
+        await _presenter.Orchestrator.SyncAsync(true);
+        var state = _presenter.Orchestrator.LastState!;
+        Assert.True(state.FfHasWinner);
+        Assert.Equal(order, state.FfResult!.CorrectOrder);
+    }
 }

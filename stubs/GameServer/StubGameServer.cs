@@ -231,8 +231,20 @@ public sealed class StubGameServer : IDisposable
         private int[] _eliminated = Array.Empty<int>();
         private string? _lifelineActive;
         private JsonObject? _lifelinePayload;
+        private readonly int[] _ffNumbers = Enumerable.Range(0, 4).Select(_ => Random.Shared.Next(1, 1000)).Distinct().ToArray();
+        private int _ffStage = 1;
+        private JsonObject? _ffResult;
 
-        public Session(int id, string hostName) { Id = id; _hostName = hostName; }
+        public Session(int id, string hostName)
+        {
+            Id = id;
+            _hostName = hostName;
+            if (_ffNumbers.Length < 4)
+                _ffNumbers = new[] { 4, 1, 3, 2 };
+        }
+
+        /// <summary>Fastest finger: order the four numbers from smallest to largest.</summary>
+        private string FfCorrectOrder => string.Concat(Enumerable.Range(0, 4).OrderBy(i => _ffNumbers[i]).Select(i => "ABCD"[i]));
 
         public int Id { get; }
         public long Seq { get; private set; } = 1;
@@ -245,6 +257,7 @@ public sealed class StubGameServer : IDisposable
                 "lock_answer" => Lock(((string?)payload["answer"] ?? string.Empty).Trim().ToUpperInvariant()),
                 "stop" => Stop(),
                 "lifeline" => Lifeline(((string?)payload["lifeline"] ?? string.Empty).Trim().ToUpperInvariant()),
+                "ff_answer" => FfAnswer(((string?)payload["answer"] ?? string.Empty).Trim().ToUpperInvariant()),
                 _ => "Unbekannter Intent " + intent
             };
             if (error == null)
@@ -282,6 +295,20 @@ public sealed class StubGameServer : IDisposable
             _payoutLevel = _level;
             _payoutAmount = Amounts[_level];
             return _level == Amounts.Length - 1 ? Finish(_level) : null;
+        }
+
+        private string? FfAnswer(string order)
+        {
+            if (_ffStage != 1)
+                return "Die Auswahlrunde ist vorbei.";
+            var correct = order == FfCorrectOrder;
+            _ffStage = 2;
+            _ffResult = new JsonObject
+            {
+                ["ff_session"] = Id, ["correct_order"] = FfCorrectOrder, ["winner"] = correct ? "Kandidat" : string.Empty,
+                ["answers"] = new JsonArray(new JsonObject { ["name"] = "Kandidat", ["answer"] = order, ["is_correct"] = correct })
+            };
+            return null;
         }
 
         private string? Lock(string letter)
@@ -358,6 +385,7 @@ public sealed class StubGameServer : IDisposable
         {
             _screen = "game";
             _phase = "question";
+            _ffStage = 0;
             _level = level;
             _reveal = 0;
             _locked = _correctShown = _wrong = -1;
@@ -396,7 +424,17 @@ public sealed class StubGameServer : IDisposable
             ["lifeline_payload"] = _lifelinePayload?.DeepClone(),
             ["payout_level"] = _payoutLevel,
             ["payout_amount"] = _payoutAmount,
-            ["inputs_enabled"] = _screen == "game"
+            ["inputs_enabled"] = _screen == "game",
+            ["ff_session"] = Id,
+            ["ff_stage"] = _ffStage,
+            ["ff_question"] = new JsonObject
+            {
+                ["ff_session"] = Id, ["question_id"] = Id, ["frage"] = "Ordnen Sie die Zahlen aufsteigend!",
+                ["a"] = _ffNumbers[0].ToString(), ["b"] = _ffNumbers[1].ToString(), ["c"] = _ffNumbers[2].ToString(), ["d"] = _ffNumbers[3].ToString(),
+                ["correct_order"] = _ffStage == 2 ? FfCorrectOrder : string.Empty
+            },
+            ["ff_result"] = _ffResult?.DeepClone(),
+            ["ff_has_winner"] = ((string?)_ffResult?["winner"])?.Length > 0
         };
     }
 }
