@@ -1,6 +1,8 @@
 using System.Text.RegularExpressions;
 using WerWirdMillionaer.Domain.Game;
 using WerWirdMillionaer.Infrastructure;
+using WerWirdMillionaer.Infrastructure.Audio;
+using WerWirdMillionaer.Infrastructure.Soundsets;
 using WerWirdMillionaer.Presentation;
 using WerWirdMillionaer.Tests.Support;
 using Xunit;
@@ -159,5 +161,21 @@ public class GameJobTests : ServerTestBase
         var state = _presenter.Orchestrator.LastState!;
         Assert.True(state.FfHasWinner);
         Assert.Equal(order, state.FfResult!.CorrectOrder);
+    }
+
+    [Fact]
+    public async Task ServerAudioCommands_PlayTheRevealSoundTheServerNames()
+    {
+        var played = new List<string>();
+        AudioBusAccessor.Set(new AudioBus(new SoundsetManager()) { IsEnabled = false });
+        ServerAudioCommandExecutor.OnAudioKeyPlayed = key => { lock (played) played.Add(key); };
+        await StartGameAsync();
+
+        Assert.True(await Lock(CorrectLetter()));
+        Assert.True(await _presenter.SendIntentAsync("next"));
+        for (var wait = 0; wait < 40 && !played.Contains("sfx.question.correct.level_1"); wait++)
+            await Task.Delay(50);
+        ServerAudioCommandExecutor.OnAudioKeyPlayed = null;
+        Assert.Equal(new[] { "sfx.question.correct.level_1" }, played);
     }
 }

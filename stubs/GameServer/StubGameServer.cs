@@ -233,6 +233,7 @@ public sealed class StubGameServer : IDisposable
         private JsonObject? _lifelinePayload;
         private readonly int[] _ffNumbers = Enumerable.Range(0, 4).Select(_ => Random.Shared.Next(1, 1000)).Distinct().ToArray();
         private int _ffStage = 1;
+        private JsonArray _audioCommands = new();
         private JsonObject? _ffResult;
 
         public Session(int id, string hostName)
@@ -251,6 +252,7 @@ public sealed class StubGameServer : IDisposable
 
         public string? Apply(string intent, JsonObject payload)
         {
+            _audioCommands = new JsonArray();
             var error = intent switch
             {
                 "next" => Next(),
@@ -285,6 +287,7 @@ public sealed class StubGameServer : IDisposable
                 return "Erst eine Antwort einloggen.";
 
             _correctShown = _correct;
+            _audioCommands.Add(new JsonObject { ["key"] = $"sfx.question.{(_locked == _correct ? "correct" : "wrong")}.level_{_level + 1}" });
             if (_locked != _correct)
             {
                 _wrong = _locked;
@@ -425,6 +428,7 @@ public sealed class StubGameServer : IDisposable
             ["payout_level"] = _payoutLevel,
             ["payout_amount"] = _payoutAmount,
             ["inputs_enabled"] = _screen == "game",
+            ["audio_commands"] = _audioCommands.DeepClone(),
             ["ff_session"] = Id,
             ["ff_stage"] = _ffStage,
             ["ff_question"] = new JsonObject
