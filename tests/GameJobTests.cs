@@ -78,11 +78,11 @@ public class GameJobTests : ServerTestBase
         Assert.Equal(0, state.PayoutAmount);
         Assert.True(_view.Log.Saw("RevealWrongAnswer"));
         Assert.True(_view.Log.Saw("ShowGameOver"));
-        Assert.False(await _presenter.SendIntentAsync("next"));
+        Assert.False(await Lock(CorrectLetter()));
     }
 
     [Fact]
-    public async Task WalkAway_KeepsTheLastWonAmount()
+    public async Task WalkAway_KeepsTheLastWonAmount_AndTheClosingPaysItOut()
     {
         await StartGameAsync();
         Assert.True(await Lock(CorrectLetter()));
@@ -94,6 +94,19 @@ public class GameJobTests : ServerTestBase
         var state = _presenter.Orchestrator.LastState!;
         Assert.Equal("gameover", state.Screen);
         Assert.Equal(50, state.PayoutAmount);
+
+        var audience = new RecordingWindow();
+        AppWindows.Audience = audience;
+        var closing = new ClosingFlow();
+        for (var step = 0; step < 3; step++)
+        {
+            Assert.True(await _presenter.SendIntentAsync("next"));
+            closing.SyncFromServerState(_presenter.Orchestrator.LastState!);
+        }
+        AppWindows.Audience = null;
+        Assert.True(_view.Log.Saw("ShowClosingBlackScreen"));
+        Assert.Equal(new[] { "ShowClosingBlackScreen()", "ShowClosingPayoutForCandidate(Kandidat,50 €)", "ShowClosingBlackScreen()" }, audience.Calls);
+        Assert.False(await _presenter.SendIntentAsync("next"));
     }
 
     [Fact]

@@ -234,6 +234,7 @@ public sealed class StubGameServer : IDisposable
         private readonly int[] _ffNumbers = Enumerable.Range(0, 4).Select(_ => Random.Shared.Next(1, 1000)).Distinct().ToArray();
         private int _ffStage = 1;
         private JsonArray _audioCommands = new();
+        private int _closingStage;
         private JsonObject? _ffResult;
 
         public Session(int id, string hostName)
@@ -269,8 +270,8 @@ public sealed class StubGameServer : IDisposable
 
         private string? Next()
         {
-            if (_screen == "gameover")
-                return "Das Spiel ist beendet.";
+            if (_screen is "gameover" or "closing")
+                return Closing();
             if (_screen == "menu" || _phase == "correct")
             {
                 if (_level + 1 >= Amounts.Length)
@@ -298,6 +299,16 @@ public sealed class StubGameServer : IDisposable
             _payoutLevel = _level;
             _payoutAmount = Amounts[_level];
             return _level == Amounts.Length - 1 ? Finish(_level) : null;
+        }
+
+        /// <summary>After the game: black screen, then the payout card, then the end screen.</summary>
+        private string? Closing()
+        {
+            if (_closingStage >= 3)
+                return "Das Spiel ist beendet.";
+            _screen = "closing";
+            _closingStage++;
+            return null;
         }
 
         private string? FfAnswer(string order)
@@ -429,6 +440,14 @@ public sealed class StubGameServer : IDisposable
             ["payout_amount"] = _payoutAmount,
             ["inputs_enabled"] = _screen == "game",
             ["audio_commands"] = _audioCommands.DeepClone(),
+            ["closing_stage"] = _closingStage,
+            ["closing_payout_index"] = _closingStage >= 2 ? 0 : -1,
+            ["closing_payouts"] = _closingStage == 0 ? null : new JsonObject
+            {
+                ["entries"] = new JsonArray(new JsonObject { ["contestant_name"] = "Kandidat", ["payout_display"] = _payoutAmount + " €" })
+            },
+            ["closing_complete"] = _closingStage >= 3,
+            ["closing_screen"] = _closingStage >= 3 ? "black" : null,
             ["ff_session"] = Id,
             ["ff_stage"] = _ffStage,
             ["ff_question"] = new JsonObject

@@ -44,7 +44,7 @@ namespace WerWirdMillionaer
     {
         public static dynamic? Host => null;
         public static dynamic? Contestant => null;
-        public static dynamic? Audience => null;
+        public static dynamic? Audience { get; set; }
     }
 }
 

@@ -58,3 +58,16 @@ public class RecordingView : DispatchProxy
         return method.ReturnType.IsValueType && method.ReturnType != typeof(void) ? Activator.CreateInstance(method.ReturnType) : null;
     }
 }
+
+/// <summary>Stands for one of the program's windows (reached through AppWindows): records what it is asked to show.</summary>
+public sealed class RecordingWindow : System.Dynamic.DynamicObject
+{
+    public List<string> Calls { get; } = new();
+
+    public override bool TryInvokeMember(System.Dynamic.InvokeMemberBinder binder, object?[]? args, out object? result)
+    {
+        Calls.Add(binder.Name + "(" + string.Join(",", args ?? Array.Empty<object?>()) + ")");
+        result = null;
+        return true;
+    }
+}
