@@ -9,7 +9,7 @@ using Xunit;
 
 namespace WerWirdMillionaer.Tests;
 
-/// <summary>Launch shell jobs: login, password change, update check, remote display.</summary>
+/// <summary>Launch shell jobs: login, password change, account recovery, update check, remote display, soundsets.</summary>
 public class ShellJobTests : ServerTestBase
 {
     [Fact]
@@ -34,6 +34,17 @@ public class ShellJobTests : ServerTestBase
         var empty = await service.ChangePasswordAsync("spieler@example.org", "", "neu");
         Assert.False(empty.Ok);
         Assert.Single(Server.Requests, "client_change_password.php");
+    }
+
+    [Fact]
+    public async Task AccountRecovery_IsRefusedByTheSignInServer()
+    {
+        var lookup = await UI.AccountRecoveryService.LookupUsernameAsync(" Spieler@Example.org ");
+        var reset = await UI.AccountRecoveryService.RequestPasswordResetAsync("spieler@example.org");
+
+        Assert.False(lookup.Ok || lookup.Recognized || reset.Ok);
+        Assert.Contains("abgelehnt", reset.Message);
+        Assert.Equal(2, Server.Requests.Count(r => r == "client_account_recovery.php"));
     }
 
     [Fact]
