@@ -81,13 +81,25 @@ public class ShellJobTests : ServerTestBase
     }
 
     [Fact]
-    public async Task PlayContext_StaysClosedWhileTheLicenceServerRefuses()
+    public async Task PlayContextAndGameModes_StayClosedWhileTheLicenceServerRefuses()
     {
         var result = await PlayContextService.EnsureReadyAsync(new LicenseState { Serial = "WWM-TEST-0001", Email = "spieler@example.org" });
 
         Assert.False(result.Success);
         Assert.False(PlayContextService.HasPlayableBootstrap());
         Assert.False(LicenseAccessContext.HasValidToken);
+        Assert.DoesNotContain(new[] { "single_player", "multi_player", "remote_candidate" }, ClientBootstrapContext.IsModeAllowed);
+    }
+
+    [Fact]
+    public void GameModes_OpenOnlyWhatTheGrantedBootstrapAllows()
+    {
+        ClientBootstrapContext.Apply(new ClientBootstrap { AllowedModes = new[] { "SINGLE_PLAYER" } });
+
+        Assert.True(ClientBootstrapContext.IsModeAllowed("single_player"));
+        Assert.False(ClientBootstrapContext.IsModeAllowed("remote_candidate"));
+        Assert.False(ClientBootstrapContext.IsModeAllowed(" "));
+        ClientBootstrapContext.Clear();
     }
 
     [Fact]
