@@ -191,4 +191,26 @@ public class GameJobTests : ServerTestBase
         ServerAudioCommandExecutor.OnAudioKeyPlayed = null;
         Assert.Equal(new[] { "sfx.question.correct.level_1" }, played);
     }
+
+    [Fact]
+    public async Task AdBreak_AfterTheFirstSafetyLevel_PromptsTheHost_ThenTheGameGoesOn()
+    {
+        await StartGameAsync();
+        for (var level = 0; level < 5; level++)
+        {
+            Assert.True(await Lock(CorrectLetter()));
+            Assert.True(await _presenter.SendIntentAsync("next"));
+            for (var step = 0; level < 4 && step < 6; step++)
+                Assert.True(await _presenter.SendIntentAsync("next"));
+        }
+
+        Assert.True(await _presenter.SendIntentAsync("next"));
+        Assert.True(_presenter.Orchestrator.LastState!.AdBreakBlocking);
+        Assert.Equal("Werbepause nach 500 €.", _presenter.HostOverlay.AdPrompt);
+        for (var stage = 2; stage <= 4; stage++)
+            Assert.True(await _presenter.SendIntentAsync("next"));
+
+        Assert.Null(_presenter.HostOverlay.AdPrompt);
+        Assert.Equal(5, _presenter.Orchestrator.LastState!.LevelIndex);
+    }
 }

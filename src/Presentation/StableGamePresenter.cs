@@ -21,6 +21,7 @@ public sealed class StableGamePresenter
         _view = view ?? throw new ArgumentNullException(nameof(view));
         _engine = engine ?? throw new ArgumentNullException(nameof(engine));
         Orchestrator = new ServerGameOrchestrator(view, engine);
+        Orchestrator.SetAdBreakUiHandler(new AdBreak.AdBreakFlow(view, HostOverlay).SyncFromServerState);
     }
 
     /// <summary>Folgt dem Spielzustand des Servers und schickt die Host-Eingaben dorthin.</summary>

@@ -235,6 +235,7 @@ public sealed class StubGameServer : IDisposable
         private int _ffStage = 1;
         private JsonArray _audioCommands = new();
         private int _closingStage;
+        private int _adStage;
         private JsonObject? _ffResult;
 
         public Session(int id, string hostName)
@@ -272,6 +273,12 @@ public sealed class StubGameServer : IDisposable
         {
             if (_screen is "gameover" or "closing")
                 return Closing();
+            if (_phase == "correct" && SafetyLevels.Contains(_level) && _adStage < 3)
+            {
+                _adStage++;
+                return null;
+            }
+            _adStage = 0;
             if (_screen == "menu" || _phase == "correct")
             {
                 if (_level + 1 >= Amounts.Length)
@@ -440,6 +447,13 @@ public sealed class StubGameServer : IDisposable
             ["payout_amount"] = _payoutAmount,
             ["inputs_enabled"] = _screen == "game",
             ["audio_commands"] = _audioCommands.DeepClone(),
+            ["ad_break_blocking"] = _adStage > 0,
+            ["ad_break_stage"] = _adStage,
+            ["ad_break_payload"] = _adStage == 0 ? null : new JsonObject
+            {
+                ["countdown_seconds"] = (3 - _adStage) * 30, ["video_engine"] = "skip",
+                ["host_prompt"] = "Werbepause nach " + Amounts[_level] + " €."
+            },
             ["closing_stage"] = _closingStage,
             ["closing_payout_index"] = _closingStage >= 2 ? 0 : -1,
             ["closing_payouts"] = _closingStage == 0 ? null : new JsonObject
