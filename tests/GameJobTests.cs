@@ -150,6 +150,7 @@ public class GameJobTests : ServerTestBase
         var finalize = (AudienceResult)_view.Log.Received.Single(c => c.Name == "FinalizeAudienceResult").Args[0]!;
         Assert.Equal(100, finalize.Percents.Sum());
         Assert.Equal("ABCD".IndexOf(correct, StringComparison.Ordinal), Array.IndexOf(finalize.Percents, finalize.Percents.Max()));
+        Assert.Equal("Die Mehrheit des Publikums stimmt für " + correct + ".", AudienceLifelineUiCoordinator.Instance.PendingVoterHint);
 
         Assert.True(await _presenter.SendIntentAsync("lifeline", new Dictionary<string, object?> { ["lifeline"] = "PHONE" }));
         Assert.True(_view.Log.Saw("SpeakPhone"));

@@ -443,6 +443,10 @@ public sealed class StubGameServer : IDisposable
             ["lifeline_active"] = _lifelineActive,
             ["lifeline_subphase"] = _lifelineActive == "AUDIENCE" ? "result" : (string?)_lifelinePayload?["phase"],
             ["lifeline_payload"] = _lifelinePayload?.DeepClone(),
+            ["gameplay_moderator_hints"] = _lifelineActive != "AUDIENCE" ? null : new JsonObject
+            {
+                ["audience"] = "Die Mehrheit des Publikums stimmt für " + "ABCD"[_correct] + "."
+            },
             ["payout_level"] = _payoutLevel,
             ["payout_amount"] = _payoutAmount,
             ["inputs_enabled"] = _screen == "game",
