@@ -194,7 +194,7 @@ public class GameJobTests : ServerTestBase
     }
 
     [Fact]
-    public async Task AdBreak_AfterTheFirstSafetyLevel_PromptsTheHost_ThenTheGameGoesOn()
+    public async Task AdBreak_AfterTheFirstSafetyLevel_PromptsTheHost_CountsDownOnStage_ThenTheGameGoesOn()
     {
         await StartGameAsync();
         for (var level = 0; level < 5; level++)
@@ -208,10 +208,12 @@ public class GameJobTests : ServerTestBase
         Assert.True(await _presenter.SendIntentAsync("next"));
         Assert.True(_presenter.Orchestrator.LastState!.AdBreakBlocking);
         Assert.Equal("Werbepause nach 500 €.", _presenter.HostOverlay.AdPrompt);
+        Assert.True(_view.Log.Saw("ShowAdBreakCountdown(60)"));
         for (var stage = 2; stage <= 4; stage++)
             Assert.True(await _presenter.SendIntentAsync("next"));
 
         Assert.Null(_presenter.HostOverlay.AdPrompt);
+        Assert.True(_view.Log.Saw("HideAdBreakCountdown"));
         Assert.Equal(5, _presenter.Orchestrator.LastState!.LevelIndex);
     }
 }

@@ -32,7 +32,10 @@ public abstract class ServerTestBase : IDisposable
     }
 }
 
-/// <summary>An IGameView that records what the program asks the board to show.</summary>
+/// <summary>The views the network game's MultiGameView offers: board, stage display, audience ad break.</summary>
+public interface IRecordedStageViews : IStageDisplayView, IAudienceAdBreakView { }
+
+/// <summary>An IGameView that records what the program asks the board and the stage display to show.</summary>
 public class RecordingView : DispatchProxy
 {
     public List<string> Calls { get; } = new();
@@ -40,7 +43,7 @@ public class RecordingView : DispatchProxy
 
     public static (IGameView View, RecordingView Log) Create()
     {
-        var view = DispatchProxy.Create<IGameView, RecordingView>();
+        var view = DispatchProxy.Create<IRecordedStageViews, RecordingView>();
         return (view, (RecordingView)(object)view);
     }
 
