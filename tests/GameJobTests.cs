@@ -62,6 +62,13 @@ public class GameJobTests : ServerTestBase
         Assert.False(_view.Log.Saw("RevealWrongAnswer"));
         Assert.Equal(50, state.PayoutAmount);
 
+        Assert.True(await _presenter.SendIntentAsync("rules"));
+        Assert.Equal("rules", _presenter.Orchestrator.LastState!.Phase);
+        Assert.True(_view.Log.Saw("SetRulesModeLayout(True)"));
+        Assert.True(await _presenter.SendIntentAsync("next"));
+        Assert.Equal("SetRulesModeLayout(False)", _view.Log.Calls.Last(c => c.StartsWith("SetRulesModeLayout", StringComparison.Ordinal)));
+        Assert.Equal(0, _presenter.Orchestrator.LastState!.LevelIndex);
+
         Assert.True(await _presenter.SendIntentAsync("next"));
         Assert.Equal(1, _presenter.Orchestrator.LastState!.LevelIndex);
     }

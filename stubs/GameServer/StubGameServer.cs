@@ -236,6 +236,7 @@ public sealed class StubGameServer : IDisposable
         private JsonArray _audioCommands = new();
         private int _closingStage;
         private int _adStage;
+        private bool _rules;
         private JsonObject? _ffResult;
 
         public Session(int id, string hostName)
@@ -261,6 +262,7 @@ public sealed class StubGameServer : IDisposable
                 "lock_answer" => Lock(((string?)payload["answer"] ?? string.Empty).Trim().ToUpperInvariant()),
                 "stop" => Stop(),
                 "lifeline" => Lifeline(((string?)payload["lifeline"] ?? string.Empty).Trim().ToUpperInvariant()),
+                "rules" => Rules(),
                 "ff_answer" => FfAnswer(((string?)payload["answer"] ?? string.Empty).Trim().ToUpperInvariant()),
                 _ => "Unbekannter Intent " + intent
             };
@@ -271,6 +273,11 @@ public sealed class StubGameServer : IDisposable
 
         private string? Next()
         {
+            if (_rules)
+            {
+                _rules = false;
+                return null;
+            }
             if (_screen is "gameover" or "closing")
                 return Closing();
             if (_phase == "correct" && SafetyLevels.Contains(_level) && _adStage < 3)
@@ -306,6 +313,15 @@ public sealed class StubGameServer : IDisposable
             _payoutLevel = _level;
             _payoutAmount = Amounts[_level];
             return _level == Amounts.Length - 1 ? Finish(_level) : null;
+        }
+
+        /// <summary>Rules mode, between questions: the host explains the rules until the next step.</summary>
+        private string? Rules()
+        {
+            if (_rules || !(_screen == "menu" || _phase == "correct"))
+                return "Regelmodus nur zwischen den Fragen.";
+            _rules = true;
+            return null;
         }
 
         /// <summary>After the game: black screen, then the payout card, then the end screen.</summary>
@@ -426,7 +442,8 @@ public sealed class StubGameServer : IDisposable
             ["seq"] = Seq,
             ["host_name"] = _hostName,
             ["screen"] = _screen,
-            ["phase"] = _phase,
+            ["phase"] = _rules ? "rules" : _phase,
+            ["ui_config"] = new JsonObject { ["rules_mode"] = _rules, ["money_ladder_visible"] = true },
             ["level_index"] = _level,
             ["question"] = _level < 0 ? null : new JsonObject
             {
