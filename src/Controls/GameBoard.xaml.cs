@@ -292,9 +292,16 @@ public partial class GameBoard : UserControl
 
     // ----- Telefonjoker -----
 
+    /// <summary>Zeigt die verbleibenden Sekunden; bei 0 bleibt kein Countdown stehen.</summary>
     public void ShowPhoneAnswerCountdown(int secondsRemaining)
     {
-        PhoneCountdownText.Text = Math.Max(0, secondsRemaining).ToString(CultureInfo.InvariantCulture);
+        if (secondsRemaining <= 0)
+        {
+            HidePhoneAnswerCountdown();
+            return;
+        }
+
+        PhoneCountdownText.Text = secondsRemaining.ToString(CultureInfo.InvariantCulture);
         PhoneCountdown.Visibility = Visibility.Visible;
         _overlayKind = BoardOverlayKind.PhoneCountdown;
     }

@@ -15,6 +15,8 @@ public sealed class StableGamePresenter
     private readonly IGameView _view;
     private readonly GameEngine _engine;
     private ContestantInfo? _shownContestant;
+    private readonly ClosingFlow _closing = new();
+    private string? _lastScreen;
 
     public StableGamePresenter(IGameView view, GameEngine engine)
     {
@@ -22,6 +24,7 @@ public sealed class StableGamePresenter
         _engine = engine ?? throw new ArgumentNullException(nameof(engine));
         Orchestrator = new ServerGameOrchestrator(view, engine);
         Orchestrator.SetAdBreakUiHandler(new AdBreak.AdBreakFlow(view, HostOverlay).SyncFromServerState);
+        Orchestrator.OnGateSensitiveStateMerged = ApplyServerFlows;
     }
 
     /// <summary>Folgt dem Spielzustand des Servers und schickt die Host-Eingaben dorthin.</summary>
@@ -89,6 +92,15 @@ public sealed class StableGamePresenter
                 Log.Error("Spielzustand konnte nicht abgeglichen werden.", ex);
             }
         }
+    }
+
+    /// <summary>Abläufe, die dem Serverzustand folgen; beim Wechsel ins Menü beginnen sie neu.</summary>
+    private void ApplyServerFlows(ServerGameState state)
+    {
+        if (state.Screen == "menu" && _lastScreen != "menu")
+            _closing.Reset();
+        _lastScreen = state.Screen;
+        _closing.SyncFromServerState(state);
     }
 
     public void LockVariantAtLightsDown() => _engine.LockVariantAtLightsDown();
