@@ -615,6 +615,7 @@ namespace WerWirdMillionaer
                 {
                     KeyBindingConfig.SetRemoteCandidateMode(true);
                     KeyBindingConfig.SetRemoteFfPollAllowed(false);
+                    KeyBindingConfig.SetFastestFingerApi(new FastestFingerApi());
                     KeyBindingConfig.SetContestantBoard(contestant.GameBoardControl);
                     KeyBindingConfig.SetAudienceBoard(audience.GameBoardControl);
                     FastestFingerControllerAccessor.Set(new FastestFingerController(contestant.GameBoardControl));

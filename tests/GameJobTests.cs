@@ -1,10 +1,13 @@
 using System.Text.RegularExpressions;
+using System.Windows.Input;
+using WerWirdMillionaer.Controls;
 using WerWirdMillionaer.Domain.Game;
 using WerWirdMillionaer.Infrastructure;
 using WerWirdMillionaer.Infrastructure.Audio;
 using WerWirdMillionaer.Infrastructure.Soundsets;
 using WerWirdMillionaer.Presentation;
 using WerWirdMillionaer.Tests.Support;
+using WerWirdMillionaer.Utils;
 using Xunit;
 
 namespace WerWirdMillionaer.Tests;
@@ -20,8 +23,7 @@ public class GameJobTests : ServerTestBase
         GrantLicenceTokenForTest();
         _presenter = new StableGamePresenter(_view.View, new GameEngine(new ApiGameVariantRepository())) { PollInterval = TimeSpan.FromHours(1) };
         await _presenter.InitializeAsync();
-        Assert.True(await _presenter.SendIntentAsync("next"));
-        for (var step = 0; step < 5; step++)
+        for (var step = 0; step < 3 + 5; step++)
             Assert.True(await _presenter.SendIntentAsync("next"));
     }
 
@@ -162,23 +164,40 @@ public class GameJobTests : ServerTestBase
     }
 
     [Fact]
-    public async Task FastestFinger_TheRightOrderWins_AndTheRoundTakesOneAnswer()
+    public async Task FastestFinger_TheBoardsShowTheRound_TheTypedOrderWins_AndTheRoundTakesOneAnswer()
     {
         GrantLicenceTokenForTest();
+        var audience = new GameBoard();
+        var contestant = new GameBoard();
+        KeyBindingConfig.AudienceBoard = audience;
+        KeyBindingConfig.ContestantBoard = contestant;
+        KeyBindingConfig.FastestFingerApi = new FastestFingerApi();
+        var controller = new FastestFingerController(contestant);
+        FastestFingerControllerAccessor.Set(controller);
         _presenter = new StableGamePresenter(_view.View, new GameEngine(new ApiGameVariantRepository())) { PollInterval = TimeSpan.FromHours(1) };
         await _presenter.InitializeAsync();
-        await _presenter.Orchestrator.SyncAsync(true);
+        Assert.True(await _presenter.SendIntentAsync("next"));
+        Assert.True(await _presenter.SendIntentAsync("next"));
+
         var q = _presenter.Orchestrator.LastState!.FfQuestion!;
+        Assert.Equal(new[] { "ShowFastestFingerBoardShellFull", "ShowFastestFingerQuestionOnly(" + q.Frage + ")", "ShowFastestFingerAnswersHostView" }, audience.Calls);
         var values = new[] { q.A, q.B, q.C, q.D }.Select(int.Parse).ToArray();
         var order = string.Concat(Enumerable.Range(0, 4).OrderBy(i => values[i]).Select(i => "ABCD"[i]));
-        var api = new FastestFingerApi();
-
-        Assert.True(await api.SubmitOrderAsync(_presenter.CurrentSessionId, order));
-        Assert.False(await api.SubmitOrderAsync(_presenter.CurrentSessionId, order));
+        controller.HandleKey(Enum.Parse<Key>(order[..1]));
         await _presenter.Orchestrator.SyncAsync(true);
-        var state = _presenter.Orchestrator.LastState!;
-        Assert.True(state.FfHasWinner);
-        Assert.Equal(order, state.FfResult!.CorrectOrder);
+        foreach (var letter in order[1..])
+            controller.HandleKey(Enum.Parse<Key>(letter.ToString()));
+        Assert.Equal(order, contestant.FFStatusText.Text);
+        controller.HandleKey(Key.Enter);
+
+        for (var wait = 0; wait < 40 && _presenter.Orchestrator.LastState!.FfHasWinner != true; wait++)
+        {
+            await Task.Delay(50);
+            await _presenter.Orchestrator.SyncAsync();
+        }
+        Assert.Equal(order, _presenter.Orchestrator.LastState!.FfResult!.CorrectOrder);
+        Assert.Contains("ShowFastestFingerWinner(" + order + ")", audience.Calls);
+        Assert.False(await new FastestFingerApi().SubmitOrderAsync(_presenter.CurrentSessionId, order));
     }
 
     [Fact]

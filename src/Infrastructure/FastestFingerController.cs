@@ -12,13 +12,23 @@ namespace WerWirdMillionaer.Infrastructure
     {
         private readonly GameBoard _board;
         private string _order = string.Empty;
+        private long _round;
+        private int _sessionId;
 
         public FastestFingerController(GameBoard board) => _board = board;
 
         public bool IsActive { get; private set; }
 
-        public void BeginListening()
+        /// <summary>
+        /// Öffnet die Eingabe für die Runde <paramref name="round"/> der Session <paramref name="sessionId"/>;
+        /// dieselbe Runde behält ihre getippte Reihenfolge und bleibt nach dem Abschicken zu.
+        /// </summary>
+        public void BeginListening(long round = 0, int sessionId = 0)
         {
+            if (round > 0 && round == _round)
+                return;
+            _round = round;
+            _sessionId = sessionId;
             _order = string.Empty;
             IsActive = true;
             ShowOrder();
@@ -42,10 +52,10 @@ namespace WerWirdMillionaer.Infrastructure
             else if (key == Key.Enter && _order.Length == 4)
             {
                 IsActive = false;
-                var presenter = GamePresenterAccessor.TryGet();
+                var sessionId = _sessionId > 0 ? _sessionId : GamePresenterAccessor.TryGet()?.CurrentSessionId ?? 0;
                 var api = KeyBindingConfig.FastestFingerApi;
-                if (presenter != null && api != null)
-                    _ = api.SubmitOrderAsync(presenter.CurrentSessionId, _order);
+                if (sessionId > 0 && api != null)
+                    _ = api.SubmitOrderAsync(sessionId, _order);
             }
 
             ShowOrder();

@@ -13,6 +13,8 @@ public sealed class HostOverlayState : INotifyPropertyChanged
     public string? AdPrompt { get; private set; }
     public string? TutorialNote { get; private set; }
     public string? Explanation { get; private set; }
+    /// <summary>Moderatoren-Hinweis eines Ablaufs (z. B. die Reihenfolge der Auswahlrunde).</summary>
+    public string? Hint { get; private set; }
     public bool LockIndicatorVisible { get; private set; }
 
     public void SetAdPrompt(string text) => Set(nameof(AdPrompt), () => AdPrompt = text);
@@ -21,6 +23,8 @@ public sealed class HostOverlayState : INotifyPropertyChanged
     public void ClearTutorialNote() => Set(nameof(TutorialNote), () => TutorialNote = null);
     public void SetExplanation(string? text) => Set(nameof(Explanation), () => Explanation = text);
     public void ClearExplanation() => Set(nameof(Explanation), () => Explanation = null);
+    public void SetHint(string kind, string text) => Set(nameof(Hint), () => Hint = text);
+    public void ClearHint() => Set(nameof(Hint), () => Hint = null);
 
     /// <summary>
     /// Blendet die Lock-Anzeige aus; <paramref name="reason"/> benennt den Aufrufer.

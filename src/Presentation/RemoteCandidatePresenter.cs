@@ -679,15 +679,15 @@ namespace WerWirdMillionaer.Presentation
         }
 
         /// <summary>
-        /// Runs on every applied state; while polling is allowed it calls BeginListening again each
-        /// time.
+        /// Runs on every applied state; while polling is allowed it opens listening for the round,
+        /// which keeps the order typed so far, and orders go to the bound session.
         /// </summary>
-        private static void SyncRemoteFfPoll(ServerGameState state)
+        private void SyncRemoteFfPoll(ServerGameState state)
         {
             var allow = ShouldAllowRemoteFfPoll(state);
             KeyBindingConfig.SetRemoteFfPollAllowed(allow);
             if (allow)
-                FastestFingerControllerAccessor.TryGet()?.BeginListening();
+                FastestFingerControllerAccessor.TryGet()?.BeginListening(state.FfSession, _boundSessionId);
         }
 
         private static bool ShouldAllowRemoteFfPoll(ServerGameState state)

@@ -14,7 +14,10 @@ public sealed class StableGamePresenter
 {
     private readonly IGameView _view;
     private readonly GameEngine _engine;
-    private ContestantInfo? _shownContestant;
+    /// <summary>Kandidat des Intros; bleibt für den Intro-Cue des Hosts erhalten, auch wenn das Overlay ausgeblendet ist.</summary>
+    private ContestantInfo? _introContestant;
+    private bool _contestantShown;
+    private readonly FastestFingerFlow _fastestFinger;
     private readonly ClosingFlow _closing = new();
     private string? _lastScreen;
 
@@ -24,6 +27,7 @@ public sealed class StableGamePresenter
         _engine = engine ?? throw new ArgumentNullException(nameof(engine));
         Orchestrator = new ServerGameOrchestrator(view, engine);
         Orchestrator.SetAdBreakUiHandler(new AdBreak.AdBreakFlow(view, HostOverlay).SyncFromServerState);
+        _fastestFinger = new FastestFingerFlow(HostOverlay.SetHint, HostOverlay.ClearHint);
         Orchestrator.OnGateSensitiveStateMerged = ApplyServerFlows;
     }
 
@@ -98,9 +102,16 @@ public sealed class StableGamePresenter
     private void ApplyServerFlows(ServerGameState state)
     {
         if (state.Screen == "menu" && _lastScreen != "menu")
+        {
+            _fastestFinger.Reset();
             _closing.Reset();
+        }
         _lastScreen = state.Screen;
+        _fastestFinger.SyncFromServerState(state);
         _closing.SyncFromServerState(state);
+        // Eine offene Auswahlrunde nimmt die getippte Reihenfolge des Kandidaten an.
+        if (string.Equals(state.Phase, "fastest_finger", StringComparison.OrdinalIgnoreCase) && state.FfStage >= 1)
+            FastestFingerControllerAccessor.TryGet()?.BeginListening(state.FfSession, CurrentSessionId);
     }
 
     public void LockVariantAtLightsDown() => _engine.LockVariantAtLightsDown();
@@ -108,7 +119,7 @@ public sealed class StableGamePresenter
     public string? GetActiveVariantKey() => _engine.ActiveVariant?.Variant?.Key;
 
     public Task ShowContestantDuringIntroAsync() =>
-        _shownContestant == null ? Task.CompletedTask : ShowContestantDuringIntroAsync(_shownContestant, false, null, false);
+        _introContestant == null ? Task.CompletedTask : ShowContestantDuringIntroAsync(_introContestant, false, null, false);
 
     /// <summary>
     /// Zeigt den Kandidaten (Name, Ort) als Overlay-Erklärung am Host während des Intros.
@@ -117,7 +128,8 @@ public sealed class StableGamePresenter
     {
         if (info == null)
             return Task.CompletedTask;
-        _shownContestant = info;
+        _introContestant = info;
+        _contestantShown = true;
         var text = string.IsNullOrWhiteSpace(info.City) ? info.Name : info.Name + " (" + info.City + ")";
         if (!string.IsNullOrWhiteSpace(note))
             text += "\n" + note;
@@ -127,9 +139,9 @@ public sealed class StableGamePresenter
 
     public void HideContestantOverlayIfShown()
     {
-        if (_shownContestant == null)
+        if (!_contestantShown)
             return;
-        _shownContestant = null;
+        _contestantShown = false;
         HostOverlay.ClearExplanation();
     }
 }

@@ -218,8 +218,8 @@ public sealed class StubGameServer : IDisposable
     private sealed class Session
     {
         private readonly string _hostName;
-        private string _screen = "menu";
-        private string _phase = "idle";
+        private string _screen = "pregame";
+        private string _phase = "fastest_finger";
         private int _level = -1;
         private int _reveal;
         private int _locked = -1, _correctShown = -1, _wrong = -1;
@@ -247,7 +247,10 @@ public sealed class StubGameServer : IDisposable
                 _ffNumbers = new[] { 4, 1, 3, 2 };
         }
 
-        /// <summary>Fastest finger: order the four numbers from smallest to largest.</summary>
+        /// <summary>
+        /// Fastest finger: order the four numbers from smallest to largest. Stage 1 shows the board,
+        /// `next` shows the question (2), then the answers (3); one order ends the round (8, winner).
+        /// </summary>
         private string FfCorrectOrder => string.Concat(Enumerable.Range(0, 4).OrderBy(i => _ffNumbers[i]).Select(i => "ABCD"[i]));
 
         public int Id { get; }
@@ -286,7 +289,12 @@ public sealed class StubGameServer : IDisposable
                 return null;
             }
             _adStage = 0;
-            if (_screen == "menu" || _phase == "correct")
+            if (_screen == "pregame" && _ffStage is 1 or 2)
+            {
+                _ffStage++;
+                return null;
+            }
+            if (_screen == "pregame" || _phase == "correct")
             {
                 if (_level + 1 >= Amounts.Length)
                     return Finish(_level);
@@ -318,7 +326,7 @@ public sealed class StubGameServer : IDisposable
         /// <summary>Rules mode, between questions: the host explains the rules until the next step.</summary>
         private string? Rules()
         {
-            if (_rules || !(_screen == "menu" || _phase == "correct"))
+            if (_rules || !(_screen == "pregame" || _phase == "correct"))
                 return "Regelmodus nur zwischen den Fragen.";
             _rules = true;
             return null;
@@ -336,10 +344,10 @@ public sealed class StubGameServer : IDisposable
 
         private string? FfAnswer(string order)
         {
-            if (_ffStage != 1)
-                return "Die Auswahlrunde ist vorbei.";
+            if (_ffStage is < 1 or > 3)
+                return "Die Auswahlrunde ist nicht offen.";
             var correct = order == FfCorrectOrder;
-            _ffStage = 2;
+            _ffStage = 8;
             _ffResult = new JsonObject
             {
                 ["ff_session"] = Id, ["correct_order"] = FfCorrectOrder, ["winner"] = correct ? "Kandidat" : string.Empty,
@@ -489,7 +497,7 @@ public sealed class StubGameServer : IDisposable
             {
                 ["ff_session"] = Id, ["question_id"] = Id, ["frage"] = "Ordnen Sie die Zahlen aufsteigend!",
                 ["a"] = _ffNumbers[0].ToString(), ["b"] = _ffNumbers[1].ToString(), ["c"] = _ffNumbers[2].ToString(), ["d"] = _ffNumbers[3].ToString(),
-                ["correct_order"] = _ffStage == 2 ? FfCorrectOrder : string.Empty
+                ["correct_order"] = _ffStage == 8 ? FfCorrectOrder : string.Empty
             },
             ["ff_result"] = _ffResult?.DeepClone(),
             ["ff_has_winner"] = ((string?)_ffResult?["winner"])?.Length > 0

@@ -86,3 +86,49 @@ namespace WerWirdMillionaer.Utils
     {
     }
 }
+
+namespace System.Windows.Input
+{
+    public enum Key { A, B, C, D, Back, Enter }
+}
+
+namespace WerWirdMillionaer.Controls
+{
+    /// <summary>Stands for a window's game board: records what the fastest-finger flow and controller ask it to show.</summary>
+    public class GameBoard
+    {
+        public List<string> Calls { get; } = new();
+        public System.Windows.Threading.Dispatcher Dispatcher { get; } = new();
+        public StatusText FFStatusText { get; } = new();
+
+        public sealed class StatusText { public string Text { get; set; } = string.Empty; }
+
+        private void Record(string call) { lock (Calls) Calls.Add(call); }
+        public void ShowFastestFingerBoardShellFull() => Record("ShowFastestFingerBoardShellFull");
+        public void ShowFastestFingerQuestionOnly(Domain.FastestFinger.FastestFingerQuestion question) => Record("ShowFastestFingerQuestionOnly(" + question.Frage + ")");
+        public void ShowFastestFingerAnswersHostView() => Record("ShowFastestFingerAnswersHostView");
+        public void ShowFastestFingerAnswers() => Record("ShowFastestFingerAnswers");
+        public void KeepFastestFingerCandidateLikeHost() => Record("KeepFastestFingerCandidateLikeHost");
+        public void ShowFastestFingerRevealOverlay(string questionText) => Record("ShowFastestFingerRevealOverlay");
+        public void ShowFastestFingerRevealAnswer(int position, char letter, string text) => Record("ShowFastestFingerRevealAnswer(" + letter + ")");
+        public void ShowFastestFingerWinner(Domain.FastestFinger.FastestFingerResult result, bool showAllAnswers) => Record("ShowFastestFingerWinner(" + result.CorrectOrder + ")");
+        public void ShowCandidateIntroSlide(string name, string city) => Record("ShowCandidateIntroSlide(" + name + ")");
+        public void HideCandidateIntroSlide() => Record("HideCandidateIntroSlide");
+        public void HideFastestFingerOverlays() => Record("HideFastestFingerOverlays");
+    }
+}
+
+namespace WerWirdMillionaer.Utils
+{
+    /// <summary>The boards and the fastest-finger API that App hands the key bindings (KeyBindingConfig itself needs WPF input).</summary>
+    public static class KeyBindingConfig
+    {
+        public static Controls.GameBoard? HostBoard { get; set; }
+        public static Controls.GameBoard? ContestantBoard { get; set; }
+        public static Controls.GameBoard? AudienceBoard { get; set; }
+        public static Infrastructure.FastestFingerApi? FastestFingerApi { get; set; }
+        public static Controls.GameBoard? GetHostBoard() => HostBoard;
+        public static Controls.GameBoard? GetContestantBoard() => ContestantBoard;
+        public static Controls.GameBoard? GetAudienceBoard() => AudienceBoard;
+    }
+}
