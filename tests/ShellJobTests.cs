@@ -48,19 +48,30 @@ public class ShellJobTests : ServerTestBase
     }
 
     [Fact]
-    public async Task UpdateCheck_PassesOnlyWithoutNewerRelease()
+    public async Task UpdateCheck_PassesOnlyWithoutNewerRelease_AndDownloadsANewerOneForTheUpdater()
     {
         GrantLicenceTokenForTest();
         Server.LatestClientTag = "v0.0.1";
         Assert.True((await UpdateCheckService.CheckAsync()).Success);
 
         Server.LatestClientTag = "v999.0";
+        Server.ClientReleaseFile = Path.GetTempFileName();
+        File.WriteAllBytes(Server.ClientReleaseFile, System.Security.Cryptography.RandomNumberGenerator.GetBytes(300_000));
         var outdated = await UpdateCheckService.CheckAsync();
         Assert.False(outdated.Success);
         Assert.Contains("v999.0", outdated.StatusMessage);
 
+        var downloaded = await UpdateCheckService.DownloadAsync(outdated, null);
+        Assert.True(downloaded.Success);
+        Assert.Equal(File.ReadAllBytes(Server.ClientReleaseFile), File.ReadAllBytes(downloaded.UpdaterStart!.ArgumentList[1]));
+        Assert.Equal(Environment.ProcessId.ToString(), downloaded.UpdaterStart.ArgumentList[2]);
+
         LicenseAccessContext.Clear();
         Assert.False((await UpdateCheckService.CheckAsync()).Success);
+        Server.Dispose();
+        Assert.False((await UpdateCheckService.DownloadAsync(outdated, null)).Success);
+        File.Delete(Server.ClientReleaseFile);
+        Directory.Delete(Path.GetDirectoryName(downloaded.UpdaterStart.ArgumentList[1])!, true);
     }
 
     [Fact]

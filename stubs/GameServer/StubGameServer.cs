@@ -44,6 +44,9 @@ public sealed class StubGameServer : IDisposable
     /// <summary>Newest client release that client_update.php reports.</summary>
     public string LatestClientTag { get; set; } = "v1.0";
 
+    /// <summary>File served as that release by client_release.php; client_update.php names its download only when set.</summary>
+    public string? ClientReleaseFile { get; set; }
+
     /// <summary>Folder whose sub-folders holding files are served as soundsets, id = relative path (one file per sound key).</summary>
     public string? SoundsetRoot { get; set; }
 
@@ -64,7 +67,7 @@ public sealed class StubGameServer : IDisposable
                 context.Response.StatusCode = 401;
                 reply = Refuse("Kein gültiger Lizenz-Token.");
             }
-            else if (SoundsetFileBytes(context.Request) is { } file)
+            else if ((SoundsetFileBytes(context.Request) ?? ReleaseFileBytes(context.Request)) is { } file)
             {
                 context.Response.ContentType = "application/octet-stream";
                 await context.Response.OutputStream.WriteAsync(file);
@@ -135,7 +138,7 @@ public sealed class StubGameServer : IDisposable
                 return new JsonObject { ["ok"] = true, ["activeSoundset"] = SoundsetIds().FirstOrDefault() };
             case "soundset_manifest.php": return SoundsetManifest(query["id"] ?? string.Empty);
             case "client_update.php":
-                return new JsonObject { ["ok"] = true, ["latest_tag"] = LatestClientTag };
+                return new JsonObject { ["ok"] = true, ["latest_tag"] = LatestClientTag, ["download_url"] = ClientReleaseFile == null ? null : ApiBaseUrl + "/client_release.php" };
             default:
                 return Refuse("Unbekannter Endpunkt " + path);
         }
@@ -168,6 +171,9 @@ public sealed class StubGameServer : IDisposable
         return file.StartsWith(Path.GetFullPath(SoundsetRoot), StringComparison.Ordinal) && File.Exists(file)
             ? File.ReadAllBytes(file) : null;
     }
+
+    private byte[]? ReleaseFileBytes(HttpListenerRequest request) =>
+        File.Exists(ClientReleaseFile) && request.Url!.AbsolutePath.EndsWith("/client_release.php", StringComparison.Ordinal) ? File.ReadAllBytes(ClientReleaseFile) : null;
 
     private static JsonObject Refuse(string message) => new() { ["ok"] = false, ["message"] = message, ["error"] = message };
 

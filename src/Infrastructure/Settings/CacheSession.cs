@@ -11,7 +11,7 @@ namespace WerWirdMillionaer.Infrastructure.Settings
 {
     public static class CacheSession
     {
-        // Assumed process names of the separate updater; not named anywhere else in the sources.
+        // Process names of the separate updater; UpdateCheckService starts WerWirdMillionaer.Updater.exe.
         private static readonly string[] UpdaterProcessNames = { "WerWirdMillionaer.Updater", "Updater" };
 
         private static readonly string CacheBaseRoot = Path.Combine(

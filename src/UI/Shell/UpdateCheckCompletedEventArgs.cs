@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 
 namespace WerWirdMillionaer.UI.Shell;
 
@@ -9,4 +10,10 @@ public sealed class UpdateCheckCompletedEventArgs : EventArgs
     public bool Success { get; init; }
 
     public string StatusMessage { get; init; } = string.Empty;
+
+    /// <summary>Download of the newer release the server names, if any.</summary>
+    public string? DownloadUrl { get; init; }
+
+    /// <summary>After a finished download: the updater start that installs it.</summary>
+    public ProcessStartInfo? UpdaterStart { get; init; }
 }
