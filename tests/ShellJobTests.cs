@@ -1,4 +1,6 @@
+using System.Runtime.CompilerServices;
 using System.Text;
+using System.Xml.Linq;
 using WerWirdMillionaer.Infrastructure;
 using WerWirdMillionaer.Infrastructure.Audio;
 using WerWirdMillionaer.Infrastructure.Soundsets;
@@ -112,6 +114,26 @@ public class ShellJobTests : ServerTestBase
         Assert.False(ClientBootstrapContext.IsModeAllowed(" "));
         ClientBootstrapContext.Clear();
     }
+
+    [Fact]
+    public void StartShell_ShipsTheStylesAndIconsItLooksUp_AndTheHubCardsNameTheirHandlers()
+    {
+        var ui = Path.Combine(Path.GetDirectoryName(ThisFile())!, "..", "src", "UI");
+        var x = XNamespace.Get("http://schemas.microsoft.com/winfx/2006/xaml");
+        var defined = XDocument.Load(Path.Combine(ui, "Shell", "LaunchShellResources.xaml")).Root!.Elements()
+            .Where(e => e.Attribute(x + "Key") != null).ToDictionary(e => (string)e.Attribute(x + "Key")!, e => e.Name.LocalName);
+        Assert.Equal("Style", defined["ShellWindowFrame"]);
+        Assert.All(new[] { "ShellMutedBrush", "ShellCardBorderBrush", "ShellGoldDimBrush", "ShellTextBrush", "ShellGoldBrush", "ShellPasswordBox",
+            "IconTv2026", "IconHighSpeed", "IconSinglePlayer", "IconMultiPlayer", "IconRemote" }, key => Assert.Contains(key, defined.Keys));
+
+        var cards = XDocument.Load(Path.Combine(ui, "LaunchShellHostWindow.xaml")).Descendants().Where(e => e.Name.LocalName == "ShellModeCard")
+            .ToDictionary(e => (string)e.Attribute(x + "Name")!, e => (string?)e.Attribute("Click"));
+        Assert.Equal("SinglePlayer_Click", cards["SinglePlayerCard"]);
+        Assert.Equal("MultiPlayer_Click", cards["MultiPlayerCard"]);
+        Assert.Equal("RemoteCandidate_Click", cards["RemoteCandidateCard"]);
+    }
+
+    private static string ThisFile([CallerFilePath] string path = "") => path;
 
     [Fact]
     public async Task Soundset_CachesTheStartupMusicFirst_ThenTheRest_AndSkipsAPayloadThatIsNoAudio()
