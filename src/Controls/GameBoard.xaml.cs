@@ -1,7 +1,8 @@
 /*
  * GameBoard is a plain renderer stand-in written from its callers: question, answers A-D, money
  * ladder, lifelines and overlays are simple TextBlocks/Borders whose text, visibility and
- * highlight are set directly, without animation, speech or video playback.
+ * highlight are set directly, without animation, speech or video playback. Its members may be
+ * called from any thread; they run on the board's dispatcher.
  */
 using System;
 using System.Collections.Generic;
@@ -55,24 +56,24 @@ public partial class GameBoard : UserControl
 
     // ----- Laden / Fehler / Reset -----
 
-    public void ShowLoading(string text)
+    public void ShowLoading(string text) => RunOnUi(() =>
     {
         LoadingText.Text = text ?? string.Empty;
         ErrorText.Visibility = Visibility.Collapsed;
         LoadingOverlay.Visibility = Visibility.Visible;
-    }
+    });
 
-    public void HideLoading() => LoadingOverlay.Visibility = Visibility.Collapsed;
+    public void HideLoading() => RunOnUi(() => LoadingOverlay.Visibility = Visibility.Collapsed);
 
-    public void ShowError(string message)
+    public void ShowError(string message) => RunOnUi(() =>
     {
         LoadingText.Text = string.Empty;
         ErrorText.Text = message ?? string.Empty;
         ErrorText.Visibility = Visibility.Visible;
         LoadingOverlay.Visibility = Visibility.Visible;
-    }
+    });
 
-    public void ResetUIToMainMenu()
+    public void ResetUIToMainMenu() => RunOnUi(() =>
     {
         HideAllOverlays();
         ResetQuestionAndAnswersVisual();
@@ -81,29 +82,29 @@ public partial class GameBoard : UserControl
         SetQuestionAmountShellVisible(false);
         QuestionBoardHost.Visibility = Visibility.Visible;
         MoneyTree.Visibility = Visibility.Visible;
-    }
+    });
 
-    public void ResetQuestionAndAnswersVisual()
+    public void ResetQuestionAndAnswersVisual() => RunOnUi(() =>
     {
         _eliminated.Clear();
         foreach (var border in AnswerBorders())
             border.Background = AnswerDefaultBrush;
         ApplyRevealState();
-    }
+    });
 
-    public void DisableAllInputs()
+    public void DisableAllInputs() => RunOnUi(() =>
     {
         AnswerGrid.IsEnabled = false;
-    }
+    });
 
-    public void EnableAnswerInputs(bool enabled)
+    public void EnableAnswerInputs(bool enabled) => RunOnUi(() =>
     {
         AnswerGrid.IsEnabled = enabled;
-    }
+    });
 
     // ----- Frage und Antworten -----
 
-    public void BindQuestion(Question question, int levelIndex)
+    public void BindQuestion(Question question, int levelIndex) => RunOnUi(() =>
     {
         _eliminated.Clear();
         // Locally driven games never send reveal steps, so a bound question shows in full until
@@ -121,34 +122,34 @@ public partial class GameBoard : UserControl
         }
         QuestionBoardHost.Visibility = Visibility.Visible;
         ApplyRevealState();
-    }
+    });
 
     /// <summary>Step 1 shows the question, steps 2 to 5 add the answers A to D.</summary>
-    public void UpdateRevealState(int step)
+    public void UpdateRevealState(int step) => RunOnUi(() =>
     {
         _revealStep = Math.Max(0, step);
         ApplyRevealState();
-    }
+    });
 
-    public void MarkAnswerLocked(int answerIndex)
+    public void MarkAnswerLocked(int answerIndex) => RunOnUi(() =>
     {
         if (AnswerBorder(answerIndex) is Border border)
             border.Background = AnswerLockedBrush;
-    }
+    });
 
-    public void RevealCorrectAnswer(int answerIndex)
+    public void RevealCorrectAnswer(int answerIndex) => RunOnUi(() =>
     {
         if (AnswerBorder(answerIndex) is Border border)
             border.Background = AnswerCorrectBrush;
-    }
+    });
 
-    public void RevealWrongAnswer(int answerIndex)
+    public void RevealWrongAnswer(int answerIndex) => RunOnUi(() =>
     {
         if (AnswerBorder(answerIndex) is Border border)
             border.Background = AnswerWrongBrush;
-    }
+    });
 
-    public void ApplyEliminatedAnswers(int[] eliminatedIndices)
+    public void ApplyEliminatedAnswers(int[] eliminatedIndices) => RunOnUi(() =>
     {
         foreach (var index in eliminatedIndices ?? Array.Empty<int>())
         {
@@ -156,78 +157,78 @@ public partial class GameBoard : UserControl
                 _eliminated.Add(index);
         }
         ApplyRevealState();
-    }
+    });
 
-    public void ShowQuestionBoardEmpty()
+    public void ShowQuestionBoardEmpty() => RunOnUi(() =>
     {
         _eliminated.Clear();
         foreach (var border in AnswerBorders())
             border.Background = AnswerDefaultBrush;
         SetQuestionTexts(string.Empty, string.Empty, string.Empty, string.Empty, string.Empty);
         QuestionBoardHost.Visibility = Visibility.Visible;
-    }
+    });
 
     public void SetQuestionAmountShellVisible(bool visible)
-        => QuestionAmountShell.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
+        => RunOnUi(() => QuestionAmountShell.Visibility = visible ? Visibility.Visible : Visibility.Collapsed);
 
     public void SetQuestionAmountText(string? amountText)
-        => QuestionAmountText.Text = amountText ?? string.Empty;
+        => RunOnUi(() => QuestionAmountText.Text = amountText ?? string.Empty);
 
-    public void SetRulesModeLayout(bool rulesMode)
+    public void SetRulesModeLayout(bool rulesMode) => RunOnUi(() =>
     {
         // Rules mode shows the ladder alone; the question area returns afterwards.
         QuestionBoardHost.Visibility = rulesMode ? Visibility.Collapsed : Visibility.Visible;
         if (rulesMode)
             MoneyTree.Visibility = Visibility.Visible;
-    }
+    });
 
     // ----- Geldleiter und Joker -----
 
-    public void ConfigureMoneyLadder(MoneyLadderLevel[] ladder)
+    public void ConfigureMoneyLadder(MoneyLadderLevel[] ladder) => RunOnUi(() =>
     {
         _ladder = ladder ?? Array.Empty<MoneyLadderLevel>();
         MoneyTree.ConfigureMoneyLadder(_ladder);
-    }
+    });
 
-    public void HighlightMoneyLadderLevel(int levelIndex) => MoneyTree.Highlight(levelIndex);
+    public void HighlightMoneyLadderLevel(int levelIndex) => RunOnUi(() => MoneyTree.Highlight(levelIndex));
 
     public void SetMoneyLadderVisible(bool visible)
-        => MoneyTree.Visibility = visible ? Visibility.Visible : Visibility.Collapsed;
+        => RunOnUi(() => MoneyTree.Visibility = visible ? Visibility.Visible : Visibility.Collapsed);
 
     public void ApplyHighSpeedTimeBlockOverlay(bool visible, int levelFrom, int levelTo, string label)
-        => MoneyTree.ApplyHighSpeedTimeBlock(visible, levelFrom, levelTo, label);
+        => RunOnUi(() => MoneyTree.ApplyHighSpeedTimeBlock(visible, levelFrom, levelTo, label));
 
     public void ConfigureLifelines(LifelineDto[] lifelines)
-        => MoneyTree.SetLifelines(lifelines ?? Array.Empty<LifelineDto>());
+        => RunOnUi(() => MoneyTree.SetLifelines(lifelines ?? Array.Empty<LifelineDto>()));
 
-    public void SetLifelineUsed(string lifelineCode, bool used) => MoneyTree.SetLifelineUsed(lifelineCode, used);
+    public void SetLifelineUsed(string lifelineCode, bool used) => RunOnUi(() => MoneyTree.SetLifelineUsed(lifelineCode, used));
 
-    public void TriggerLifelinePing(int zeroBasedIndex) => MoneyTree.TriggerLifelinePing(zeroBasedIndex);
+    public void TriggerLifelinePing(int zeroBasedIndex) => RunOnUi(() => MoneyTree.TriggerLifelinePing(zeroBasedIndex));
 
     // ----- Einblendungen -----
 
-    public void ShowLifelineMessage(string title, string message) => ShowMessageOverlay(title, message, BoardOverlayKind.GenericMessage);
+    public void ShowLifelineMessage(string title, string message) => RunOnUi(() => ShowMessageOverlay(title, message, BoardOverlayKind.GenericMessage));
 
-    public void ShowPersistentOverlay(string title, string message) => ShowMessageOverlay(title, message, BoardOverlayKind.GenericMessage);
+    public void ShowPersistentOverlay(string title, string message) => RunOnUi(() => ShowMessageOverlay(title, message, BoardOverlayKind.GenericMessage));
 
-    public void HideLifelineOverlay()
+    public void HideLifelineOverlay() => RunOnUi(() =>
     {
         LifelineOverlay.Visibility = Visibility.Collapsed;
         if (_overlayKind is BoardOverlayKind.GenericMessage or BoardOverlayKind.PhoneText)
             _overlayKind = BoardOverlayKind.None;
-    }
+    });
 
-    public void ShowGameOver(int reachedLevelIndex)
+    public void ShowGameOver(int reachedLevelIndex) => RunOnUi(() =>
     {
         PayoutTitleText.Text = "Spiel beendet";
         PayoutTitleText.Visibility = Visibility.Visible;
         PayoutAmountText.Text = GetLevelAmountText(reachedLevelIndex, 0);
         PayoutOverlay.Visibility = Visibility.Visible;
-    }
+    });
 
     // ----- Gewinn -----
 
-    public void ShowPayout(int reachedLevelIndex, int payoutAmount, bool hideBoard = true)
+    public void ShowPayout(int reachedLevelIndex, int payoutAmount, bool hideBoard = true) => RunOnUi(() =>
     {
         var (showTitle, title, amountText) = GetPayoutDisplayInfo(reachedLevelIndex, payoutAmount);
         PayoutTitleText.Text = title;
@@ -236,9 +237,9 @@ public partial class GameBoard : UserControl
         PayoutOverlay.Visibility = Visibility.Visible;
         if (hideBoard)
             QuestionBoardHost.Visibility = Visibility.Hidden;
-    }
+    });
 
-    public void ShowEarnedAmountOnly(int reachedLevelIndex, int payoutAmount, bool animateIn = true, bool hideBoard = true)
+    public void ShowEarnedAmountOnly(int reachedLevelIndex, int payoutAmount, bool animateIn = true, bool hideBoard = true) => RunOnUi(() =>
     {
         // No animation in this renderer; animateIn only exists for the callers.
         PayoutTitleText.Visibility = Visibility.Collapsed;
@@ -246,27 +247,27 @@ public partial class GameBoard : UserControl
         PayoutOverlay.Visibility = Visibility.Visible;
         if (hideBoard)
             QuestionBoardHost.Visibility = Visibility.Hidden;
-    }
+    });
 
-    public void HidePayout()
+    public void HidePayout() => RunOnUi(() =>
     {
         PayoutOverlay.Visibility = Visibility.Collapsed;
         QuestionBoardHost.Visibility = Visibility.Visible;
-    }
+    });
 
-    public void HidePayoutOverlayOnly() => PayoutOverlay.Visibility = Visibility.Collapsed;
+    public void HidePayoutOverlayOnly() => RunOnUi(() => PayoutOverlay.Visibility = Visibility.Collapsed);
 
-    public void ShowBoardForStopReveal()
+    public void ShowBoardForStopReveal() => RunOnUi(() =>
     {
         PayoutOverlay.Visibility = Visibility.Collapsed;
         QuestionBoardHost.Visibility = Visibility.Visible;
-    }
+    });
 
-    public void FadeOutPayoutOverlay(double fadeMs = 600)
+    public void FadeOutPayoutOverlay(double fadeMs = 600) => RunOnUi(() =>
     {
         // No fade here; the overlay simply disappears.
         PayoutOverlay.Visibility = Visibility.Collapsed;
-    }
+    });
 
     /// <summary>Title flag, title and amount text for the payout display of a level.</summary>
     public (bool, string, string) GetPayoutDisplayInfo(int reachedLevelIndex, int payoutAmount)
@@ -293,7 +294,7 @@ public partial class GameBoard : UserControl
     // ----- Telefonjoker -----
 
     /// <summary>Zeigt die verbleibenden Sekunden; bei 0 bleibt kein Countdown stehen.</summary>
-    public void ShowPhoneAnswerCountdown(int secondsRemaining)
+    public void ShowPhoneAnswerCountdown(int secondsRemaining) => RunOnUi(() =>
     {
         if (secondsRemaining <= 0)
         {
@@ -304,86 +305,86 @@ public partial class GameBoard : UserControl
         PhoneCountdownText.Text = secondsRemaining.ToString(CultureInfo.InvariantCulture);
         PhoneCountdown.Visibility = Visibility.Visible;
         _overlayKind = BoardOverlayKind.PhoneCountdown;
-    }
+    });
 
-    public void HidePhoneAnswerCountdown()
+    public void HidePhoneAnswerCountdown() => RunOnUi(() =>
     {
         PhoneCountdown.Visibility = Visibility.Collapsed;
         PhoneTvCountdown.Visibility = Visibility.Collapsed;
         if (_overlayKind == BoardOverlayKind.PhoneCountdown)
             _overlayKind = BoardOverlayKind.None;
-    }
+    });
 
-    public void ShowPhoneTvCountdown(int secondsRemaining)
+    public void ShowPhoneTvCountdown(int secondsRemaining) => RunOnUi(() =>
     {
         PhoneTvContactText.Text = _phoneTvContext?.SelectedContact?.Name ?? string.Empty;
         PhoneTvCountdownText.Text = Math.Max(0, secondsRemaining).ToString(CultureInfo.InvariantCulture);
         PhoneTvCountdown.Visibility = Visibility.Visible;
         _overlayKind = BoardOverlayKind.PhoneCountdown;
-    }
+    });
 
-    public void SyncPhoneTvCountdownContext(PhoneLifelinePayload payload)
+    public void SyncPhoneTvCountdownContext(PhoneLifelinePayload payload) => RunOnUi(() =>
     {
         _phoneTvContext = payload;
         PhoneTvContactText.Text = payload?.SelectedContact?.Name ?? string.Empty;
-    }
+    });
 
     /// <summary>Shows the phone joker's text; this renderer has no speech output.</summary>
-    public void SpeakPhone(PhoneResult phone)
+    public void SpeakPhone(PhoneResult phone) => RunOnUi(() =>
     {
         if (phone == null)
             return;
         var parts = new[] { phone.IntroText, phone.Message, phone.Error }
             .Where(p => !string.IsNullOrWhiteSpace(p));
         ShowMessageOverlay("Telefonjoker", string.Join(Environment.NewLine, parts), BoardOverlayKind.PhoneText);
-    }
+    });
 
-    public void ShowPhoneContactPicker(IReadOnlyList<PhoneContactDisplay> contacts)
+    public void ShowPhoneContactPicker(IReadOnlyList<PhoneContactDisplay> contacts) => RunOnUi(() =>
     {
         PhoneContactList.ItemsSource = (contacts ?? Array.Empty<PhoneContactDisplay>())
             .Where(c => c != null)
             .Select(c => c.Unavailable ? $"{c.Name} (nicht erreichbar)" : c.Name)
             .ToList();
         PhoneContactPicker.Visibility = Visibility.Visible;
-    }
+    });
 
-    public void HidePhoneContactPicker()
+    public void HidePhoneContactPicker() => RunOnUi(() =>
     {
         PhoneContactPicker.Visibility = Visibility.Collapsed;
         PhoneContactList.ItemsSource = null;
-    }
+    });
 
     // ----- Publikumsjoker -----
 
-    public void ShowAudiencePanel(bool isHostScreen)
+    public void ShowAudiencePanel(bool isHostScreen) => RunOnUi(() =>
     {
         _audiencePanelOnHost = isHostScreen;
         SetAudienceBars(null);
         AudiencePanel.Visibility = Visibility.Visible;
-    }
+    });
 
-    public void HideAudiencePanel() => AudiencePanel.Visibility = Visibility.Collapsed;
+    public void HideAudiencePanel() => RunOnUi(() => AudiencePanel.Visibility = Visibility.Collapsed);
 
-    public void StartAudienceVotingAnimation(AudienceResult result)
+    public void StartAudienceVotingAnimation(AudienceResult result) => RunOnUi(() =>
     {
         // No animation; the bars jump straight to the given values.
         AudiencePanel.Visibility = Visibility.Visible;
         SetAudienceBars(result);
-    }
+    });
 
-    public void FinalizeAudienceResult(AudienceResult result)
+    public void FinalizeAudienceResult(AudienceResult result) => RunOnUi(() =>
     {
         AudiencePanel.Visibility = Visibility.Visible;
         SetAudienceBars(result);
-    }
+    });
 
-    public void SetAudienceModeratorInfo(string message) => SetOptionalText(AudienceModeratorInfo, message);
+    public void SetAudienceModeratorInfo(string message) => RunOnUi(() => SetOptionalText(AudienceModeratorInfo, message));
 
-    public void SetAudienceModeratorSecondaryInfo(string message) => SetOptionalText(AudienceModeratorSecondaryInfo, message);
+    public void SetAudienceModeratorSecondaryInfo(string message) => RunOnUi(() => SetOptionalText(AudienceModeratorSecondaryInfo, message));
 
     // ----- Werbepause -----
 
-    public void ShowAudienceAdQuestion(AdBreakResult ad)
+    public void ShowAudienceAdQuestion(AdBreakResult ad) => RunOnUi(() =>
     {
         if (ad == null)
             return;
@@ -394,108 +395,108 @@ public partial class GameBoard : UserControl
         }.Where(l => !string.IsNullOrWhiteSpace(l));
         AdQuestionText.Text = string.Join(Environment.NewLine, lines);
         AdQuestionOverlay.Visibility = Visibility.Visible;
-    }
+    });
 
-    public void HideAudienceAdQuestion() => AdQuestionOverlay.Visibility = Visibility.Collapsed;
+    public void HideAudienceAdQuestion() => RunOnUi(() => AdQuestionOverlay.Visibility = Visibility.Collapsed);
 
     /// <summary>Shows the ad screen with the video address; no video is played here.</summary>
-    public Task PlayAudienceAdVideoAsync(AdBreakResult ad)
+    public Task PlayAudienceAdVideoAsync(AdBreakResult ad) => InvokeOnUi(() =>
     {
         var url = ad?.VideoUrls?.FirstOrDefault(u => !string.IsNullOrWhiteSpace(u)) ?? ad?.VideoUrl;
         AdVideoFallbackText.Text = string.IsNullOrWhiteSpace(url) ? "Werbung" : url;
         AdVideoOverlay.Visibility = Visibility.Visible;
         return Task.CompletedTask;
-    }
+    });
 
-    public void HideAudienceAdVideo() => AdVideoOverlay.Visibility = Visibility.Collapsed;
+    public void HideAudienceAdVideo() => RunOnUi(() => AdVideoOverlay.Visibility = Visibility.Collapsed);
 
-    public void ShowAdBreakHint(string text) => SetOptionalText(AdBreakHintText, text);
+    public void ShowAdBreakHint(string text) => RunOnUi(() => SetOptionalText(AdBreakHintText, text));
 
-    public void HideAdBreakHint() => SetOptionalText(AdBreakHintText, null);
+    public void HideAdBreakHint() => RunOnUi(() => SetOptionalText(AdBreakHintText, null));
 
     // ----- Schluss -----
 
-    public void ShowClosingBlackScreen()
+    public void ShowClosingBlackScreen() => RunOnUi(() =>
     {
         _closingPayoutLines.Clear();
         ClosingTitleText.Text = string.Empty;
         ClosingBodyText.Text = string.Empty;
         ClosingOverlay.Visibility = Visibility.Visible;
-    }
+    });
 
-    public void ShowClosingPayoutForCandidate(string? name, string payoutDisplay)
+    public void ShowClosingPayoutForCandidate(string? name, string payoutDisplay) => RunOnUi(() =>
     {
         var line = string.IsNullOrWhiteSpace(name) ? payoutDisplay ?? string.Empty : $"{name}: {payoutDisplay}";
         _closingPayoutLines.Add(line);
         ClosingTitleText.Text = name ?? string.Empty;
         ClosingBodyText.Text = payoutDisplay ?? string.Empty;
         ClosingOverlay.Visibility = Visibility.Visible;
-    }
+    });
 
-    public void ShowClosingPayoutOverview()
+    public void ShowClosingPayoutOverview() => RunOnUi(() =>
     {
         ClosingTitleText.Text = "Auszahlungen";
         ClosingBodyText.Text = string.Join(Environment.NewLine, _closingPayoutLines);
         ClosingOverlay.Visibility = Visibility.Visible;
-    }
+    });
 
-    public void ShowClosingContactScreen(string contactInfo)
+    public void ShowClosingContactScreen(string contactInfo) => RunOnUi(() =>
     {
         ClosingTitleText.Text = string.Empty;
         ClosingBodyText.Text = contactInfo ?? string.Empty;
         ClosingOverlay.Visibility = Visibility.Visible;
-    }
+    });
 
     // ----- Auswahlrunde -----
 
-    public void ShowFastestFingerBoardShellFull()
+    public void ShowFastestFingerBoardShellFull() => RunOnUi(() =>
     {
         FFQuestionText.Text = string.Empty;
         FFAnswersText.Text = string.Empty;
         FFStatusText.Text = string.Empty;
         FastestFingerInputOverlay.Visibility = Visibility.Visible;
-    }
+    });
 
-    public void ShowFastestFingerQuestionOnly(FastestFingerQuestion question)
+    public void ShowFastestFingerQuestionOnly(FastestFingerQuestion question) => RunOnUi(() =>
     {
         _ffQuestion = question;
         FFQuestionText.Text = question?.Frage ?? string.Empty;
         FFAnswersText.Text = string.Empty;
         FastestFingerInputOverlay.Visibility = Visibility.Visible;
-    }
+    });
 
-    public void ShowFastestFingerAnswersHostView() => ShowFastestFingerAnswers();
+    public void ShowFastestFingerAnswersHostView() => RunOnUi(() => ShowFastestFingerAnswers());
 
-    public void ShowFastestFingerAnswers()
+    public void ShowFastestFingerAnswers() => RunOnUi(() =>
     {
         var q = _ffQuestion;
         FFAnswersText.Text = q == null
             ? string.Empty
             : string.Join(Environment.NewLine, $"A: {q.A}", $"B: {q.B}", $"C: {q.C}", $"D: {q.D}");
         FastestFingerInputOverlay.Visibility = Visibility.Visible;
-    }
+    });
 
     /// <summary>During the reveal the candidate screen keeps the question and answers, like the host.</summary>
-    public void KeepFastestFingerCandidateLikeHost() => ShowFastestFingerAnswers();
+    public void KeepFastestFingerCandidateLikeHost() => RunOnUi(() => ShowFastestFingerAnswers());
 
-    public void ShowFastestFingerRevealOverlay(string questionText)
+    public void ShowFastestFingerRevealOverlay(string questionText) => RunOnUi(() =>
     {
         FFRevealHeader.Text = questionText ?? string.Empty;
         foreach (var slot in FfSlotTexts())
             slot.Text = string.Empty;
         FastestFingerRevealOverlay.Visibility = Visibility.Visible;
-    }
+    });
 
-    public void ShowFastestFingerRevealAnswer(int position, char letter, string text)
+    public void ShowFastestFingerRevealAnswer(int position, char letter, string text) => RunOnUi(() =>
     {
         var slots = FfSlotTexts();
         if (position < 1 || position > slots.Length)
             return;
         slots[position - 1].Text = $"{letter}: {text}";
         FastestFingerRevealOverlay.Visibility = Visibility.Visible;
-    }
+    });
 
-    public void ShowFastestFingerWinner(FastestFingerResult result, bool showAllAnswers)
+    public void ShowFastestFingerWinner(FastestFingerResult result, bool showAllAnswers) => RunOnUi(() =>
     {
         if (result == null)
             return;
@@ -506,25 +507,37 @@ public partial class GameBoard : UserControl
                 .Select(r => $"{(r.IsCorrect ? "✓" : "✗")} {r.Name}  {r.Answer}  {r.SubmittedAt}"))
             : string.Empty;
         FastestFingerResultOverlay.Visibility = Visibility.Visible;
-    }
+    });
 
-    public void ShowCandidateIntroSlide(string name, string city)
+    public void ShowCandidateIntroSlide(string name, string city) => RunOnUi(() =>
     {
         CandidateIntroName.Text = name ?? string.Empty;
         CandidateIntroCity.Text = city ?? string.Empty;
         CandidateIntroOverlay.Visibility = Visibility.Visible;
-    }
+    });
 
-    public void HideCandidateIntroSlide() => CandidateIntroOverlay.Visibility = Visibility.Collapsed;
+    public void HideCandidateIntroSlide() => RunOnUi(() => CandidateIntroOverlay.Visibility = Visibility.Collapsed);
 
-    public void HideFastestFingerOverlays()
+    public void HideFastestFingerOverlays() => RunOnUi(() =>
     {
         FastestFingerInputOverlay.Visibility = Visibility.Collapsed;
         FastestFingerRevealOverlay.Visibility = Visibility.Collapsed;
         FastestFingerResultOverlay.Visibility = Visibility.Collapsed;
-    }
+    });
 
     // ----- Hilfen -----
+
+    // The presenters apply server states after their HTTP awaits, off the UI thread: element work
+    // runs on the board's dispatcher (void members queued in order, values waited for).
+    private void RunOnUi(Action action)
+    {
+        if (Dispatcher.CheckAccess())
+            action();
+        else
+            Dispatcher.BeginInvoke(action);
+    }
+
+    private T InvokeOnUi<T>(Func<T> func) => Dispatcher.CheckAccess() ? func() : Dispatcher.Invoke(func);
 
     private void ShowMessageOverlay(string title, string message, BoardOverlayKind kind)
     {

@@ -1,7 +1,7 @@
 /*
  * Holds the question and answer area of a GameBoard. The board places its question and answer
  * elements inside this control; the windows only toggle it, mark it for the audience screen and
- * pass theme tokens to it.
+ * pass theme tokens to it. Both may be called from any thread; they run on the dispatcher.
  */
 using System.Collections.Generic;
 using System.Windows;
@@ -21,11 +21,23 @@ namespace WerWirdMillionaer.Controls
 
         public void SetBoardVisible(bool visible)
         {
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.BeginInvoke(() => SetBoardVisible(visible));
+                return;
+            }
             Visibility = visible ? Visibility.Visible : Visibility.Hidden;
         }
 
         public void ApplyTheme(IReadOnlyDictionary<string, string> tokens)
         {
+            // ServerThemeApplier may call from a background thread: the brushes are set on the dispatcher.
+            if (!Dispatcher.CheckAccess())
+            {
+                Dispatcher.BeginInvoke(() => ApplyTheme(tokens));
+                return;
+            }
+
             // Null or empty token sets change nothing; absent or unparsable tokens are skipped.
             if (tokens == null || tokens.Count == 0)
                 return;

@@ -68,7 +68,15 @@ namespace WerWirdMillionaer.Infrastructure
             _board.HideFastestFingerOverlays();
         }
 
-        private void ShowOrder() => _board.FFStatusText.Text = _order;
+        // Reached from the presenter's poll too (off the UI thread): set on the board's dispatcher.
+        private void ShowOrder()
+        {
+            var order = _order;
+            if (_board.Dispatcher.CheckAccess())
+                _board.FFStatusText.Text = order;
+            else
+                _board.Dispatcher.BeginInvoke(() => _board.FFStatusText.Text = order);
+        }
     }
 
     public static class FastestFingerControllerAccessor
