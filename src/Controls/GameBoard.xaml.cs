@@ -17,6 +17,7 @@ using WerWirdMillionaer.Domain.FastestFinger;
 using WerWirdMillionaer.Domain.Models;
 using WerWirdMillionaer.Infrastructure;
 using WerWirdMillionaer.Presentation;
+using WerWirdMillionaer.Utils;
 
 namespace WerWirdMillionaer.Controls;
 
@@ -527,15 +528,8 @@ public partial class GameBoard : UserControl
 
     // ----- Hilfen -----
 
-    // The presenters apply server states after their HTTP awaits, off the UI thread: element work
-    // runs on the board's dispatcher (void members queued in order, values waited for).
-    private void RunOnUi(Action action)
-    {
-        if (Dispatcher.CheckAccess())
-            action();
-        else
-            Dispatcher.BeginInvoke(action);
-    }
+    // Element work runs on the board's dispatcher: void members queued in order, values waited for.
+    private void RunOnUi(Action action) => Dispatcher.RunOnUi(action);
 
     private T InvokeOnUi<T>(Func<T> func) => Dispatcher.CheckAccess() ? func() : Dispatcher.Invoke(func);
 

@@ -7,6 +7,7 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
+using WerWirdMillionaer.Utils;
 
 namespace WerWirdMillionaer.Controls
 {
@@ -20,24 +21,10 @@ namespace WerWirdMillionaer.Controls
         public bool IsFfAudienceDisplay { get; set; }
 
         public void SetBoardVisible(bool visible)
-        {
-            if (!Dispatcher.CheckAccess())
-            {
-                Dispatcher.BeginInvoke(() => SetBoardVisible(visible));
-                return;
-            }
-            Visibility = visible ? Visibility.Visible : Visibility.Hidden;
-        }
+            => Dispatcher.RunOnUi(() => Visibility = visible ? Visibility.Visible : Visibility.Hidden);
 
-        public void ApplyTheme(IReadOnlyDictionary<string, string> tokens)
+        public void ApplyTheme(IReadOnlyDictionary<string, string> tokens) => Dispatcher.RunOnUi(() =>
         {
-            // ServerThemeApplier may call from a background thread: the brushes are set on the dispatcher.
-            if (!Dispatcher.CheckAccess())
-            {
-                Dispatcher.BeginInvoke(() => ApplyTheme(tokens));
-                return;
-            }
-
             // Null or empty token sets change nothing; absent or unparsable tokens are skipped.
             if (tokens == null || tokens.Count == 0)
                 return;
@@ -46,7 +33,7 @@ namespace WerWirdMillionaer.Controls
                 Background = background;
             if (TryParseBrush(tokens, "question_foreground", out var foreground))
                 Foreground = foreground;
-        }
+        });
 
         private static bool TryParseBrush(IReadOnlyDictionary<string, string> tokens, string key, out SolidColorBrush brush)
         {

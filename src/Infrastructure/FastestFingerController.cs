@@ -72,10 +72,7 @@ namespace WerWirdMillionaer.Infrastructure
         private void ShowOrder()
         {
             var order = _order;
-            if (_board.Dispatcher.CheckAccess())
-                _board.FFStatusText.Text = order;
-            else
-                _board.Dispatcher.BeginInvoke(() => _board.FFStatusText.Text = order);
+            _board.Dispatcher.RunOnUi(() => _board.FFStatusText.Text = order);
         }
     }
 
