@@ -196,7 +196,7 @@ namespace WerWirdMillionaer.Domain.Game
                     ? await _variants.FetchByIdAsync(preferredVariantId.Value).ConfigureAwait(false)
                     : await _variants.GetActiveAsync().ConfigureAwait(false);
 
-                if (dto.Ok && dto.Variant != null && dto.Levels != null && dto.Levels.Length > 0)
+                if (dto != null && dto.Ok && dto.Variant != null && dto.Levels != null && dto.Levels.Length > 0)
                 {
                     return dto;
                 }
