@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Linq;
 
 namespace WerWirdMillionaer
 {
@@ -11,6 +12,11 @@ namespace WerWirdMillionaer
     {
         private static readonly CultureInfo DeCulture = CultureInfo.GetCultureInfo("de-DE");
 
+        private static readonly string[] DePatterns = DeCulture.DateTimeFormat.GetAllDateTimePatterns('G')
+            .Concat(DeCulture.DateTimeFormat.GetAllDateTimePatterns('g'))
+            .Concat(DeCulture.DateTimeFormat.GetAllDateTimePatterns('d'))
+            .ToArray();
+
         /// <summary>
         /// Parst Zeitstempel (mit Offset in lokale Zeit umgerechnet, sonst ohne Kind) und Server-Strings.
         /// </summary>
@@ -19,6 +25,12 @@ namespace WerWirdMillionaer
             timestamp = default;
             if (string.IsNullOrWhiteSpace(value))
                 return false;
+
+            if (DateTime.TryParseExact(value, DePatterns, DeCulture, DateTimeStyles.None, out var deExact))
+            {
+                timestamp = DateTime.SpecifyKind(deExact, DateTimeKind.Unspecified);
+                return true;
+            }
 
             if (DateTimeOffset.TryParse(
                     value,
