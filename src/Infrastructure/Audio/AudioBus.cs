@@ -1419,7 +1419,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 				try
 				{
 					var value = ProbeDurationBlocking(key, path);
-					if (value > TimeSpan.Zero)
+					if (value > TimeSpan.Zero && value != DurationProbePlaceholder)
 					{
 						_durationByKey[key] = value;
 					}
