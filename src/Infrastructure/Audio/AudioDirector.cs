@@ -119,8 +119,8 @@ namespace WerWirdMillionaer.Infrastructure.Audio
                         if (preFadeWait < TimeSpan.Zero) preFadeWait = TimeSpan.Zero;
                         await Task.Delay(preFadeWait).ConfigureAwait(false);
 
-                        if (_hostStage != 1 || myToken != _hostToken) return;
-                        _hostStage = 2; // prewaiting.
+                        if (myToken != _hostToken) return;
+                        if (Interlocked.CompareExchange(ref _hostStage, 2, 1) != 1) return; // prewaiting.
 
                         // V8: Host-PRE-Loopregion mit Crossfade aus dem Manifest, sonst Fallback-Werte.
                         TimeSpan preLoopStart;
@@ -419,9 +419,10 @@ namespace WerWirdMillionaer.Infrastructure.Audio
                 try { await _bus.StopMusicSoftAsync(DefaultBedFadeOut).ConfigureAwait(false); } catch { }
                 try { _bus.StopMusic(); } catch { }
             }
-            try { _bus.StartMusicLoop(targetKey); } catch { }
+            var started = false;
+            try { _bus.StartMusicLoop(targetKey); started = true; } catch { }
             _currentBedKey = targetKey;
-            _bedRunning = true;
+            _bedRunning = started;
         }
     }
 }
