@@ -1542,19 +1542,22 @@ public sealed class AudioEngine : IDisposable
             IDisposable? disposable = null;
             if (cached != null)
             {
-                var offsetSamples = (int)(startOffset.TotalSeconds * _mixFormat.SampleRate * _mixFormat.Channels);
+                var offsetSamples = (int)(startOffset.TotalSeconds * _mixFormat.SampleRate) * _mixFormat.Channels;
                 provider = new CachedOneShotSampleProvider(cached, offsetSamples);
             }
             else
             {
-                var src = CreateNonLoopingFileProvider(path);
-                if (src is AudioFileReader reader && startOffset > TimeSpan.Zero)
+                var reader = CreateReader(path);
+                if (startOffset > TimeSpan.Zero)
                 {
                     var bytePointer = (long)(startOffset.TotalSeconds * reader.WaveFormat.AverageBytesPerSecond);
                     bytePointer -= bytePointer % reader.WaveFormat.BlockAlign;
                     try { reader.Position = Math.Min(bytePointer, reader.Length); }
                     catch { /* best effort */ }
                 }
+                ISampleProvider sp = EnsureChannels(reader.ToSampleProvider(), _mixFormat.Channels);
+                sp = EnsureSampleRate(sp, _mixFormat.SampleRate);
+                var src = new DisposableSampleProvider(sp, reader);
                 provider = src;
                 disposable = src as IDisposable;
             }
@@ -1586,6 +1589,14 @@ public sealed class AudioEngine : IDisposable
     private async Task StopOneShotAfterAsync(FadeSlot slot, TimeSpan stopAfter)
     {
         var ms = Math.Max(0, (int)stopAfter.TotalMilliseconds);
+
+        slot.BeginStopOnEnd(() =>
+        {
+            lock (_lock)
+            {
+                _oneShots.Remove(slot);
+            }
+        });
 
         try { await Task.Delay(ms).ConfigureAwait(false); } catch { /* ignore */ }
 
@@ -1788,6 +1799,7 @@ public sealed class AudioEngine : IDisposable
         if (_loopingSfx != null) return true;
         if (_overlayLoopingSfx != null) return true;
         if (_stoppableOneShot != null) return true;
+        if (_announcementOneShot != null) return true;
         if (_ambientOneShots.Count > 0) return true;
         if (_oneShots.Count > 0) return true;
         if (_uiOneShots.Count > 0) return true;
@@ -1878,22 +1890,34 @@ public sealed class AudioEngine : IDisposable
     {
         lock (_lock)
         {
-            try { StopMusic(); } catch { }
-            try { StopLoopingSfx(); } catch { }
-            try { StopAllOneShotSfx(flushOutputIfNoMusic: true); } catch { }
-            try { StopUiClicks(0); } catch { }
-            try { _stoppableOneShot?.BeginStop(0, FadeCurve.Linear); } catch { }
+            try { _out?.Stop(); } catch { }
+            try { (_out as IDisposable)?.Dispose(); } catch { }
+            _out = null;
+
+            try { _music?.BeginStop(-1, FadeCurve.Linear); } catch { }
+            _music = null;
+            _loopingSfxEpoch++;
+            try { _loopingSfx?.BeginStop(-1, FadeCurve.Linear); } catch { }
+            _loopingSfx = null;
+            foreach (var slot in _oneShots)
+            {
+                try { slot.BeginStop(-1, FadeCurve.Linear); } catch { }
+            }
+            _oneShots.Clear();
+            foreach (var slot in _uiOneShots)
+            {
+                try { slot.BeginStop(-1, FadeCurve.Linear); } catch { }
+            }
+            _uiOneShots.Clear();
+            try { _stoppableOneShot?.BeginStop(-1, FadeCurve.Linear); } catch { }
 
             _stoppableOneShot = null;
             foreach (var slot in _ambientOneShots)
             {
-                try { slot.BeginStop(0, FadeCurve.Linear); } catch { }
+                try { slot.BeginStop(-1, FadeCurve.Linear); } catch { }
             }
             _ambientOneShots.Clear();
 
-            try { _out?.Stop(); } catch { }
-            try { (_out as IDisposable)?.Dispose(); } catch { }
-            _out = null;
             _mixer = null;
 
             foreach (var c in _cache)
@@ -1992,7 +2016,7 @@ public sealed class AudioEngine : IDisposable
         {
             if (!_added) return;
 
-            var ms = fadeMs <= 0 ? FadeOutMs : fadeMs;
+            var ms = fadeMs == 0 ? FadeOutMs : Math.Max(0, fadeMs);
             _fader.FadeTo(0f, ms, curve, DisposeCore);
         }
 
@@ -2084,15 +2108,15 @@ public sealed class AudioEngine : IDisposable
         public int Read(float[] buffer, int offset, int count)
         {
             var read = _source.Read(buffer, offset, count);
+            if (read < count && _stopOnEnd)
+            {
+                _stopOnEnd = false;
+                var cb = _onEnd;
+                _onEnd = null;
+                if (cb != null) Task.Run(cb);
+            }
             if (read <= 0)
             {
-                if (_stopOnEnd)
-                {
-                    _stopOnEnd = false;
-                    var cb = _onEnd;
-                    _onEnd = null;
-                    cb?.Invoke();
-                }
                 return 0;
             }
 
@@ -2490,14 +2514,14 @@ public sealed class AudioEngine : IDisposable
         {
             var secs = Math.Max(0.0, t.TotalSeconds);
             var frames = secs * fmt.SampleRate;
-            return (int)(frames * fmt.Channels);
+            return (int)frames * fmt.Channels;
         }
 
         private static int MsToSamples(int ms, WaveFormat fmt)
         {
             var secs = Math.Max(0, ms) / 1000.0;
             var frames = secs * fmt.SampleRate;
-            return (int)(frames * fmt.Channels);
+            return (int)frames * fmt.Channels;
         }
     }
 
