@@ -29,6 +29,7 @@ internal static class AudioOutputSelector
         {
             _deviceNameFilter = env.Trim();
             try { Log.AudioInfo("Audio output filter from env WWM_AUDIO_DEVICE: {0}", _deviceNameFilter); } catch { }
+            return;
         }
 
         try
