@@ -150,9 +150,17 @@ internal sealed class DirectSoundPlayer : IDisposable
         using MMDevice device = AudioOutputSelector.GetRenderDevice();
         _lastDeviceName = device.FriendlyName;
         var wasapi = new WasapiOut(device, AudioClientShareMode.Shared, useEventSync: eventSync, latency: 200);
-        wasapi.Init(provider);
-        WindowsAudioSessionHelper.EnsureAppAudible(1f);
-        wasapi.Play();
+        try
+        {
+            wasapi.Init(provider);
+            WindowsAudioSessionHelper.EnsureAppAudible(1f);
+            wasapi.Play();
+        }
+        catch
+        {
+            try { wasapi.Dispose(); } catch { }
+            throw;
+        }
         _player = wasapi;
     }
 
@@ -161,9 +169,17 @@ internal sealed class DirectSoundPlayer : IDisposable
         Stop_NoLock();
         _playback = LoadFileToMemory(path, out _);
         var wo = new WaveOutEvent { DesiredLatency = 120, DeviceNumber = -1 };
-        wo.Init(_playback);
-        WindowsAudioSessionHelper.EnsureAppAudible(1f);
-        wo.Play();
+        try
+        {
+            wo.Init(_playback);
+            WindowsAudioSessionHelper.EnsureAppAudible(1f);
+            wo.Play();
+        }
+        catch
+        {
+            try { wo.Dispose(); } catch { }
+            throw;
+        }
         _player = wo;
         _lastDeviceName = "WaveOut(-1)";
     }
