@@ -256,8 +256,26 @@ internal static class GameMenuMusicController
             if (!IsLoopActiveOnBus())
                 return false;
 
+            bool accepted;
             lock (Gate)
-                _playing = true;
+            {
+                accepted = !playbackCt.IsCancellationRequested && GameMenuMusicGate.IsGenerationCurrent(generation);
+                if (accepted)
+                    _playing = true;
+            }
+
+            if (!accepted)
+            {
+                try
+                {
+                    bus.StopLoopingSfx();
+                }
+                catch
+                {
+                }
+
+                return false;
+            }
 
             try
             {
@@ -273,6 +291,14 @@ internal static class GameMenuMusicController
         {
             lock (Gate)
                 _playing = false;
+            try
+            {
+                bus.StopLoopingSfx();
+            }
+            catch
+            {
+            }
+
             try
             {
                 StopImmediate();
