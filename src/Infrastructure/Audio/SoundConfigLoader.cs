@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Net.Http;
 using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 using System.Threading.Tasks;
 
 namespace WerWirdMillionaer.Infrastructure.Audio
@@ -14,6 +15,31 @@ namespace WerWirdMillionaer.Infrastructure.Audio
             ReadCommentHandling = JsonCommentHandling.Skip,
             AllowTrailingCommas = true
         };
+
+        // Variante: fehlende Felder bleiben leer/0, damit im Merge die Basis-Datei gewinnt
+        private static readonly JsonSerializerOptions _variantOpt = new JsonSerializerOptions(_opt)
+        {
+            TypeInfoResolver = new DefaultJsonTypeInfoResolver
+            {
+                Modifiers =
+                {
+                    ti =>
+                    {
+                        if (ti.Type == typeof(SoundConfig)) ti.CreateObject = () => new SoundConfig { Host = BlankHost(), Ui = BlankUi() };
+                        if (ti.Type == typeof(SoundConfig.HostSequenceConfig)) ti.CreateObject = BlankHost;
+                        if (ti.Type == typeof(SoundConfig.UiSfxConfig)) ti.CreateObject = BlankUi;
+                    }
+                }
+            }
+        };
+
+        private static SoundConfig.HostSequenceConfig BlankHost() => new SoundConfig.HostSequenceConfig
+        {
+            IntroKey = "", PreKey = "", EntranceKey = "", AudienceApplauseKey = "",
+            IntroDurationSeconds = 0, IntroToPreCrossfadeMs = 0, PreToEntranceCrossfadeMs = 0, TinyFadeInMs = 0, AudienceApplauseDelayMs = 0, PreEntranceAutoTriggerMs = 0
+        };
+
+        private static SoundConfig.UiSfxConfig BlankUi() => new SoundConfig.UiSfxConfig { HotseatIntroKey = "", LightsDownKey = "" };
 
         public static async Task<SoundConfig> LoadAsync()
         {
@@ -29,7 +55,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
             if (!string.IsNullOrWhiteSpace(variantKey))
             {
                 var variantPath = Path.Combine(configDir, $"sound_config.{variantKey}.json");
-                var overrideCfg = await TryLoadAsync(variantPath).ConfigureAwait(false);
+                var overrideCfg = await TryLoadAsync(variantPath, _variantOpt).ConfigureAwait(false);
                 if (overrideCfg != null)
                 {
                     cfg = Merge(cfg, overrideCfg, variantKey);
@@ -76,7 +102,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
             }
         }
 
-        private static async Task<SoundConfig?> TryLoadAsync(string path)
+        private static async Task<SoundConfig?> TryLoadAsync(string path, JsonSerializerOptions? options = null)
         {
             try
             {
@@ -91,7 +117,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
                     return null;
                 }
 
-                return JsonSerializer.Deserialize<SoundConfig>(json, _opt);
+                return JsonSerializer.Deserialize<SoundConfig>(json, options ?? _opt);
             }
             catch
             {
