@@ -13,16 +13,21 @@ namespace WerWirdMillionaer.Infrastructure.Audio
         private IWavePlayer? _waveOut;
         private WaveStream? _reader;
         private CancellationTokenSource? _cts;
+        private readonly object _sync = new object();
 
         public async Task PlayWavFromUrlAsync(string url, CancellationToken ct = default)
         {
             if (string.IsNullOrWhiteSpace(url))
                 return;
 
-            Stop();
+            CancellationToken token;
+            lock (_sync)
+            {
+                Stop();
 
-            _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-            var token = _cts.Token;
+                _cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+                token = _cts.Token;
+            }
 
             byte[] bytes;
             try
@@ -37,7 +42,13 @@ namespace WerWirdMillionaer.Infrastructure.Audio
             if (bytes == null || bytes.Length < 44)
                 return;
 
-            PlayWavBytes(bytes);
+            lock (_sync)
+            {
+                if (token.IsCancellationRequested)
+                    return;
+
+                PlayWavBytes(bytes);
+            }
         }
 
         public void PlayWavFromBytes(byte[] bytes)
@@ -45,9 +56,12 @@ namespace WerWirdMillionaer.Infrastructure.Audio
             if (bytes == null || bytes.Length < 44)
                 return;
 
-            Stop();
-            _cts = new CancellationTokenSource();
-            PlayWavBytes(bytes);
+            lock (_sync)
+            {
+                Stop();
+                _cts = new CancellationTokenSource();
+                PlayWavBytes(bytes);
+            }
         }
 
         private void PlayWavBytes(byte[] bytes)
@@ -72,16 +86,19 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 
         public void Stop()
         {
-            try { _cts?.Cancel(); } catch { /* ignore */ }
+            lock (_sync)
+            {
+                try { _cts?.Cancel(); } catch { /* ignore */ }
 
-            try { _waveOut?.Stop(); } catch { /* ignore */ }
-            try { _waveOut?.Dispose(); } catch { /* ignore */ }
-            try { _reader?.Dispose(); } catch { /* ignore */ }
-            try { _cts?.Dispose(); } catch { /* ignore */ }
+                try { _waveOut?.Stop(); } catch { /* ignore */ }
+                try { _waveOut?.Dispose(); } catch { /* ignore */ }
+                try { _reader?.Dispose(); } catch { /* ignore */ }
+                try { _cts?.Dispose(); } catch { /* ignore */ }
 
-            _waveOut = null;
-            _reader = null;
-            _cts = null;
+                _waveOut = null;
+                _reader = null;
+                _cts = null;
+            }
         }
 
         public void Dispose() => Stop();
