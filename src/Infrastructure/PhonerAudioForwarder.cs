@@ -56,7 +56,7 @@ namespace WerWirdMillionaer.Infrastructure {
             _ = Task.Run(async () => {
                 try {
                     // Capture begins only after the server accepts "start"; a failed request
-                    // throws, and the catch calls Stop, which posts "stop" for this session.
+                    // throws, and the catch stops this session if it is still the active one.
                     await PostActionAsync("start", sessionId).ConfigureAwait(false);
                     BeginCapture(sessionId);
                 } catch (Exception ex) {
@@ -65,7 +65,9 @@ namespace WerWirdMillionaer.Infrastructure {
                         Log.Warn("PhonerAudioForwarder start failed: {0}", ex.Message);
                     } catch {
                     }
-                    Stop();
+                    lock (_sync) {
+                        if (_activeSessionId == sessionId) StopInternal(sendStop: true);
+                    }
                 }
             });
         }
@@ -114,6 +116,7 @@ namespace WerWirdMillionaer.Infrastructure {
 
         private void FlushTick() {
             byte[] wavBytes;
+            int sessionId;
             lock (_sync) {
                 // Nothing is sent when no session is active, capture is torn down, or no bytes
                 // arrived since the last tick.
@@ -121,13 +124,14 @@ namespace WerWirdMillionaer.Infrastructure {
                 // Each chunk is a standalone WAV with its own header, e.g. 450 ms of 48 kHz stereo
                 // 32-bit audio is 48000 × 2 × 4 × 0.45 = 172,800 bytes plus the header.
                 wavBytes = BuildWav(_buffer.ToArray(), _waveFormat);
+                sessionId = _activeSessionId;
                 // Emptied so the next chunk holds only audio recorded after this tick.
                 _buffer.SetLength(0);
                 _buffer.Position = 0;
             }
             if (wavBytes.Length == 0) return;
             // The post is not awaited, so the timer thread does not wait on the network.
-            _ = PostAppendAsync(_activeSessionId, wavBytes);
+            _ = PostAppendAsync(sessionId, wavBytes);
         }
 
         /// <summary>
@@ -142,15 +146,18 @@ namespace WerWirdMillionaer.Infrastructure {
             } catch {
             }
             _flushTimer = null;
-            try {
-                _capture?.StopRecording();
-            } catch {
-            }
-            try {
-                _capture?.Dispose();
-            } catch {
-            }
+            var capture = _capture;
             _capture = null;
+            _ = Task.Run(() => {
+                try {
+                    capture?.StopRecording();
+                } catch {
+                }
+                try {
+                    capture?.Dispose();
+                } catch {
+                }
+            });
             try {
                 _buffer?.Dispose();
             } catch {
