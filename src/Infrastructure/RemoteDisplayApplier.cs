@@ -92,6 +92,7 @@ internal sealed class RemoteDisplayApplier
 
         if (phone?.CountdownActive == true)
         {
+            _answerTimerPaused = false;
             SyncPhoneCountdown(view, phone);
             ApplyPhoneTextOverlay(view, state, phone);
             ApplyAudienceLifelineUi(view, state);
