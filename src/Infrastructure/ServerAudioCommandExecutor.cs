@@ -86,8 +86,15 @@ namespace WerWirdMillionaer.Infrastructure
 
             if (!ShouldPreserveActiveChain(commands))
                 CancelChain();
+            var previousCts = _chainCts;
             _chainCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             var chainCt = _chainCts.Token;
+            if (previousCts != null)
+                chainCt.Register(() =>
+                {
+                    try { previousCts.Cancel(); } catch { }
+                    try { previousCts.Dispose(); } catch { }
+                });
 
             if (stateSeq > 0)
                 _lastExecutedSeq = stateSeq;
@@ -393,6 +400,9 @@ namespace WerWirdMillionaer.Infrastructure
 
         private static async Task<bool> WaitForAbsoluteDelayAsync(int delayMs, Stopwatch sequenceClock, CancellationToken ct)
         {
+            if (ct.IsCancellationRequested)
+                return false;
+
             if (delayMs <= 0)
                 return true;
 
