@@ -245,6 +245,9 @@ public sealed class ServerGameOrchestrator
             return;
         }
 
+        if (incoming.Seq > 0 && incoming.Seq < _lastSeq)
+            return;
+
         LastState.AllowedActions = incoming.AllowedActions ?? Array.Empty<string>();
         LastState.Phase = incoming.Phase;
         LastState.PregameStage = incoming.PregameStage;
