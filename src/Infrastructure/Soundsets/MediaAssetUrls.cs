@@ -32,9 +32,9 @@ public static class MediaAssetUrls
         if (u.StartsWith("http://", StringComparison.OrdinalIgnoreCase) ||
             u.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
         {
-            // Keep the query string
+            // Keep only the path; the query string is not part of the file name
             var uri = new Uri(u);
-            u = uri.AbsolutePath + uri.Query;
+            u = uri.AbsolutePath;
         }
 
         // Normalize relative URLs beginning with /wwm/assets/media/
