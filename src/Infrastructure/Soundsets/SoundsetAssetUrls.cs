@@ -41,7 +41,7 @@ public static class SoundsetAssetUrls
             // Only the path and query are kept, so the host of a legacy absolute URL is dropped. A
             // malformed absolute URL throws UriFormatException here.
             var uri = new Uri(u);
-            u = uri.AbsolutePath + uri.Query;
+            u = Uri.UnescapeDataString(uri.AbsolutePath) + uri.Query;
         }
 
         string relative;
