@@ -287,7 +287,7 @@ public sealed class AdBreakFlow
 
     private void UpdateHints(int stage, AdBreakPayloadDto? payload)
     {
-        if (payload == null)
+        if (payload == null || _adminHintVisible)
             return;
 
         if (UsesContestantAdHint)
