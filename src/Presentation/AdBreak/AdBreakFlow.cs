@@ -42,6 +42,11 @@ namespace WerWirdMillionaer.Presentation.AdBreak
         /// </summary>
         private bool _videoPlaying;
         /// <summary>
+        /// Counts video starts, so a playback task only clears _videoPlaying for its own start.
+        /// </summary>
+        private int _videoGeneration;
+        private readonly object _videoLock = new object();
+        /// <summary>
         /// Remembers that the admin-control message is on screen, so it is removed once, when admin
         /// control ends, rather than on every snapshot.
         /// </summary>
@@ -308,17 +313,23 @@ namespace WerWirdMillionaer.Presentation.AdBreak
 
             // The flag is set before the fire-and-forget start, so a snapshot that arrives during
             // playback cannot start another video.
-            _videoPlaying = true;
+            lock (_videoLock)
+            {
+                _videoGeneration++;
+                _videoPlaying = true;
+            }
             _ = PlayVideoSafeAsync(ad);
         }
 
         /// <summary>
         /// Any playback error is swallowed, so the discarded task never faults. The finally block
-        /// frees _videoPlaying whether playback ended or failed. Because of ConfigureAwait(false),
+        /// frees _videoPlaying whether playback ended or failed, unless a newer video has started
+        /// since. Because of ConfigureAwait(false),
         /// that reset may run off the calling thread.
         /// </summary>
         private async Task PlayVideoSafeAsync(AdBreakResult ad)
         {
+            int generation = _videoGeneration;
             try
             {
                 if (_audienceView != null)
@@ -332,7 +343,13 @@ namespace WerWirdMillionaer.Presentation.AdBreak
             }
             finally
             {
-                _videoPlaying = false;
+                lock (_videoLock)
+                {
+                    if (generation == _videoGeneration)
+                    {
+                        _videoPlaying = false;
+                    }
+                }
             }
         }
 
