@@ -134,7 +134,7 @@ public sealed class FastestFingerFlow
             _lastFfRevealIndex = -1;
         }
 
-        if (stage != _lastFfStage)
+        if (stage != _lastFfStage && !(stage == 8 && _lastFfStage == 9))
         {
             ApplyFfStageTransition(state, stage);
             _lastFfStage = stage;
