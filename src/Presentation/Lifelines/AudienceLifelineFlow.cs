@@ -11,6 +11,7 @@ namespace WerWirdMillionaer.Presentation.Lifelines
     {
         private readonly AudioUrlPlayer _primaryPlayer = new AudioUrlPlayer();
         private readonly AudioUrlPlayer _secondaryPlayer = new AudioUrlPlayer();
+        private readonly SemaphoreSlim _applyLock = new SemaphoreSlim(1, 1);
 
         private const string AudienceReadFile = "/wwm/assets/soundsets/Germany/SFX/lifelines/ask_the_audience_raed.ogg";
         private const string AudienceVoteFile = "/wwm/assets/soundsets/Germany/SFX/lifelines/ask_the_audience_vote.ogg";
@@ -147,10 +148,13 @@ namespace WerWirdMillionaer.Presentation.Lifelines
                     }
                 }
 
-                await ApplyFlowStateAsync(flow, _flowPollCts?.Token ?? CancellationToken.None).ConfigureAwait(false);
+                await _applyLock.WaitAsync().ConfigureAwait(false);
+                try { await ApplyFlowStateAsync(flow, _flowPollCts?.Token ?? CancellationToken.None).ConfigureAwait(false); }
+                finally { _applyLock.Release(); }
             }
             catch (Exception ex)
             {
+                try { _flowPollCts?.Cancel(); } catch { }
                 try { _view.HideLoading(); } catch { }
                 _view.ShowError("Publikum fehlgeschlagen: " + ex.Message);
                 StopAudio();
@@ -199,8 +203,12 @@ namespace WerWirdMillionaer.Presentation.Lifelines
                 while (!token.IsCancellationRequested)
                 {
                     await Task.Delay(100, token).ConfigureAwait(false);
-                    var flow = await _lifelineApi.AudienceFlowGetAsync(sessionId, questionId).ConfigureAwait(false);
-                    await ApplyFlowStateAsync(flow, token).ConfigureAwait(false);
+                    AudienceFlowState flow;
+                    try { flow = await _lifelineApi.AudienceFlowGetAsync(sessionId, questionId).ConfigureAwait(false); }
+                    catch { continue; }
+                    await _applyLock.WaitAsync(token).ConfigureAwait(false);
+                    try { await ApplyFlowStateAsync(flow, token).ConfigureAwait(false); }
+                    finally { _applyLock.Release(); }
                     if (flow == null || flow.Done || string.Equals(flow.Phase, "done", StringComparison.OrdinalIgnoreCase))
                         break;
                 }
