@@ -52,6 +52,7 @@ namespace WerWirdMillionaer.Presentation.Lifelines
         private bool _textAnswerPending;
         private string _textAnswerText = string.Empty;
         private DateTime _lastTriggerUtc = DateTime.MinValue;
+        private readonly SemaphoreSlim _applyGate = new(1, 1);
 
         public PhoneLifelineFlow(
             IGameView view,
@@ -201,7 +202,15 @@ namespace WerWirdMillionaer.Presentation.Lifelines
                     }
                 }
 
-                await ApplyFlowStateAsync(flow, _flowPollCts?.Token ?? CancellationToken.None).ConfigureAwait(false);
+                await _applyGate.WaitAsync().ConfigureAwait(false);
+                try
+                {
+                    await ApplyFlowStateAsync(flow, _flowPollCts?.Token ?? CancellationToken.None).ConfigureAwait(false);
+                }
+                finally
+                {
+                    _applyGate.Release();
+                }
             }
             catch (Exception ex)
             {
@@ -253,6 +262,7 @@ namespace WerWirdMillionaer.Presentation.Lifelines
 
         public void HardReset()
         {
+            try { _flowPollCts?.Cancel(); } catch { }
             try { _introCts?.Cancel(); } catch { }
             try { _answerCts?.Cancel(); } catch { }
             try { _callCts?.Cancel(); } catch { }
@@ -296,8 +306,25 @@ namespace WerWirdMillionaer.Presentation.Lifelines
                 {
                     await Task.Delay(100, token).ConfigureAwait(false);
 
-                    var flow = await _lifelineApi.PhoneFlowGetAsync(sessionId, questionId).ConfigureAwait(false);
-                    await ApplyFlowStateAsync(flow, token).ConfigureAwait(false);
+                    PhoneFlowState? flow;
+                    try
+                    {
+                        flow = await _lifelineApi.PhoneFlowGetAsync(sessionId, questionId).ConfigureAwait(false);
+                    }
+                    catch (Exception) when (!token.IsCancellationRequested)
+                    {
+                        continue;
+                    }
+
+                    await _applyGate.WaitAsync(token).ConfigureAwait(false);
+                    try
+                    {
+                        await ApplyFlowStateAsync(flow, token).ConfigureAwait(false);
+                    }
+                    finally
+                    {
+                        _applyGate.Release();
+                    }
 
                     if (flow is null || flow.Done || string.Equals(flow.Phase, "done", StringComparison.OrdinalIgnoreCase))
                         break;
