@@ -27,6 +27,7 @@ public sealed class RemoteCandidatePresenter
     private int _boundSessionId;
     private ServerGameState _lastState;
     private bool _regularQuestionMirrored;
+    private bool _pollInFlight;
 
     public RemoteCandidatePresenter(IGameView view)
     {
@@ -41,14 +42,17 @@ public sealed class RemoteCandidatePresenter
         };
         ServerAudioCommandExecutor.OnHidePayoutOverlay = _hidePayoutOverlayHandler;
         ServerAudioCommandExecutor.OnContestantLeavingSoundStarted = ApplyRemoteAudiencePayoutOnLeavingSound;
-        PostWrongLeavingBlackoutSync.BlackoutRequested += _ => ApplyRemoteUiBlackout();
+        PostWrongLeavingBlackoutSync.BlackoutRequested += OnBlackoutRequested;
         _pollTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
         _pollTimer.Tick += (_, _) => _ = PollAndApplyAsync();
     }
 
+    private void OnBlackoutRequested(bool hideKip) => ApplyRemoteUiBlackout();
+
     public void Stop()
     {
         _pollTimer.Stop();
+        PostWrongLeavingBlackoutSync.BlackoutRequested -= OnBlackoutRequested;
         if (ServerAudioCommandExecutor.OnUiBlackout != null)
         {
             ServerAudioCommandExecutor.OnUiBlackout = null;
@@ -235,6 +239,8 @@ public sealed class RemoteCandidatePresenter
             try { AppWindows.Audience?.ResetUIToMainMenu(); } catch { }
             try { AppWindows.Contestant?.ResetUIToMainMenu(); } catch { }
             _view.ShowLoading("Warte auf Spielstart...");
+            PostWrongLeavingBlackoutSync.BlackoutRequested -= OnBlackoutRequested;
+            PostWrongLeavingBlackoutSync.BlackoutRequested += OnBlackoutRequested;
             _pollTimer.Start();
         }
         catch (Exception ex)
@@ -253,9 +259,15 @@ public sealed class RemoteCandidatePresenter
 
     private async Task PollAndApplyAsync()
     {
+        if (_pollInFlight)
+        {
+            return;
+        }
+
+        _pollInFlight = true;
         try
         {
-            var state = await _client.PullAsync(_boundSessionId).ConfigureAwait(false);
+            var state = await _client.PullAsync(_boundSessionId).ConfigureAwait(true);
             if (state == null)
             {
                 return;
@@ -287,6 +299,10 @@ public sealed class RemoteCandidatePresenter
         }
         catch
         {
+        }
+        finally
+        {
+            _pollInFlight = false;
         }
     }
 
