@@ -11,6 +11,7 @@
  */
 using System;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Threading;
@@ -59,6 +60,8 @@ namespace WerWirdMillionaer.Presentation
         /// path rather than the diff.
         /// </summary>
         private ServerGameState _lastState;
+        /// <summary>1 while a poll is running; a tick that arrives meanwhile does not start another poll.</summary>
+        private int _pollBusy;
 
         /// <summary>
         /// The executor callbacks are static, so assigning them here replaces whatever a previously
@@ -83,7 +86,7 @@ namespace WerWirdMillionaer.Presentation
                 PostWrongLeavingBlackoutSync.RequestBlackout(hideKip);
             ServerAudioCommandExecutor.OnHidePayoutOverlay = _hidePayoutOverlayHandler;
             ServerAudioCommandExecutor.OnContestantLeavingSoundStarted = ApplyRemoteAudiencePayoutOnLeavingSound;
-            PostWrongLeavingBlackoutSync.BlackoutRequested += _ => ApplyRemoteUiBlackout();
+            PostWrongLeavingBlackoutSync.BlackoutRequested += OnBlackoutRequested;
 
             _pollTimer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(500) };
             // The returned task is discarded; PollAndApplyAsync swallows its own exceptions, so
@@ -95,6 +98,7 @@ namespace WerWirdMillionaer.Presentation
         public void Stop()
         {
             _pollTimer.Stop();
+            PostWrongLeavingBlackoutSync.BlackoutRequested -= OnBlackoutRequested;
             if (ServerAudioCommandExecutor.OnUiBlackout != null)
                 ServerAudioCommandExecutor.OnUiBlackout = null;
             // These two callbacks are cleared only while they still point at this presenter's
@@ -105,6 +109,8 @@ namespace WerWirdMillionaer.Presentation
             if (ServerAudioCommandExecutor.OnContestantLeavingSoundStarted == ApplyRemoteAudiencePayoutOnLeavingSound)
                 ServerAudioCommandExecutor.OnContestantLeavingSoundStarted = null;
         }
+
+        private void OnBlackoutRequested(bool hideKip) => ApplyRemoteUiBlackout();
 
         /// <summary>Wrong-leaving fanfare on this machine: clear Host/Guest UI, keep audience payout card visible.</summary>
         private void ApplyRemoteUiBlackout()
@@ -307,6 +313,8 @@ namespace WerWirdMillionaer.Presentation
                 _view.ShowLoading(ServerTexts.T("remote_waiting_for_start"));
                 // Polling starts only after the whole setup succeeded; on an exception the timer
                 // is never started.
+                PostWrongLeavingBlackoutSync.BlackoutRequested -= OnBlackoutRequested;
+                PostWrongLeavingBlackoutSync.BlackoutRequested += OnBlackoutRequested;
                 _pollTimer.Start();
             }
             catch (Exception ex)
@@ -327,6 +335,8 @@ namespace WerWirdMillionaer.Presentation
 
         private async Task PollAndApplyAsync()
         {
+            if (Interlocked.Exchange(ref _pollBusy, 1) != 0)
+                return;
             try
             {
                 // ConfigureAwait(false) means the rest of this method may run off the UI thread,
@@ -379,6 +389,10 @@ namespace WerWirdMillionaer.Presentation
             catch
             {
                 // Keep last frame; transient network/server errors must not crash the read-only overlay.
+            }
+            finally
+            {
+                Interlocked.Exchange(ref _pollBusy, 0);
             }
         }
 
