@@ -266,12 +266,13 @@ namespace WerWirdMillionaer.UI
             ClientBootstrapCountryPackage package,
             bool isHighSpeed)
         {
+            var countryName = string.IsNullOrWhiteSpace(group.CountryLabel) ? group.Country : group.CountryLabel;
             if (isHighSpeed)
             {
-                return $"High-Speed-Modus für {group.CountryLabel} – baut auf der TV-Version 2026 auf.";
+                return $"High-Speed-Modus für {countryName} – baut auf der TV-Version 2026 auf.";
             }
 
-            return $"TV-Version 2026 für {group.CountryLabel} – länderspezifisches Regelwerk, Design und Soundset.";
+            return $"TV-Version 2026 für {countryName} – länderspezifisches Regelwerk, Design und Soundset.";
         }
 
         private void PackageCard_Click(object sender, RoutedEventArgs e)
