@@ -63,6 +63,7 @@ public partial class LaunchPrepareWindow : Window
     private void OnWindowClosed(object? sender, EventArgs e)
     {
         StopFactsRotation();
+        StopIndeterminateAnimation();
         if (_facts.Count > 0)
             ShowFactsService.AdvancePersistedIndex(_factIndex, _facts.Count);
     }
