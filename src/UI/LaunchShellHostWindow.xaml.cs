@@ -379,6 +379,7 @@ public partial class LaunchShellHostWindow : Window
             {
                 _cachedDisplayName = null;
                 _cachedRegistrationStatus = null;
+                ShowLoginStatus(string.Empty);
                 return;
             }
 
