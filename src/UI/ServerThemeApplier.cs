@@ -423,7 +423,7 @@ public static class ServerThemeApplier
             return;
         }
 
-        TryCreateBrush(tokens, "lifeline_chip_foreground", out var chipFg);
+        Brush? chipFg = TryCreateBrush(tokens, "lifeline_chip_foreground", out var parsedChipFg) ? parsedChipFg : null;
 
         WalkBorders(board, chip =>
         {
