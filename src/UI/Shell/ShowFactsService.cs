@@ -196,7 +196,7 @@ internal static class ShowFactsService
             yield break;
         }
 
-        string[] parts = text.Split(new[] { '.', '!', '?' }, System.StringSplitOptions.RemoveEmptyEntries);
+        string[] parts = System.Text.RegularExpressions.Regex.Split(text, @"(?<=(?<!\d)[.!?])\s+(?=[A-ZÄÖÜ])");
         foreach (string part in parts)
         {
             string trimmed = part.Trim();
@@ -205,7 +205,7 @@ internal static class ShowFactsService
                 continue;
             }
 
-            yield return trimmed.EndsWith('.') ? trimmed : trimmed + ".";
+            yield return trimmed.EndsWith('.') || trimmed.EndsWith('!') || trimmed.EndsWith('?') ? trimmed : trimmed + ".";
         }
     }
 
