@@ -136,7 +136,16 @@ namespace WerWirdMillionaer.Utils
                 var tempPath = await DownloadToTempAsync(url, linkedCt).ConfigureAwait(false);
                 _currentTempPath = tempPath;
 
-                var source = CreateReader(tempPath);
+                WaveStream source;
+                try
+                {
+                    source = CreateReader(tempPath);
+                }
+                catch
+                {
+                    CleanupTemp();
+                    throw;
+                }
                 var loop = new LoopStream(source);
 
                 var output = new WaveOutEvent
@@ -146,7 +155,22 @@ namespace WerWirdMillionaer.Utils
                 };
                 _output = output;
 
-                output.Init(loop);
+                try
+                {
+                    output.Init(loop);
+                }
+                catch
+                {
+                    try { output.Dispose(); } catch { }
+                    try { loop.Dispose(); } catch { }
+                    try { source.Dispose(); } catch { }
+
+                    if (ReferenceEquals(_output, output))
+                        _output = null;
+
+                    CleanupTemp();
+                    throw;
+                }
 
                 lock (_volumeSync)
                     output.Volume = _desiredVolume;
@@ -175,7 +199,9 @@ namespace WerWirdMillionaer.Utils
                         if (ReferenceEquals(_output, output))
                             _output = null;
 
-                        CleanupTemp();
+                        try { File.Delete(tempPath); } catch { }
+                        if (_currentTempPath == tempPath)
+                            _currentTempPath = null;
                     }
                 });
             }
@@ -325,6 +351,7 @@ namespace WerWirdMillionaer.Utils
         private void StopInternal()
         {
             try { _output?.Stop(); } catch { }
+            try { _playbackCts?.Cancel(); } catch { }
             try { _playbackCts?.Dispose(); } catch { }
             _playbackCts = null;
         }
