@@ -168,7 +168,7 @@ namespace WerWirdMillionaer.Utils
         public static Task<ImageSource?> PreloadAsync(string url, CancellationToken ct = default)
         {
             url = ResolveUrl(url);
-            return InFlightDownloads.GetOrAdd(url, _ => DownloadCoreAsync(url, ct));
+            return InFlightDownloads.GetOrAdd(url, _ => DownloadCoreAsync(url, CancellationToken.None)).WaitAsync(ct);
         }
 
         public static async Task<BitmapImage?> PreloadBitmapAsync(string url, CancellationToken ct = default)
