@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using System.Threading.Tasks;
 using WerWirdMillionaer.Infrastructure.Audio;
 
@@ -23,10 +24,19 @@ namespace WerWirdMillionaer.Utils
 
         public async Task StartIntroAsync()
         {
-            if (_stage != 0)
+            if (Interlocked.CompareExchange(ref _stage, 1, 0) != 0)
                 return;
 
-            var loadedSettings = await HostSequenceSettingsLoader.LoadAsync().ConfigureAwait(false);
+            HostSequenceSettings loadedSettings;
+            try
+            {
+                loadedSettings = await HostSequenceSettingsLoader.LoadAsync().ConfigureAwait(false);
+            }
+            catch
+            {
+                _stage = 0;
+                throw;
+            }
             _settings = loadedSettings;
 
             try { _bus.StopAllOneShotSfx(true); } catch { }
