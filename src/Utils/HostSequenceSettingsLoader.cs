@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
+using System.Text.Json.Serialization.Metadata;
 using System.Threading.Tasks;
 using WerWirdMillionaer.Infrastructure;
 
@@ -14,6 +15,15 @@ namespace WerWirdMillionaer.Utils
             PropertyNameCaseInsensitive = true,
             ReadCommentHandling = JsonCommentHandling.Skip,
             AllowTrailingCommas = true
+        };
+
+        // Variant: fehlende Felder bleiben leer/0, damit im Merge die globale Datei gewinnt
+        private static readonly JsonSerializerOptions _variantJsonOptions = new(_jsonOptions)
+        {
+            TypeInfoResolver = new DefaultJsonTypeInfoResolver
+            {
+                Modifiers = { ti => { if (ti.Type == typeof(HostSequenceSettings)) ti.CreateObject = () => new HostSequenceSettings { IntroKey = "", PreKey = "", EntranceKey = "", IntroDurationSeconds = 0, IntroToPreCrossfadeMs = 0, PreToEntranceCrossfadeMs = 0, TinyFadeInMs = 0 }; } }
+            }
         };
 
         public static async Task<HostSequenceSettings> LoadAsync()
@@ -33,7 +43,7 @@ namespace WerWirdMillionaer.Utils
             if (!string.IsNullOrWhiteSpace(variantKey))
             {
                 var variantFile = Path.Combine(configDir, $"host_sequence.{variantKey}.json");
-                var variantSettings = await TryLoadFileAsync(variantFile).ConfigureAwait(false);
+                var variantSettings = await TryLoadFileAsync(variantFile, _variantJsonOptions).ConfigureAwait(false);
 
                 if (variantSettings != null)
                 {
@@ -59,7 +69,7 @@ namespace WerWirdMillionaer.Utils
             }
         }
 
-        private static async Task<HostSequenceSettings?> TryLoadFileAsync(string path)
+        private static async Task<HostSequenceSettings?> TryLoadFileAsync(string path, JsonSerializerOptions? options = null)
         {
             try
             {
@@ -71,7 +81,7 @@ namespace WerWirdMillionaer.Utils
                 if (string.IsNullOrWhiteSpace(json))
                     return null;
 
-                return JsonSerializer.Deserialize<HostSequenceSettings>(json, _jsonOptions);
+                return JsonSerializer.Deserialize<HostSequenceSettings>(json, options ?? _jsonOptions);
             }
             catch
             {
