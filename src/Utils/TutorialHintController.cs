@@ -156,7 +156,7 @@ public sealed class TutorialHintController : IDisposable
         RunOnUi(() =>
         {
             if (_phase != PhaseGame) return;
-            SetHint(TutorialHintCatalog.AnswerCorrectText);
+            SetHint(isCorrect ? TutorialHintCatalog.AnswerCorrectText : null);
         });
     }
 
