@@ -1678,6 +1678,7 @@ public sealed class AudioEngine : IDisposable
             {
                 // Rescue path: WASAPI unavailable - fall back to WaveOutEvent.
 
+                try { _out?.Dispose(); } catch { }
                 try { _out = new WaveOutEvent() { DesiredLatency = DefaultDeviceLatencyMs, DeviceNumber = -1 }; }
                 catch { _out = new WaveOutEvent() { DesiredLatency = DefaultDeviceLatencyMs }; }
                 _out.PlaybackStopped += OnPlaybackStopped;
