@@ -388,7 +388,7 @@ namespace WerWirdMillionaer.Presentation.AdBreak
 
         private void UpdateHints(int stage, AdBreakPayloadDto? payload)
         {
-            if (payload == null)
+            if (payload == null || _adminHintVisible)
             {
                 return;
             }
