@@ -197,6 +197,8 @@ public class GameJobTests : ServerTestBase
         }
         Assert.Equal(order, _presenter.Orchestrator.LastState!.FfResult!.CorrectOrder);
         Assert.Contains("ShowFastestFingerWinner(" + order + ")", audience.Calls);
+        await _presenter.Orchestrator.SyncAsync(true);
+        Assert.Single(audience.Calls, c => c.StartsWith("ShowFastestFingerWinner", StringComparison.Ordinal));
         Assert.False(await new FastestFingerApi().SubmitOrderAsync(_presenter.CurrentSessionId, order));
     }
 
