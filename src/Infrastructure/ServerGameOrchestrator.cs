@@ -834,6 +834,7 @@ public sealed class ServerGameOrchestrator
         var phonePayload = ParsePhoneLifelinePayload(state.LifelinePayload);
         if (phonePayload?.CountdownActive == true)
         {
+            _answerTimerPaused = false;
             SyncPhoneCountdownFromPayload(phonePayload);
             return;
         }
