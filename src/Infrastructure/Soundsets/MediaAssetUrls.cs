@@ -34,7 +34,7 @@ public static class MediaAssetUrls
         {
             // Keep only the path; the query string is not part of the file name
             var uri = new Uri(u);
-            u = uri.AbsolutePath;
+            u = Uri.UnescapeDataString(uri.AbsolutePath);
         }
 
         // Normalize relative URLs beginning with /wwm/assets/media/
