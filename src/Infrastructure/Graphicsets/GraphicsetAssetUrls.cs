@@ -26,7 +26,7 @@ public static class GraphicsetAssetUrls
             u.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
         {
             var uri = new Uri(u);
-            u = uri.AbsolutePath + uri.Query;
+            u = Uri.UnescapeDataString(uri.AbsolutePath) + uri.Query;
         }
 
         var i = u.IndexOf(AssetsPrefix, StringComparison.OrdinalIgnoreCase);
