@@ -72,7 +72,7 @@ namespace WerWirdMillionaer.Utils
                 {
                     var uri = new Uri(url);
                     return BuildAbsoluteFromApiPath(
-                        CacheAssetUrls.ToProtectedApiPath(uri.AbsolutePath + uri.Query));
+                        CacheAssetUrls.ToProtectedApiPath(Uri.UnescapeDataString(uri.AbsolutePath)));
                 }
 
                 var normalized = url.StartsWith("/", StringComparison.Ordinal) ? url : "/" + url.TrimStart('/');
@@ -87,7 +87,7 @@ namespace WerWirdMillionaer.Utils
                 {
                     var uri = new Uri(url);
                     return BuildAbsoluteFromApiPath(
-                        MediaAssetUrls.ToProtectedApiPath(uri.AbsolutePath + uri.Query));
+                        MediaAssetUrls.ToProtectedApiPath(Uri.UnescapeDataString(uri.AbsolutePath)));
                 }
 
                 return BuildAbsoluteFromApiPath(MediaAssetUrls.ToProtectedApiPath(url));
@@ -97,7 +97,7 @@ namespace WerWirdMillionaer.Utils
                 || url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             {
                 var uri = new Uri(url);
-                url = uri.AbsolutePath + uri.Query;
+                url = Uri.UnescapeDataString(uri.AbsolutePath) + uri.Query;
             }
 
             return BuildAbsoluteFromApiPath(SoundsetAssetUrls.ToProtectedApiPath(url));
