@@ -217,7 +217,7 @@ namespace WerWirdMillionaer.Utils
                     url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
                 {
                     var uri = new Uri(url);
-                    return BuildAbsoluteFromApiPath(WerWirdMillionaer.Infrastructure.Soundsets.MediaAssetUrls.ToProtectedApiPath(uri.AbsolutePath + uri.Query));
+                    return BuildAbsoluteFromApiPath(WerWirdMillionaer.Infrastructure.Soundsets.MediaAssetUrls.ToProtectedApiPath(Uri.UnescapeDataString(uri.AbsolutePath)));
                 }
 
                 return BuildAbsoluteFromApiPath(WerWirdMillionaer.Infrastructure.Soundsets.MediaAssetUrls.ToProtectedApiPath(url));
@@ -227,7 +227,7 @@ namespace WerWirdMillionaer.Utils
                 url.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
             {
                 var uri = new Uri(url);
-                url = uri.AbsolutePath + uri.Query;
+                url = Uri.UnescapeDataString(uri.AbsolutePath) + uri.Query;
             }
 
             var resolved = WerWirdMillionaer.Infrastructure.Graphicsets.GraphicsetAssetUrls.ToProtectedApiPath(url);
