@@ -79,8 +79,10 @@ public class GameJobTests : ServerTestBase
     public async Task WrongAnswer_EndsTheGameWithoutPayout()
     {
         await StartGameAsync();
+        var beforeLock = _presenter.Orchestrator.LastState!;
         Assert.True(await Lock(CorrectLetter(wrong: true)));
         Assert.True(await _presenter.SendIntentAsync("next"));
+        await _presenter.Orchestrator.ApplyStateAsync(beforeLock);
 
         var state = _presenter.Orchestrator.LastState!;
         Assert.Equal("gameover", state.Screen);
