@@ -197,7 +197,7 @@ public sealed class AudioEngine : IDisposable
                 var earlyLead = trustManifestLoopPoints ? 0 : 80;
 
                 var prevMusic = _music;
-                var hadMusic = prevMusic == null;
+                var isFirstMusic = prevMusic == null;
                 _musicPaused = false;
                 if (_musicVolumeBeforePause <= 0f)
                     _musicVolumeBeforePause = 1f;
@@ -220,13 +220,13 @@ public sealed class AudioEngine : IDisposable
                 }
 
                 var firstMusicFadeMs = fadeInMsOverride
-                    ?? (hadMusic ? FirstMusicAntiClickMs : MusicUnduckFadeMs);
+                    ?? (isFirstMusic ? FirstMusicAntiClickMs : MusicUnduckFadeMs);
 
-                var started = new FadeSlot(provider, _mixer!, hadMusic ? 1f : 0f, 1f, firstMusicFadeMs, MusicUnduckFadeMs, disposable, null);
+                var started = new FadeSlot(provider, _mixer!, isFirstMusic ? 1f : 0f, 1f, firstMusicFadeMs, MusicUnduckFadeMs, disposable, null);
                 _music = started;
                 if (prevMusic != null)
                     prevMusic.BeginStop(MusicUnduckFadeMs, FadeCurve.EqualPowerOut);
-                started.BeginStart(hadMusic ? FadeCurve.Linear : FadeCurve.EqualPowerIn);
+                started.BeginStart(isFirstMusic ? FadeCurve.Linear : FadeCurve.EqualPowerIn);
 
                 if (ignoreMusicDuck)
                     started.SetTargetVolume(1f, firstMusicFadeMs, FadeCurve.EqualPowerIn);
@@ -373,8 +373,6 @@ public sealed class AudioEngine : IDisposable
 
                 var xfMs = crossfadeMs ?? DefaultLoopCrossfadeMs;
                 if (xfMs < 0) xfMs = DefaultLoopCrossfadeMs;
-                var lg = loopGain;
-                var fadeIn = fadeInMs;
 
                 var cached = GetOrLoadCached_NoLock(path);
                 ISampleProvider provider;
@@ -394,8 +392,8 @@ public sealed class AudioEngine : IDisposable
 
                 // The loop ducks the background music while it plays.
                 RequestMusicDuck_NoLock();
-                _loopingSfx = new FadeSlot(provider, _mixer!, fadeIn <= 0 ? Clamp01(lg) : 0f, Clamp01(lg),
-                    Math.Max(0, fadeIn), 150, disposable,
+                _loopingSfx = new FadeSlot(provider, _mixer!, fadeInMs <= 0 ? Clamp01(loopGain) : 0f, Clamp01(loopGain),
+                    Math.Max(0, fadeInMs), 150, disposable,
                     ReleaseMusicDuckAsync);
                 _loopingSfx.BeginStart(equalPower ? FadeCurve.EqualPowerIn : FadeCurve.Linear);
 
@@ -514,41 +512,41 @@ public sealed class AudioEngine : IDisposable
         lock (_lock)
         {
             EnsureOutputInitialized();
-            var xd = Math.Max(0, (int)crossfade.TotalMilliseconds);
+            var crossfadeMs = Math.Max(0, (int)crossfade.TotalMilliseconds);
             var outC = equalPower ? FadeCurve.EqualPowerOut : FadeCurve.Linear;
             var inC = equalPower ? FadeCurve.EqualPowerIn : FadeCurve.Linear;
-            _loopingSfx?.BeginStop(xd, outC);
+            _loopingSfx?.BeginStop(crossfadeMs, outC);
             _loopingSfx = null;
-            _stoppableOneShot?.BeginStop(Math.Max(xd, StoppableOneShotReplaceFadeMs), outC);
+            _stoppableOneShot?.BeginStop(Math.Max(crossfadeMs, StoppableOneShotReplaceFadeMs), outC);
             _stoppableOneShot = null;
 
             // Prefer cached audio if available to allow sample-accurate loop reads.
-            var lx = internalLoopCrossfadeMs ?? DefaultLoopCrossfadeMs;
-            if (lx < 0) lx = DefaultLoopCrossfadeMs;
+            var loopCrossfadeMs = internalLoopCrossfadeMs ?? DefaultLoopCrossfadeMs;
+            if (loopCrossfadeMs < 0) loopCrossfadeMs = DefaultLoopCrossfadeMs;
             var cached = GetOrLoadCached_NoLock(path);
             ISampleProvider provider;
             IDisposable? disposable = null;
             if (cached != null)
             {
-                var looper = new CrossfadeLoopCachedSampleProvider(cached, loopStart, loopEnd, lx, _mixFormat, true, LoopPlaybackMode.StartAtLoopStart, true,
+                var looper = new CrossfadeLoopCachedSampleProvider(cached, loopStart, loopEnd, loopCrossfadeMs, _mixFormat, true, LoopPlaybackMode.StartAtLoopStart, true,
                     DefaultLoopEarlyStartLeadMs);
                 provider = looper;
                 disposable = looper;
             }
             else
             {
-                var looper = new CrossfadeLoopFileSampleProvider(path, loopStart, loopEnd, lx, _mixFormat, true, LoopPlaybackMode.StartAtLoopStart, true,
+                var looper = new CrossfadeLoopFileSampleProvider(path, loopStart, loopEnd, loopCrossfadeMs, _mixFormat, true, LoopPlaybackMode.StartAtLoopStart, true,
                     DefaultLoopEarlyStartLeadMs);
                 provider = looper;
                 disposable = looper;
             }
 
             RequestMusicDuck_NoLock();
-            _loopingSfx = new FadeSlot(provider, _mixer!, 0f, Clamp01(targetVolume), xd, xd, disposable,
+            _loopingSfx = new FadeSlot(provider, _mixer!, 0f, Clamp01(targetVolume), crossfadeMs, crossfadeMs, disposable,
                 ReleaseMusicDuckAsync);
             _loopingSfx.BeginStart(inC);
             StartPlaybackIfNeeded_NoLock();
-            return Task.Delay(xd);
+            return Task.Delay(crossfadeMs);
         }
     }
 
@@ -616,42 +614,42 @@ public sealed class AudioEngine : IDisposable
         lock (_lock)
         {
             EnsureOutputInitialized();
-            var xd = Math.Max(0, (int)crossfade.TotalMilliseconds);
+            var crossfadeMs = Math.Max(0, (int)crossfade.TotalMilliseconds);
             // EqualPower outbound pair keeps overlapping segments from stacking premixed loudness in the mixer.
             var outC = equalPower ? FadeCurve.EqualPowerOut : FadeCurve.Linear;
             var inC = equalPower ? FadeCurve.EqualPowerIn : FadeCurve.Linear;
 
-            _music?.BeginStop(xd, outC);
+            _music?.BeginStop(crossfadeMs, outC);
             _music = null;
             _musicPaused = false;
             _musicVolumeBeforePause = 1f;
             _loopingSfxEpoch++;
-            _loopingSfx?.BeginStop(xd, outC);
+            _loopingSfx?.BeginStop(crossfadeMs, outC);
             _loopingSfx = null;
-            _stoppableOneShot?.BeginStop(Math.Max(xd, StoppableOneShotReplaceFadeMs), outC);
+            _stoppableOneShot?.BeginStop(Math.Max(crossfadeMs, StoppableOneShotReplaceFadeMs), outC);
             _stoppableOneShot = null;
 
-            var lx = internalLoopCrossfadeMs ?? DefaultLoopCrossfadeMs;
-            if (lx < 0) lx = DefaultLoopCrossfadeMs;
+            var loopCrossfadeMs = internalLoopCrossfadeMs ?? DefaultLoopCrossfadeMs;
+            if (loopCrossfadeMs < 0) loopCrossfadeMs = DefaultLoopCrossfadeMs;
             var cached = GetOrLoadCached_NoLock(path);
             ISampleProvider provider;
             IDisposable? disposable = null;
             if (cached != null)
             {
-                var looper = new CrossfadeLoopCachedSampleProvider(cached, loopStart, loopEnd, lx, _mixFormat, true,
+                var looper = new CrossfadeLoopCachedSampleProvider(cached, loopStart, loopEnd, loopCrossfadeMs, _mixFormat, true,
                     LoopPlaybackMode.PlayFullThenLoop, true, DefaultLoopEarlyStartLeadMs);
                 provider = looper;
                 disposable = looper;
             }
             else
             {
-                var looper = new CrossfadeLoopFileSampleProvider(path, loopStart, loopEnd, lx, _mixFormat, true,
+                var looper = new CrossfadeLoopFileSampleProvider(path, loopStart, loopEnd, loopCrossfadeMs, _mixFormat, true,
                     LoopPlaybackMode.PlayFullThenLoop, true, DefaultLoopEarlyStartLeadMs);
                 provider = looper;
                 disposable = looper;
             }
 
-            _loopingSfx = new FadeSlot(provider, _mixer!, 0f, Clamp01(targetVolume), xd, xd, disposable, null);
+            _loopingSfx = new FadeSlot(provider, _mixer!, 0f, Clamp01(targetVolume), crossfadeMs, crossfadeMs, disposable, null);
             _loopingSfx.BeginStart(inC);
             StartPlaybackIfNeeded_NoLock();
         }
@@ -686,13 +684,13 @@ public sealed class AudioEngine : IDisposable
         lock (_lock)
         {
             EnsureOutputInitialized();
-            var xd = Math.Max(0, (int)crossfade.TotalMilliseconds);
+            var crossfadeMs = Math.Max(0, (int)crossfade.TotalMilliseconds);
             var outC = equalPower ? FadeCurve.EqualPowerOut : FadeCurve.Linear;
             var inC = equalPower ? FadeCurve.EqualPowerIn : FadeCurve.Linear;
 
-            _loopingSfx?.BeginStop(xd, outC);
+            _loopingSfx?.BeginStop(crossfadeMs, outC);
             _loopingSfx = null;
-            _stoppableOneShot?.BeginStop(xd, outC);
+            _stoppableOneShot?.BeginStop(crossfadeMs, outC);
             _stoppableOneShot = null;
 
             // Play the incoming one-shot once through to its natural end. Reuse the cached decode when
@@ -709,7 +707,7 @@ public sealed class AudioEngine : IDisposable
                 disposable = src as IDisposable;
             }
 
-            var slot = new FadeSlot(src, _mixer!, xd <= 0 ? Clamp01(targetVolume) : 0f, Clamp01(targetVolume), xd,
+            var slot = new FadeSlot(src, _mixer!, crossfadeMs <= 0 ? Clamp01(targetVolume) : 0f, Clamp01(targetVolume), crossfadeMs,
                 DefaultLoopStopWhenEntranceMs, disposable, null);
             _oneShots.Add(slot);
             slot.BeginStart(inC);
@@ -723,7 +721,7 @@ public sealed class AudioEngine : IDisposable
             });
 
             StartPlaybackIfNeeded_NoLock();
-            return xd <= 0 ? Task.CompletedTask : Task.Delay(xd);
+            return crossfadeMs <= 0 ? Task.CompletedTask : Task.Delay(crossfadeMs);
         }
     }
 
@@ -1021,17 +1019,17 @@ public sealed class AudioEngine : IDisposable
         lock (_lock)
         {
             EnsureOutputInitialized();
-            var fi = Math.Max(0, (int)fadeIn.TotalMilliseconds);
+            var fadeInMs = Math.Max(0, (int)fadeIn.TotalMilliseconds);
             var inCurve = equalPower ? FadeCurve.EqualPowerIn : FadeCurve.Linear;
             var outCurve = equalPower ? FadeCurve.EqualPowerOut : FadeCurve.Linear;
 
-            _loopingSfx?.BeginStop(Math.Max(DefaultLoopStopWhenEntranceMs, fi), outCurve);
+            _loopingSfx?.BeginStop(Math.Max(DefaultLoopStopWhenEntranceMs, fadeInMs), outCurve);
             _loopingSfx = null;
-            _stoppableOneShot?.BeginStop(Math.Max(StoppableOneShotReplaceFadeMs, fi), outCurve);
+            _stoppableOneShot?.BeginStop(Math.Max(StoppableOneShotReplaceFadeMs, fadeInMs), outCurve);
 
             var src = CreateNonLoopingFileProvider(path);
             RequestMusicDuck_NoLock();
-            var slot = new FadeSlot(src, _mixer!, 0f, Clamp01(targetVolume), fi, DefaultLoopStopWhenEntranceMs,
+            var slot = new FadeSlot(src, _mixer!, 0f, Clamp01(targetVolume), fadeInMs, DefaultLoopStopWhenEntranceMs,
                 src as IDisposable, ReleaseMusicDuckAsync);
             _stoppableOneShot = slot;
             slot.BeginStart(inCurve);
@@ -1046,7 +1044,7 @@ public sealed class AudioEngine : IDisposable
             });
 
             StartPlaybackIfNeeded_NoLock();
-            return Task.Delay(fi);
+            return Task.Delay(fadeInMs);
         }
     }
 
@@ -1075,7 +1073,7 @@ public sealed class AudioEngine : IDisposable
         lock (_lock)
         {
             EnsureOutputInitialized();
-            var fi = Math.Max(0, (int)fadeIn.TotalMilliseconds);
+            var fadeInMs = Math.Max(0, (int)fadeIn.TotalMilliseconds);
             var inCurve = equalPower ? FadeCurve.EqualPowerIn : FadeCurve.Linear;
 
             var src = CreateNonLoopingFileProvider(path);
@@ -1083,9 +1081,9 @@ public sealed class AudioEngine : IDisposable
             var slot = new FadeSlot(
                 src,
                 _mixer!,
-                fi <= 0 ? Clamp01(targetVolume) : 0f,
+                fadeInMs <= 0 ? Clamp01(targetVolume) : 0f,
                 Clamp01(targetVolume),
-                fi,
+                fadeInMs,
                 DefaultLoopStopWhenEntranceMs,
                 src as IDisposable,
                 ReleaseMusicDuckAsync);
@@ -1102,7 +1100,7 @@ public sealed class AudioEngine : IDisposable
             });
 
             StartPlaybackIfNeeded_NoLock();
-            return fi <= 0 ? Task.CompletedTask : Task.Delay(fi);
+            return fadeInMs <= 0 ? Task.CompletedTask : Task.Delay(fadeInMs);
         }
     }
 
@@ -1124,17 +1122,17 @@ public sealed class AudioEngine : IDisposable
         lock (_lock)
         {
             EnsureOutputInitialized();
-            var xd = Math.Max(0, (int)crossfade.TotalMilliseconds);
+            var crossfadeMs = Math.Max(0, (int)crossfade.TotalMilliseconds);
             var outCurve = equalPower ? FadeCurve.EqualPowerOut : FadeCurve.Linear;
             var inCurve = equalPower ? FadeCurve.EqualPowerIn : FadeCurve.Linear;
 
-            _loopingSfx?.BeginStop(xd, outCurve);
+            _loopingSfx?.BeginStop(crossfadeMs, outCurve);
             _loopingSfx = null;
-            _stoppableOneShot?.BeginStop(xd, outCurve);
+            _stoppableOneShot?.BeginStop(crossfadeMs, outCurve);
 
             var src = CreateNonLoopingFileProvider(path);
             RequestMusicDuck_NoLock();
-            var slot = new FadeSlot(src, _mixer!, 0f, 1f, xd, xd, src as IDisposable, ReleaseMusicDuckAsync);
+            var slot = new FadeSlot(src, _mixer!, 0f, 1f, crossfadeMs, crossfadeMs, src as IDisposable, ReleaseMusicDuckAsync);
             _stoppableOneShot = slot;
             slot.BeginStart(inCurve);
 
@@ -1148,7 +1146,7 @@ public sealed class AudioEngine : IDisposable
             });
 
             StartPlaybackIfNeeded_NoLock();
-            return Task.Delay(xd);
+            return Task.Delay(crossfadeMs);
         }
     }
 
@@ -1196,16 +1194,16 @@ public sealed class AudioEngine : IDisposable
         lock (_lock)
         {
             EnsureOutputInitialized();
-            var fi = Math.Max(0, (int)fadeIn.TotalMilliseconds);
+            var fadeInMs = Math.Max(0, (int)fadeIn.TotalMilliseconds);
             var inCurve = equalPower ? FadeCurve.EqualPowerIn : FadeCurve.Linear;
 
             var src = CreateNonLoopingFileProvider(path);
             var slot = new FadeSlot(
                 src,
                 _mixer!,
-                fi <= 0 ? Clamp01(targetVolume) : 0f,
+                fadeInMs <= 0 ? Clamp01(targetVolume) : 0f,
                 Clamp01(targetVolume),
-                fi,
+                fadeInMs,
                 DefaultLoopStopWhenEntranceMs,
                 src as IDisposable,
                 null);
@@ -1221,7 +1219,7 @@ public sealed class AudioEngine : IDisposable
             });
 
             StartPlaybackIfNeeded_NoLock();
-            return fi <= 0 ? Task.CompletedTask : Task.Delay(fi);
+            return fadeInMs <= 0 ? Task.CompletedTask : Task.Delay(fadeInMs);
         }
     }
 
@@ -1240,9 +1238,9 @@ public sealed class AudioEngine : IDisposable
         lock (_lock)
         {
             EnsureOutputInitialized();
-            var fi = Math.Max(0, (int)fadeIn.TotalMilliseconds);
+            var fadeInMs = Math.Max(0, (int)fadeIn.TotalMilliseconds);
             var inCurve = equalPower ? FadeCurve.EqualPowerIn : FadeCurve.Linear;
-            var tv = Clamp01(targetVolume);
+            var volume = Clamp01(targetVolume);
             foreach (var path in paths)
             {
                 if (!AudioPlaybackPaths.IsAvailable(path))
@@ -1251,9 +1249,9 @@ public sealed class AudioEngine : IDisposable
                 var slot = new FadeSlot(
                     src,
                     _mixer!,
-                    fi <= 0 ? tv : 0f,
-                    tv,
-                    fi,
+                    fadeInMs <= 0 ? volume : 0f,
+                    volume,
+                    fadeInMs,
                     DefaultLoopStopWhenEntranceMs,
                     src as IDisposable,
                     null);
@@ -1269,7 +1267,7 @@ public sealed class AudioEngine : IDisposable
             }
 
             StartPlaybackIfNeeded_NoLock();
-            return fi <= 0 ? Task.CompletedTask : Task.Delay(fi);
+            return fadeInMs <= 0 ? Task.CompletedTask : Task.Delay(fadeInMs);
         }
     }
 
