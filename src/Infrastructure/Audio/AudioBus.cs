@@ -236,13 +236,13 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 
 			if (TryGetLoopRegionWithCrossfade(key, out var loopStart, out var loopEnd, out var cf) && loopEnd > loopStart)
 			{
-				if (!TryResolvePath(key, out var lpP) || !AudioPlaybackPaths.IsAvailable(lpP))
+				if (!TryResolvePath(key, out var loopPath) || !AudioPlaybackPaths.IsAvailable(loopPath))
 				{
-					EnsureExistsOrThrow(key, lpP);
+					EnsureExistsOrThrow(key, loopPath);
 					return false;
 				}
 				_engine.StartLoopingSfxAtLoopStart(
-					lpP,
+					loopPath,
 					loopStart,
 					loopEnd,
 					loopGain: 1f,
@@ -565,9 +565,8 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 			{
 				return;
 			}
-			bool segment = segmentTransitionHandoff;
-			// Segment handoffs use a short fixed overlap.
-			int? segCrossfade = segmentTransitionHandoff ? 600 : null;
+			// Segment handoffs use a short fixed fade-in.
+			int? segmentFadeInMs = segmentTransitionHandoff ? AudioTransitionConfig.SegmentTransitionMusicFadeInMs : null;
 			// Default: use the main (non-tail) loop region when present.
 			if (_soundsets.TryGetLoopRegionMs(key, out var loopStart, out var loopEnd, out var cf))
 			{
@@ -581,9 +580,9 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 					AdjustLoopRegionForSilence(p, ref startT, ref endT);
 				}
 				if (startAtLoopPoint)
-					_engine.StartMusicLoopAtLoopPoint(p, startT, endT, cf, segment, segCrossfade, hasManualPoint);
+					_engine.StartMusicLoopAtLoopPoint(p, startT, endT, cf, segmentTransitionHandoff, segmentFadeInMs, hasManualPoint);
 				else
-					_engine.StartMusicLoop(p, startT, endT, cf, segment, segCrossfade, hasManualPoint);
+					_engine.StartMusicLoop(p, startT, endT, cf, segmentTransitionHandoff, segmentFadeInMs, hasManualPoint);
 				return;
 			}
 			if (_soundsets.TryGetLoop(key, out loopStart, out loopEnd))
@@ -593,9 +592,9 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 				var endT = TimeSpan.FromMilliseconds(loopEnd);
 				AdjustLoopRegionForSilence(p, ref startT, ref endT);
 				if (startAtLoopPoint)
-					_engine.StartMusicLoopAtLoopPoint(p, startT, endT, ignoreMusicDuck: segment, fadeInMsOverride: segCrossfade);
+					_engine.StartMusicLoopAtLoopPoint(p, startT, endT, ignoreMusicDuck: segmentTransitionHandoff, fadeInMsOverride: segmentFadeInMs);
 				else
-					_engine.StartMusicLoop(p, startT, endT, ignoreMusicDuck: segment, fadeInMsOverride: segCrossfade);
+					_engine.StartMusicLoop(p, startT, endT, ignoreMusicDuck: segmentTransitionHandoff, fadeInMsOverride: segmentFadeInMs);
 				return;
 			}
 			// Final fallback: use tail-trimmed audible region.
@@ -612,9 +611,9 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 				loopEndT = TimeSpan.FromSeconds(1);
 			}
 			if (startAtLoopPoint)
-				_engine.StartMusicLoopAtLoopPoint(p, loopStartT, loopEndT, 500, segment, segCrossfade, false);
+				_engine.StartMusicLoopAtLoopPoint(p, loopStartT, loopEndT, 500, segmentTransitionHandoff, segmentFadeInMs, false);
 			else
-				_engine.StartMusicLoop(p, loopStartT, loopEndT, 500, segment, segCrossfade, false);
+				_engine.StartMusicLoop(p, loopStartT, loopEndT, 500, segmentTransitionHandoff, segmentFadeInMs, false);
 		}
 
 		/// <summary>
@@ -631,17 +630,17 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 			if (TryGetLoopRegionWithCrossfade(key, out var loopStart, out var loopEnd, out var cf)
 			    && loopEnd > loopStart)
 			{
-				if (!TryResolvePath(key, out var lpP) || !AudioPlaybackPaths.IsAvailable(lpP))
+				if (!TryResolvePath(key, out var loopPath) || !AudioPlaybackPaths.IsAvailable(loopPath))
 				{
-					EnsureExistsOrThrow(key, lpP);
+					EnsureExistsOrThrow(key, loopPath);
 					return;
 				}
 				// Blocked startup paths are not started here.
-				if (GameMenuMusicController.IsStartupPathBlocked(lpP))
+				if (GameMenuMusicController.IsStartupPathBlocked(loopPath))
 				{
 					return;
 				}
-				_engine.StartLoopingSfx(lpP, loopStart, loopEnd, loopGain: 1f, crossfadeMs: cf, fadeInMs: 0, equalPower: true);
+				_engine.StartLoopingSfx(loopPath, loopStart, loopEnd, loopGain: 1f, crossfadeMs: cf, fadeInMs: 0, equalPower: true);
 				return;
 			}
 
@@ -684,10 +683,10 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 			{
 				if (segmentTransitionLoop)
 					AdjustSegmentTransitionLoopRegion(key, ref loopStart, ref loopEnd);
-				if (!TryResolvePath(key, out var lpP) || !AudioPlaybackPaths.IsAvailable(lpP))
-					{ EnsureExistsOrThrow(key, lpP); return; }
+				if (!TryResolvePath(key, out var loopPath) || !AudioPlaybackPaths.IsAvailable(loopPath))
+					{ EnsureExistsOrThrow(key, loopPath); return; }
 				bool hasManualPoint = cf.HasValue;
-				_engine.StartOverlayLoopingSfx(lpP, loopStart, loopEnd, loopGain: 1f, crossfadeMs: cf, fadeInMs: Math.Max(0, fadeInMs), equalPower: true, trustManifestLoopPoints: hasManualPoint);
+				_engine.StartOverlayLoopingSfx(loopPath, loopStart, loopEnd, loopGain: 1f, crossfadeMs: cf, fadeInMs: Math.Max(0, fadeInMs), equalPower: true, trustManifestLoopPoints: hasManualPoint);
 				return;
 			}
 
@@ -828,9 +827,9 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 			if (TryGetLoopRegionWithCrossfade(key, out var loopStart, out var loopEnd, out var cf)
 			    && loopEnd > loopStart)
 			{
-				if (!TryResolvePath(key, out var lpP) || !AudioPlaybackPaths.IsAvailable(lpP))
-					{ EnsureExistsOrThrow(key, lpP); return Task.CompletedTask; }
-				return _engine.CrossfadeMusicToLoopingSfxAsync(lpP, loopStart, loopEnd, crossfade, targetVolume: 1f,
+				if (!TryResolvePath(key, out var loopPath) || !AudioPlaybackPaths.IsAvailable(loopPath))
+					{ EnsureExistsOrThrow(key, loopPath); return Task.CompletedTask; }
+				return _engine.CrossfadeMusicToLoopingSfxAsync(loopPath, loopStart, loopEnd, crossfade, targetVolume: 1f,
 					equalPower: true, internalLoopCrossfadeMs: cf);
 			}
 
@@ -1464,7 +1463,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 				if (End > TimeSpan.Zero)
 				{
 					// If the loop end lies beyond the audible end, close the loop at the audible end.
-					var shiftThreshold = TimeSpan.FromMilliseconds(25);
+					var shiftThreshold = TimeSpan.FromMilliseconds(AudioTransitionConfig.MusicLoopEndAdjustToleranceMs);
 					if (loopEnd > End + shiftThreshold && End > loopStart + TimeSpan.FromMilliseconds(100))
 					{
 						loopEnd = End;
@@ -1473,7 +1472,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 				if (Start > TimeSpan.Zero)
 				{
 					// If the audible start lies clearly after the loop start, move the loop start there.
-					var leadingThreshold = TimeSpan.FromMilliseconds(40);
+					var leadingThreshold = TimeSpan.FromMilliseconds(AudioTransitionConfig.MusicLoopStartAdjustToleranceMs);
 					if (Start > loopStart + leadingThreshold && Start < loopEnd - TimeSpan.FromMilliseconds(250))
 					{
 						loopStart = Start;
@@ -1541,11 +1540,11 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 				using var reader = CreateReaderByExtension(path);
 				// Use ISampleProvider for uniform float sample analysis.
 				var sample = reader.ToSampleProvider();
-				const float lowThreshold = 0.0035f;   // silence level for the tail
-				const float startThreshold = 0.012f;  // audible level for the start
-				const int lowWindowMs = 250;
-				const int quietWindowMs = 150;
-				const int sustainLowMs = 180;
+				const float lowThreshold = AudioTransitionConfig.MusicTrimSilenceThreshold;   // silence level for the tail
+				const float startThreshold = AudioTransitionConfig.MusicTrimHeadSilenceThreshold;  // audible level for the start
+				const int lowWindowMs = AudioTransitionConfig.MusicTrimMinTrailingSilenceMs;
+				const int quietWindowMs = AudioTransitionConfig.MusicTrimMinLeadingSilenceMs;
+				const int sustainLowMs = AudioTransitionConfig.MusicTrimMinAudibleHeadMs;
 				var format = sample.WaveFormat;
 				var sr = format.SampleRate;
 				var ch = Math.Max(1, format.Channels);
@@ -1581,13 +1580,13 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 				var sustainFramesReq = (long)(sr * (sustainLowMs / 1000.0));
 				long startFrames = 0;
 				long accLen = 0;
-				bool strictlyInAudibleZone = false;
+				bool inLeadIn = false;
 				for (var i = 0; i < frames.Count; i++)
 				{
 					if (frames[i] <= startThreshold)
 					{
 						accLen += frameLens[i];
-						strictlyInAudibleZone = true;
+						inLeadIn = true;
 						continue;
 					}
 					// require the following buckets to stay above the threshold long enough.
@@ -1602,7 +1601,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 					}
 					if (sustainLen >= sustainFramesReq)
 					{
-						if (strictlyInAudibleZone && accLen >= quietFramesReq)
+						if (inLeadIn && accLen >= quietFramesReq)
 						{
 							startFrames = accLen;
 						}
@@ -1610,7 +1609,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 					}
 					// short burst: count it as part of the lead-in.
 					accLen += frameLens[i];
-					strictlyInAudibleZone = true;
+					inLeadIn = true;
 				}
 
 				// End: from the back, skip the quiet tail.
@@ -1636,8 +1635,8 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 				// Pad the estimated range and clamp it to the clip length.
 				var startSec = (double)startFrames / sr;
 				var endSec = (double)endFrames / sr;
-				const double preHead = 0.08;
-				const double postTail = 0.06;
+				const double preHead = AudioTransitionConfig.MusicTrimHeadPadMs / 1000.0;
+				const double postTail = AudioTransitionConfig.MusicTrimTailPadMs / 1000.0;
 				startSec -= preHead;
 				if (startSec < 0) { startSec = 0; }
 				endSec += postTail;
