@@ -177,10 +177,10 @@ namespace WerWirdMillionaer.UI
             if (phone == null) return;
             // The mode falls back from OutputMode to Mode to empty, then is trimmed and
             // lowercased; for example, OutputMode null with Mode " Live " gives "live".
-            string oMode = (phone.OutputMode ?? phone.Mode ?? "").Trim().ToLowerInvariant();
+            string outputMode = (phone.OutputMode ?? phone.Mode ?? "").Trim().ToLowerInvariant();
             // These four modes are never spoken on any screen, because this check runs before the
             // role check; any other value, including empty, continues.
-            if (oMode == "human" || oMode == "live" || oMode == "audio" || oMode == "acoustic") return;
+            if (outputMode == "human" || outputMode == "live" || outputMode == "audio" || outputMode == "acoustic") return;
             if (_role != ScreenRole.Host)
                 return;
             _board.SpeakPhone(phone);
