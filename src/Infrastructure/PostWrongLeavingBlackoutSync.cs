@@ -82,8 +82,7 @@ public static class PostWrongLeavingBlackoutSync
             return;
         }
 
-        bool flag = state.UiConfig?.PostWrongBlackout == true;
-        if (flag || string.Equals(state.Screen, "post_wrong_blackout", StringComparison.OrdinalIgnoreCase))
+        if (state.UiConfig?.PostWrongBlackout == true || string.Equals(state.Screen, "post_wrong_blackout", StringComparison.OrdinalIgnoreCase))
         {
             RequestBlackout(hideKip: true);
         }

@@ -111,7 +111,7 @@ namespace WerWirdMillionaer.Infrastructure
 
                 if (cmd.StopOverlay)
                 {
-                    var fadeMs = cmd.FadeMs > 0 ? cmd.FadeMs : (int)AudioTransitionConfig.SegmentTransitionFadeOut.TotalMilliseconds;
+                    var fadeMs = cmd.FadeMs > 0 ? cmd.FadeMs : AudioTransitionConfig.SegmentTransitionFadeOutMs;
                     try { await bus.StopOverlayLoopingSfxSoftAsync(TimeSpan.FromMilliseconds(fadeMs)).ConfigureAwait(false); } catch { }
                 }
                 else if (cmd.PauseMusic)
@@ -559,9 +559,8 @@ namespace WerWirdMillionaer.Infrastructure
         private static void PrepareSegmentTransitionAudio(AudioBus bus)
         {
             var oneShotFade = AudioTransitionConfig.OneShotFadeOutOnSegmentTransition;
-            var fadeMs = (int)oneShotFade.TotalMilliseconds;
             try { bus.StopAllOneShotSfxSoftAsync(oneShotFade, flushOutputIfNoMusic: false); } catch { }
-            try { bus.StopAmbientOneShot(fadeMs); } catch { }
+            try { bus.StopAmbientOneShot(AudioTransitionConfig.OneShotFadeOutOnSegmentTransitionMs); } catch { }
         }
 
         private static bool IsWrongAnswerKey(string key)

@@ -365,10 +365,7 @@ public partial class Audience : Window, IGameView
 	{
 		void Apply()
 		{
-			(bool, string, string) payoutDisplayInfo = GameBoard.GetPayoutDisplayInfo(reachedLevelIndex, payoutAmount);
-			bool showTitle = payoutDisplayInfo.Item1;
-			string title = payoutDisplayInfo.Item2;
-			string amountText = payoutDisplayInfo.Item3;
+			var (showTitle, title, amountText) = GameBoard.GetPayoutDisplayInfo(reachedLevelIndex, payoutAmount);
 			EarnedTitleText.Text = title;
 			EarnedTitleText.Visibility = showTitle ? Visibility.Visible : Visibility.Collapsed;
 			EarnedAmountText.Text = amountText;

@@ -190,8 +190,7 @@ namespace WerWirdMillionaer.Infrastructure.Soundsets
             if (existing != null && !existing.IsCompleted)
                 return;
 
-            var manifestCapture = manifest;
-            _startupPriorityTask = DownloadStartupPriorityAsync(manifestCapture);
+            _startupPriorityTask = DownloadStartupPriorityAsync(manifest);
         }
 
         private async Task DownloadStartupPriorityAsync(SoundsetManifest manifest)
@@ -232,9 +231,7 @@ namespace WerWirdMillionaer.Infrastructure.Soundsets
             if (existing != null && !existing.IsCompleted)
                 return;
 
-            // Capture manifest for the closure.
-            var manifestCapture = manifest;
-            _fullCacheTask = DownloadFullCacheAsync(manifestCapture);
+            _fullCacheTask = DownloadFullCacheAsync(manifest);
         }
 
         private async Task DownloadFullCacheAsync(SoundsetManifest manifest)
