@@ -15,7 +15,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
         private int _hostStage = 0; // 0 idle, 1 intro, 2 prewait, 3 entrance, 4 done
         private int _hostToken = 0;
 
-        // V9.3: Applaus-Wahl zwischen 2 Varianten.
+        // Applaus-Wahl zwischen 2 Varianten.
         private static readonly Random _applauseRng = new Random();
 
         private string? _currentBedKey;
@@ -32,7 +32,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
         private static readonly TimeSpan LightsDownFallback = TimeSpan.FromSeconds(10.0);
         private static readonly TimeSpan QuestionBedEarlyOffset = TimeSpan.FromSeconds(7.0);
         private static readonly TimeSpan DefaultBedFadeOut = TimeSpan.FromMilliseconds(120);
-        // V7: Lock fuer Host-Flow-Mutationen (Intro, Entrance).
+        // Lock fuer Host-Flow-Mutationen (Intro, Entrance).
         private readonly SemaphoreSlim _hostFlowGate = new SemaphoreSlim(1, 1);
 
         public AudioDirector(AudioBus bus, HostAnnouncementService? announcement = null)
@@ -60,7 +60,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
             _cfg = loaded;
         }
 
-        // V7: Host-Intro startet, danach Crossfade ins HOST_PRE, Ansage und automatischer Entrance.
+        // Host-Intro startet, danach Crossfade ins HOST_PRE, Ansage und automatischer Entrance.
         public async Task StartHostIntroAsync()
         {
             await _hostFlowGate.WaitAsync().ConfigureAwait(false);
@@ -68,7 +68,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
             {
                 if (_hostStage != 0) return;
                 await ReloadConfigAsync().ConfigureAwait(false);
-                // V5 fix: harter Reset aller laufenden Sounds, bevor der Host-Flow neu startet.
+                // Harter Reset aller laufenden Sounds, bevor der Host-Flow neu startet.
                 try { _bus.StopAllOneShotSfx(true); } catch { }
                 try { _bus.StopLoopingSfx(); } catch { }
                 try { _bus.StopMusic(); } catch { }
@@ -76,7 +76,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
                 _hostStage = 1;
                 var myToken = ++_hostToken;
 
-                // V8: Announcement bereits im Host-Intro vorladen (parallel zum Intro/Applaus).
+                // Announcement bereits im Host-Intro vorladen (parallel zum Intro/Applaus).
                 var preloadTask = _announcement?.PreloadAsync();
 
                 var introDuration = _cfg.Host.IntroDuration > TimeSpan.Zero ? _cfg.Host.IntroDuration : ExactIntroDurationFallback;
@@ -91,7 +91,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
                     try { await _bus.PlayAsync(_cfg.Host.IntroKey).ConfigureAwait(false); } catch { }
                 }
 
-                // V8 FIX: Publikums-Applaus nach konfigurierter Verzoegerung nach Host-Start einblenden.
+                // Publikums-Applaus nach konfigurierter Verzoegerung nach Host-Start einblenden.
                 {
                     var applauseKey = _cfg.Host.AudienceApplauseKey;
                     var applauseDelay = _cfg.Host.AudienceApplauseDelayMs > 0
@@ -114,7 +114,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
                 {
                     try
                     {
-                        // V7 FIX 5 / V8: Crossfade ins HOST_PRE beginnt introToPreFade vor dem Intro-Ende.
+                        // Crossfade ins HOST_PRE beginnt introToPreFade vor dem Intro-Ende.
                         var preFadeWait = introDuration - introToPreFade;
                         if (preFadeWait < TimeSpan.Zero) preFadeWait = TimeSpan.Zero;
                         await Task.Delay(preFadeWait).ConfigureAwait(false);
@@ -122,7 +122,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
                         if (myToken != _hostToken) return;
                         if (Interlocked.CompareExchange(ref _hostStage, 2, 1) != 1) return; // prewaiting.
 
-                        // V8: Host-PRE-Loopregion mit Crossfade aus dem Manifest, sonst Fallback-Werte.
+                        // Host-PRE-Loopregion mit Crossfade aus dem Manifest, sonst Fallback-Werte.
                         TimeSpan preLoopStart;
                         TimeSpan preLoopEnd;
                         int? preCrossfadeMs;
@@ -141,7 +141,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
                             if (preLoopEnd <= preLoopStart + TimeSpan.FromSeconds(1)) preLoopEnd = preDur;
                         }
 
-                        // V8: Intro-Ende faded direkt ins HOST_PRE.
+                        // Intro-Ende faded direkt ins HOST_PRE.
                         try
                         {
                             _bus.StartHostPreEntranceLoop(
@@ -152,17 +152,17 @@ namespace WerWirdMillionaer.Infrastructure.Audio
                         }
                         catch { try { _bus.StartSfxLoop(_cfg.Host.PreKey); } catch { } }
 
-                        // V8: Intro-One-Shots in den gestarteten Host-PRE ausblenden.
+                        // Intro-One-Shots in den gestarteten Host-PRE ausblenden.
                         try { await _bus.StopAllOneShotSfxSoftAsync(introToPreFade, false).ConfigureAwait(false); } catch { }
 
-                        // V8: Vorladen max. 3s abwarten, dann Announcement starten.
+                        // Vorladen max. 3s abwarten, dann Announcement starten.
                         if (preloadTask != null)
                         {
                             try { await preloadTask.WaitAsync(TimeSpan.FromSeconds(3)).ConfigureAwait(false); } catch { }
                         }
                         _announcement?.Play();
 
-                        // V8: Waehrend der Announcement-Segmente wird HOST_PRE geducked, Unduck ueber 800ms.
+                        // Waehrend der Announcement-Segmente wird HOST_PRE geducked, Unduck ueber 800ms.
                         if (_announcement?.IsEnabled == true && _announcement.DurationMs > 0)
                         {
                             var capturedSegs = _announcement.SpeakingSegments;
@@ -212,7 +212,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
                                 : EntranceFadeFallback;
                             try { await _bus.PlayOneShotSoftAsync(_cfg.Host.EntranceKey, preToEntranceFade).ConfigureAwait(false); }
                             catch { try { await _bus.PlayAsync(_cfg.Host.EntranceKey).ConfigureAwait(false); } catch { } }
-                            // V8: kurzer Fade-Out auf HOST_PRE, bei Fehler harter Stop.
+                            // Kurzer Fade-Out auf HOST_PRE, bei Fehler harter Stop.
                             try { await _bus.StopLoopingSfxSoftAsync(preToEntranceFade).ConfigureAwait(false); }
                             catch { try { _bus.StopLoopingSfx(); } catch { } }
                             // Stoppbare One-Shots (Host-Intro) ausblenden.
@@ -247,7 +247,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
                     : EntranceFadeFallback;
                 try { await _bus.PlayOneShotSoftAsync(_cfg.Host.EntranceKey, preToEntranceFade).ConfigureAwait(false); }
                 catch { try { await _bus.PlayAsync(_cfg.Host.EntranceKey).ConfigureAwait(false); } catch { } }
-                // V8: HOST_PRE mit kurzem Fade stoppen.
+                // HOST_PRE mit kurzem Fade stoppen.
                 try { await _bus.StopLoopingSfxSoftAsync(preToEntranceFade).ConfigureAwait(false); }
                 catch { try { _bus.StopLoopingSfx(); } catch { } }
                 // Stoppbare One-Shots (Host-Intro) ausblenden.
@@ -268,14 +268,14 @@ namespace WerWirdMillionaer.Infrastructure.Audio
             TimeSpan dur;
             try { await _bus.PlayAsync(_cfg.Ui.HotseatIntroKey).ConfigureAwait(false); dur = GetCueDuration(_cfg.Ui.HotseatIntroKey, HotseatFallback); }
             catch { return; }
-            // V9.2.4: Hotseat-Applaus waehlt aus 2 Varianten.
+            // Hotseat-Applaus waehlt aus 2 Varianten.
             try { _ = _bus.PlayAmbientOneShotAsync(_applauseRng.Next(2) == 0 ? "sfx.studio.applause" : "sfx.studio.applause_2", TimeSpan.FromMilliseconds(400)); } catch { }
             await Task.Delay(Math.Max(0, (int)dur.TotalMilliseconds - 800)).ConfigureAwait(false);
             try { _bus.StopAmbientOneShot(800); } catch { }
             await Task.Delay(800).ConfigureAwait(false);
         }
 
-        // V8: lights_down abspielen, danach kurz bis zum Fragen-Bett warten.
+        // lights_down abspielen, danach kurz bis zum Fragen-Bett warten.
         public async Task PlayLightsDownAsync()
         {
             await ReloadConfigAsync().ConfigureAwait(false);
@@ -331,7 +331,7 @@ namespace WerWirdMillionaer.Infrastructure.Audio
             return fallback;
         }
 
-        // V9.0: Duck-Loop ueber die Sprech-Segmente der Ansage (absolute Positionen in ms).
+        // Duck-Loop ueber die Sprech-Segmente der Ansage (absolute Positionen in ms).
         // Waehrend eines Segments wird Host-PRE geducked, bei ausreichender Luecke bis zum naechsten wieder gehoben.
         private async Task DuckForSegmentsAsync(IReadOnlyList<(int start, int end)> segments, int elapsedSincePlayMs, int duckFadeMs, int unduckFadeMs, int expectedToken)
         {
