@@ -688,11 +688,11 @@ public sealed class ServerGameOrchestrator
         }
         else if (phase == "vote")
         {
-            var vp = result?.Percents;
-            if (vp is { Length: > 0 } && vp.Sum() > 0
-                && !AudienceLifelineUiParser.IsUniformPlaceholderPercents(vp))
+            var votePercents = result?.Percents;
+            if (votePercents is { Length: > 0 } && votePercents.Sum() > 0
+                && !AudienceLifelineUiParser.IsUniformPlaceholderPercents(votePercents))
             {
-                _cachedAudienceVotePercents = vp.ToArray();
+                _cachedAudienceVotePercents = votePercents.ToArray();
             }
         }
 
@@ -732,11 +732,11 @@ public sealed class ServerGameOrchestrator
             }
             else
             {
-                var cp = _cachedAudienceVotePercents;
-                if (cp is { Length: 4 } && cp.Sum() > 0
-                    && !AudienceLifelineUiParser.IsUniformPlaceholderPercents(cp))
+                var cachedPercents = _cachedAudienceVotePercents;
+                if (cachedPercents is { Length: 4 } && cachedPercents.Sum() > 0
+                    && !AudienceLifelineUiParser.IsUniformPlaceholderPercents(cachedPercents))
                 {
-                    var fromCache = new AudienceResult { Percents = cp };
+                    var fromCache = new AudienceResult { Percents = cachedPercents };
                     AudienceLifelineTrace.State("Orchestrator", state, serverPhase, phase, fromCache, "ResultCachedPercentsFinalize");
                     try { _view.FinalizeAudienceResult(fromCache); }
                     catch (Exception ex) { AudienceLifelineTrace.Fail("ResultCachedPercentsFinalize", ex); }

@@ -285,8 +285,8 @@ namespace WerWirdMillionaer.Presentation
                             catUnit))
                         .ToArray();
                     _view.ConfigureMoneyLadder(levels);
-                    var lifes = active.Lifelines ?? Array.Empty<LifelineDto>();
-                    _view.ConfigureLifelines(lifes);
+                    var lifelines = active.Lifelines ?? Array.Empty<LifelineDto>();
+                    _view.ConfigureLifelines(lifelines);
                 }
 
                 _view.HideLoading();

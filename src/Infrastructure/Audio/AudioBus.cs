@@ -835,27 +835,27 @@ namespace WerWirdMillionaer.Infrastructure.Audio
 
 			var duration = GetDuration(key);
 			if (duration <= TimeSpan.Zero) { duration = TimeSpan.FromSeconds(5); }
-			TimeSpan sw;
-			TimeSpan ew;
+			TimeSpan startWalk;
+			TimeSpan endWalk;
 			int? innerCf = null;
 			if (key.StartsWith("sfx.question.login.level_", StringComparison.OrdinalIgnoreCase))
 			{
 				// Level login clips loop from 16 s up to at most 58 s.
-				sw = TimeSpan.FromMilliseconds(16000);
-				ew = duration > TimeSpan.FromMilliseconds(58000)
+				startWalk = TimeSpan.FromMilliseconds(16000);
+				endWalk = duration > TimeSpan.FromMilliseconds(58000)
 					? TimeSpan.FromMilliseconds(58000)
 					: duration - TimeSpan.FromMilliseconds(500);
 				innerCf = 1200;
 			}
 			else
 			{
-				sw = TimeSpan.FromSeconds(3);
-				ew = duration;
+				startWalk = TimeSpan.FromSeconds(3);
+				endWalk = duration;
 			}
-			if (ew <= sw + TimeSpan.FromSeconds(1)) { sw = TimeSpan.Zero; }
+			if (endWalk <= startWalk + TimeSpan.FromSeconds(1)) { startWalk = TimeSpan.Zero; }
 			if (!TryResolvePath(key, out var p) || !AudioPlaybackPaths.IsAvailable(p))
 				{ EnsureExistsOrThrow(key, p); return Task.CompletedTask; }
-			return _engine.CrossfadeMusicToLoopingSfxAsync(p, sw, ew, crossfade, targetVolume: 1f, equalPower: true, internalLoopCrossfadeMs: innerCf);
+			return _engine.CrossfadeMusicToLoopingSfxAsync(p, startWalk, endWalk, crossfade, targetVolume: 1f, equalPower: true, internalLoopCrossfadeMs: innerCf);
 		}
 
 		/// <summary>

@@ -189,18 +189,18 @@ namespace WerWirdMillionaer.Infrastructure.Audio
                         }
 
                         // Auto-Trigger Entrance nach Announcement-Ende + 200ms, sonst nach konfigurierter Zeit.
-                        TimeSpan autoTri;
+                        TimeSpan autoTriggerDelay;
                         if (_announcement?.IsEnabled == true && _announcement.DurationMs > 0)
                         {
-                            autoTri = TimeSpan.FromMilliseconds(_announcement.DurationMs + 200);
+                            autoTriggerDelay = TimeSpan.FromMilliseconds(_announcement.DurationMs + 200);
                         }
                         else
                         {
-                            autoTri = _cfg.Host.PreEntranceAutoTriggerMs > 0
+                            autoTriggerDelay = _cfg.Host.PreEntranceAutoTriggerMs > 0
                                 ? TimeSpan.FromMilliseconds(_cfg.Host.PreEntranceAutoTriggerMs)
                                 : TimeSpan.FromSeconds(8.0);
                         }
-                        await Task.Delay(autoTri).ConfigureAwait(false);
+                        await Task.Delay(autoTriggerDelay).ConfigureAwait(false);
                         if (_hostStage != 2 || myToken != _hostToken) return;
                         await _hostFlowGate.WaitAsync().ConfigureAwait(false);
                         try
