@@ -324,8 +324,7 @@ namespace WerWirdMillionaer.Presentation.AdBreak
         /// <summary>
         /// Any playback error is swallowed, so the discarded task never faults. The finally block
         /// frees _videoPlaying whether playback ended or failed, unless a newer video has started
-        /// since. Because of ConfigureAwait(false),
-        /// that reset may run off the calling thread.
+        /// since. Because of ConfigureAwait(false), that reset may run off the calling thread.
         /// </summary>
         private async Task PlayVideoSafeAsync(AdBreakResult ad)
         {
