@@ -129,6 +129,8 @@ namespace WerWirdMillionaer.Infrastructure.Graphicsets
 
                 var url = root + GraphicsetAssetUrls.ToProtectedApiPath(file.Url);
                 var bytes = await WerWirdMillionaer.Licensing.LicensedHttp.GetBytesAsync(Http, url, CancellationToken.None).ConfigureAwait(false);
+                if (!ReferenceEquals(CurrentManifest, manifest))
+                    return;
                 _files[file.Key] = bytes;
             }
         }

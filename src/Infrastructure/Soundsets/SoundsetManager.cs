@@ -104,6 +104,7 @@ namespace WerWirdMillionaer.Infrastructure.Soundsets
 
             _initTask = null;
             _fullCacheTask = null;
+            _startupPriorityTask = null;
 
             await InitializeAsync(soundsetId).ConfigureAwait(false);
             return true;
@@ -204,6 +205,10 @@ namespace WerWirdMillionaer.Infrastructure.Soundsets
                     startupOnly: true,
                     keysOnly: null).ConfigureAwait(false);
 
+                // A soundset switched in meanwhile owns the audio map now.
+                if (!ReferenceEquals(CurrentManifest, manifest))
+                    return;
+
                 CurrentSoundsetRef = result.soundsetRef;
                 _keyToAudioRef = result.keyToAudioRef;
             }
@@ -245,6 +250,10 @@ namespace WerWirdMillionaer.Infrastructure.Soundsets
                     requiredOnly: false,
                     startupOnly: false,
                     keysOnly: null).ConfigureAwait(false);
+
+                // A soundset switched in meanwhile owns the audio map now.
+                if (!ReferenceEquals(CurrentManifest, manifest))
+                    return;
 
                 CurrentSoundsetRef = result.soundsetRef;
                 _keyToAudioRef = result.keyToAudioRef;
