@@ -159,6 +159,12 @@ public class ShellJobTests : ServerTestBase
         Assert.True(soundsets.IsKeyCached("sfx.misc.click"));
         Assert.Contains("not cached yet", Assert.Throws<KeyNotFoundException>(() => soundsets.Resolve("sfx.studio.applause")).Message);
         Assert.Contains("not found in manifest", Assert.Throws<KeyNotFoundException>(() => soundsets.Resolve("music.outro")).Message);
+
+        var highspeed = Directory.CreateDirectory(Path.Combine(root, "Germany", "Highspeed")).FullName;
+        File.WriteAllBytes(Path.Combine(highspeed, "music.startup.ogg"), ogg);
+        var preferred = new SoundsetManager();
+        await preferred.InitializeFullAsync("Germany/Highspeed");
+        Assert.Equal("Germany/Highspeed", preferred.SelectedSoundsetId);
         Directory.Delete(root, true);
     }
 }

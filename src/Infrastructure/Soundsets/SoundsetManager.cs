@@ -111,7 +111,7 @@ namespace WerWirdMillionaer.Infrastructure.Soundsets
         }
         public Task InitializeFullAsync(string preferredId = null)
         {
-            return WaitForFullCacheAsync();
+            return WaitForFullCacheAsync(preferredId);
         }
 
         /// <summary>
